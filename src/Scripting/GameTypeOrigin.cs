@@ -1,0 +1,17 @@
+using GameCommons.CustomContent;
+
+namespace NoQuarter.Scripting
+{
+	/// <summary>where a type's source came from (Declarations.lua 2166-2241):
+	/// standard always wins by name, a "_mine" pack file next, then a
+	/// downloaded copy.</summary>
+	public enum GameTypeOrigin
+	{
+		/// <summary>
+		/// Earlier members win when two origins give the same name.
+		/// </summary>
+		Standard,
+		Mine,
+		Downloaded,
+	}
+}
