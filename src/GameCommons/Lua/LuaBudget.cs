@@ -238,7 +238,7 @@ public sealed class LuaBudget : IDebugger
     public bool SignalRuntimeException(ScriptRuntimeException ex) => false;
     public DebuggerAction GetAction(int ip, SourceRef sourceref) => new DebuggerAction { Action = DebuggerAction.ActionType.Run };
     public void SignalExecutionEnded() { }
-    public void Update(WatchType watchType, System.Collections.Generic.IEnumerable<WatchItem> items) { }
+    public void Update(WatchType watchType, System.Collections.Generic.IEnumerable<WatchItem> items, int stackFrameIndex) { }
     public System.Collections.Generic.List<DynamicExpression> GetWatchItems() => new();
     public void RefreshBreakpoints(System.Collections.Generic.IEnumerable<SourceRef> refs) { }
 }
