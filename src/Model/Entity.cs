@@ -150,11 +150,11 @@ namespace NoQuarter.Model
         /// Locks last for the entity's life, TickLocks only for the current tick; either blocks the
         /// action.
         /// </summary>
-        public bool CanMove => ((Locks | TickLocks) & LockFlags.Special) == 0;
+        public bool CanMove => ((Locks | TickLocks) & LockFlags.Move) == 0;
 
-        public bool CanAct => ((Locks | TickLocks) & LockFlags.Action) == 0;
+        public bool CanAct => ((Locks | TickLocks) & LockFlags.Act) == 0;
 
-        public bool CanRotate => ((Locks | TickLocks) & LockFlags.Rotation) == 0;
+        public bool CanRotate => ((Locks | TickLocks) & LockFlags.Rotate) == 0;
 
         public Vector2 Facing => SimMath.Direction(Rotation);
 

@@ -299,7 +299,7 @@ namespace NoQuarter.Model
 
         // ----------------------------------------------------- damage / attacks
 
-        public void TakeDamage(float amount, Team fromTeam, Vector2 direction, int sourceId)
+        public void TakeDamage(float amount, Team fromTeam, Vector2 direction, int sourceId = 0)
         {
             float before = Health;
             // A zero source id falls back to the current event context entity.

@@ -19,7 +19,7 @@ namespace NoQuarter.Model
         /// <summary>
         /// A custom mode with no definition neither uses lives nor has sides.
         /// </summary>
-        public bool UsesLives => Type == MatchType.StepReflex || Type == MatchType.Stock
+        public bool UsesLives => Type == MatchType.Rounds || Type == MatchType.Stock
             || (Type == MatchType.Custom && Custom != null && Custom.UsesLives);
         public bool HasSides => Type == MatchType.Custom && Custom != null && Custom.Sides;
 

@@ -23,7 +23,7 @@ namespace NoQuarter.Model
         // Set a player's intent. Ignored if that player's fighter is under local control.
         public void SetInput(int playerId, InputFrame input)
         {
-            Player player = Match.FindPlayer(playerId);
+            MatchPlayer player = Match.FindPlayer(playerId);
             // An unknown player, or one with no fighter, is ignored without error.
             if (player != null && player.Fighter != null && !player.Fighter.IsControlled) player.Fighter.RawInput = input;
         }

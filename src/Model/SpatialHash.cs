@@ -681,10 +681,10 @@ namespace NoQuarter.Model
                 // A zero-speed Add is ignored, matching the rule that forces at zero speed are
                 // removed.
                 case ForceOpKind.Add: if (op.Speed != 0f && forces.Count < MaxForces) forces.Add(new NoQuarter.Model.ForceState(op.Direction, op.Speed, op.Decay)); break;
-                case ForceOpKind.Clear: forces.Clear(); break;
+                case ForceOpKind.ClearForces: forces.Clear(); break;
                 // An out-of-range index is ignored rather than throwing.
                 case ForceOpKind.Remove: if (op.N >= 0 && op.N < forces.Count) forces.RemoveAt(op.N); break;
-                case ForceOpKind.Decay:
+                case ForceOpKind.ForceDecay:
                     for (int i = forces.Count - 1; i >= 0; i--)
                     {
                         var f = forces[i];
