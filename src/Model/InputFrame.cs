@@ -2,6 +2,26 @@ using UnityEngine;
 
 namespace NoQuarter.Model
 {
+    /// <summary>The action codes an input frame carries (InputFrame.Action); the wire takes 0..11.</summary>
+    public enum ActionButton
+    {
+        None = 0,
+        Primary = 1,
+        Secondary = 2,
+        E = 3,
+        R = 4,
+        Q = 5,
+        Mobility = 6,
+        Ultimate = 7,
+        MobilityPrimary = 8,
+        MobilitySecondary = 9,
+        Mount = 10,
+        /// <summary>Both attack buttons at once; a class without BothButtons reads it as Secondary.</summary>
+        BothAttacks = 11,
+        /// <summary>Resets the animation and holds the fighter for one tick.</summary>
+        Freeze = 127,
+    }
+
     /// <summary>
     /// One tick of a fighter's intent: movement keys (-1..1 on each axis), the action pressed
     /// (0 = none), where the cursor is in the world and the facing it gives.

@@ -68,6 +68,7 @@ namespace NoQuarter.Model
         private int actorCount;
         private ModeTuning tuning;
         private readonly Dictionary<int, Entity> byId = new Dictionary<int, Entity>();
+        private readonly Dictionary<int, Entity> tombstones = new Dictionary<int, Entity>();
         private readonly Dictionary<Fighter, BotBrain> brains = new Dictionary<Fighter, BotBrain>();
         private readonly SpatialHash hash;
         private readonly CollisionCache collisions = new CollisionCache();
@@ -290,6 +291,21 @@ namespace NoQuarter.Model
             LevelObjects.Remove(a);
             ReplicaActors.Remove(a);
             Discard(a);
+        }
+
+        /// <summary>
+        /// A dead stand-in for an entity that is gone, so a saved reference to it still has its
+        /// definition and id; the same one for the same id. It is in no list and never steps.
+        /// </summary>
+        public Entity Tombstone(EntityDef def, int id)
+        {
+            if (tombstones.TryGetValue(id, out Entity e) && e.Definition == def) return e;
+            e = def is FighterDef fd ? new Fighter(fd) : new Actor((ActorDef)def);
+            e.World = this;
+            e.Id = id;
+            e.IsDead = true;
+            tombstones[id] = e;
+            return e;
         }
 
         public void RemoveReplica(int id)
