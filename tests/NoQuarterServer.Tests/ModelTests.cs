@@ -244,6 +244,56 @@ namespace NoQuarterServer.Tests
         }
 
         [Fact]
+        public void Rounds_with_round_wins_score_the_round_not_the_kill()
+        {
+            var rules = new MatchRules { Type = MatchType.Rounds, ScoreToWin = 2, Lives = 1, Competitive = true };
+            rules.Mode.RoundWins = 1;
+            var sim = NewSim(rules);
+            var red = sim.Match.AddPlayer(1, "red", "brawler", Team.Red).Fighter;
+            sim.Match.AddPlayer(2, "blue", "brawler", Team.Blue);
+            sim.Match.BeginRounds();
+            while (sim.Match.State == MatchState.RoundStart) sim.Step();
+            var blue = sim.Match.FindPlayer(2).Fighter;
+            blue.TakeDamage(1000f, Team.Red, Vector2.right, red.Id);
+            sim.Step();
+            Assert.Equal(1, sim.Match.Scores[Team.Red]);
+            Assert.Equal(MatchState.RoundOver, sim.Match.State);
+        }
+
+        [Fact]
+        public void The_death_ring_closes_and_hurts_fighters_outside_it()
+        {
+            var sim = NewSim(new MatchRules { Type = MatchType.Stock, Lives = 3 });
+            sim.World.Config.DeathRing = new DeathRingTuning { StartTicks = 0, CloseTicks = 60, MinRadius = 50f, DamagePerSecond = 60f, DamageEveryTicks = 30 };
+            var f = sim.Match.AddPlayer(1, "red", "brawler", Team.Red).Fighter;
+            sim.Match.AddPlayer(2, "blue", "brawler", Team.Blue);
+            for (int i = 0; i < 90; i++) sim.Step();
+            Assert.True(sim.World.Ring.Active);
+            Assert.Equal(50f, sim.World.Ring.Radius, 3);
+            Assert.True(f.Health < f.MaxHealth);
+        }
+
+        [Fact]
+        public void NavGrid_routes_round_a_wall_that_blocks_the_straight_line()
+        {
+            var world = new World(new TestContent(), new WorldConfig { Bounds = new Rect(0f, 0f, 1000f, 1000f) }, 1, WorldMode.Authoritative);
+            world.Spawn(world.Content.GetActor("wall"), null, new Vector2(500f, 400f), 0f, null);
+            var grid = world.Navigation.Grid(15f);
+            Vector2 from = new Vector2(300f, 400f), to = new Vector2(700f, 400f);
+            Assert.False(grid.LineOpen(from, to, NavGrid.Blocked));
+            var path = new List<Vector2>();
+            Assert.True(grid.FindPath(from, to, path));
+            Assert.Equal(to, path[path.Count - 1]);
+            Vector2 at = from;
+            foreach (var p in path)
+            {
+                Assert.True(grid.LineOpen(at, p, NavGrid.Blocked));
+                at = p;
+            }
+            Assert.True(path.Count > 1);
+        }
+
+        [Fact]
         public void Stepping_from_a_seed_is_deterministic()
         {
             string Run(int seed)
