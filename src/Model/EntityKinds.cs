@@ -95,7 +95,6 @@ namespace NoQuarter.Model
     /// <summary>How two colliding entities stand to each other.</summary>
     public enum Relation
     {
-        Neutral,
         Friend,
         Foe,
     }
