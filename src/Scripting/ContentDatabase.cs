@@ -566,7 +566,7 @@ namespace NoQuarter.Scripting
             // A size array shorter than 2 leaves BaseSize unchanged, and callers may then apply
             // their own default.
             if (json.size is { Length: >= 2 }) def.BaseSize = new Vector2(json.size[0], json.size[1]);
-            def.Shape = string.Equals(json.shape, "circle", StringComparison.OrdinalIgnoreCase) ? ShapeKind.Circle : ShapeKind.Rectangle;
+            def.Shape = string.Equals(json.shape, "circle", StringComparison.OrdinalIgnoreCase) ? ShapeKind.Circle : ShapeKind.Box;
             // The JSON's own multiplier comes first, then the tuning's, then 1.
             def.SizeMultiplier = json.sizeMultiplier ?? tunedSize ?? 1f;
             def.Sprite = BuildSprite(json.sprite);

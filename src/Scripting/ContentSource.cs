@@ -17,7 +17,7 @@ namespace NoQuarter.Scripting
 		/// <summary>
 		/// ext filters by extension; recursive also walks subfolders.
 		/// </summary>
-		IEnumerable<string> List(string folder, string ext, bool recursive);
+		IEnumerable<string> List(string folder, string ext, bool recursive = false);
 		/// <summary>names where a file came from when a preload check fails, so the
 		/// mistake (a pack file that shadows a standard one) can be told apart from a
 		/// genuine miss (altmode_sources.md section 9).</summary>

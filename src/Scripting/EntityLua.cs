@@ -59,7 +59,7 @@ namespace NoQuarter.Scripting
             var w = entity.World;
             // Only a full simulation that reports external causes records tags; other modes return
             // before anything is read.
-            if (w == null || w.Mode != SimMode.Full || !w.ReportsExternalCauses) return;
+            if (w == null || w.Mode != WorldMode.Authoritative || !w.ReportsExternalCauses) return;
             var ctx = w.Events.ContextId;
             // A context id of 0 means no script context is running. A context equal to our own id
             // is the entity changing itself; neither is tagged.

@@ -860,7 +860,7 @@ namespace NoQuarter.Scripting
             ILuaLog log = options.Log ?? new CollectingLuaLog();
 
             // Every file is parsed; only the errors of this load are reported.
-            ContentLoadResult presentation = ContentDatabase.Load(new ContentLoadOptions
+            ContentDatabase presentation = ContentDatabase.Load(new ContentLoadOptions
             {
                 Source = content,
                 Mode = ContentLoadMode.Presentation,

@@ -116,7 +116,7 @@ public sealed class MapLibrary
     {
         // A null limits means the protocol limits.
         this.limits = limits ?? PackageLimits.Protocol;
-        shelf = new ContentShelf<MapFacts>(folder, Extension, ReadShelf, allowFolders: true);
+        shelf = new ContentShelf<MapFacts>(folder, Extension, ReadShelf, folderPackages: true);
         Refresh();
     }
 

@@ -1,5 +1,3 @@
-using GameCommons.PlayerSaves;
-
 namespace NoQuarter.Scripting
 {
 	/// <summary>One status's own instance (Declarations.lua setupOwnStatuses): its own
@@ -31,16 +29,7 @@ namespace NoQuarter.Scripting
 	{
 		Yielded,
 		Ended,
-	}
-
-	public enum ValidationLevel
-	{
-		/// <summary>
-		/// Explicit numbers so each level includes the ones below: higher means a deeper check.
-		/// </summary>
-		Static = 1,
-		Load = 2,
-		Smoke = 3,
+		Suspended = Yielded,
 	}
 
 	public enum IssueSeverity

@@ -19,7 +19,7 @@ public sealed class OwnState
     public int PlayerId;
 
     public string? Name;
-    public FighterState? Fighter;
+    public FighterState Fighter;
     public readonly List<OwnStatus> Statuses = new();
     public readonly List<ForceState> Forces = new();
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class OwnActor
     /// </summary>
     public bool Pending;
     public int OwnerId;
-    public ActorState State = null!;
+    public ActorState State;
     public LuaData Vars = null!;
     public readonly List<OwnStatus> Statuses = new();
     public readonly List<ForceState> Forces = new();

@@ -13,6 +13,9 @@ public enum ValidationLevel
     Load = 2,
     /// <summary>Load plus a separate bounded match smoke test.</summary>
     Smoke = 3,
+    Static = Package,
+    Direct = Load,
+    Simulation = Smoke,
 }
 
 public sealed class ValidationOptions
