@@ -12,7 +12,7 @@ namespace NoQuarter.Net
         /// A null payload becomes an empty array, so an accepted approval never carries a null
         /// Payload; a denial leaves Payload null and Reason as given.
         /// </summary>
-        public static Approval Accept(byte[] payload) => new Approval { Accepted = true, Payload = payload ?? Array.Empty<byte>() };
+        public static Approval Accept(byte[] payload = null) => new Approval { Accepted = true, Payload = payload ?? Array.Empty<byte>() };
         public static Approval Deny(string reason) => new Approval { Accepted = false, Reason = reason };
     }
 

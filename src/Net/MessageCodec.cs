@@ -15,7 +15,7 @@ public static class MessageCodec {
 
     public static byte[] Encode<T>(in T message, MatchWire wire) where T : IMatchMessage {
         if (wire == null) throw new ArgumentNullException(nameof(wire));
-        MessageInfo info = MessageInfo.Get(((INetMessage)message).Type);
+        MessageInfo info = MessageInfo.Get(message.Type);
         if (!info.IsMatchTraffic) throw new ArgumentException($"{info.Type} is not match traffic");
         var w = new BitWriter(256);
         w.WriteByte((byte)info.Type);
@@ -63,8 +63,8 @@ public static class MessageCodec {
         if (into == null) throw new ArgumentNullException(nameof(into));
         // A type mismatch is a caller mistake and throws. Only faults in the packet's content come
         // back through the result.
-        if (packet.Type != ((INetMessage)into).Type)
-            throw new ArgumentException($"a {packet.Type} packet cannot decode into a {((INetMessage)into).Type}");
+        if (packet.Type != into.Type)
+            throw new ArgumentException($"a {packet.Type} packet cannot decode into a {into.Type}");
         error = null;
         // The serial is compared before decoding, so a packet from another match is never read
         // with this match's quant table or index.

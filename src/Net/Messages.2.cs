@@ -523,15 +523,15 @@ namespace NoQuarter.Net
 
         public MsgType Type => MsgType.MatchEnd;
         /// <summary>
-        /// Every enum field is bounded by its last member; adding a member after RoomClosed means
+        /// Every enum field is bounded by its last member; adding a member after ContentFault means
         /// changing the bound here and in Write and Read together.
         /// </summary>
-        public static int MaxBits => 16 + Wire.RangeBits(0, (int)MatchEndReason.RoomClosed)
+        public static int MaxBits => 16 + Wire.RangeBits(0, (int)MatchEndReason.ContentFault)
                                         + 1 + Wire.RangeBits(0, 6);
         public void Write(BitWriter w)
         {
             w.WriteUShort(MatchSerial);
-            Wire.WriteRange(w, (byte)Reason, 0, (int)MatchEndReason.RoomClosed);
+            Wire.WriteRange(w, (byte)Reason, 0, (int)MatchEndReason.ContentFault);
             w.WriteBool(HasWinner);
             // WinTeam is written even when HasWinner is false, so it must still be within 0..6.
             Wire.WriteRange(w, WinTeam, 0, 6);
@@ -539,7 +539,7 @@ namespace NoQuarter.Net
         public void Read(BitReader r)
         {
             MatchSerial = r.ReadUShort();
-            Reason = (MatchEndReason)Wire.ReadRange(r, 0, (int)MatchEndReason.RoomClosed);
+            Reason = (MatchEndReason)Wire.ReadRange(r, 0, (int)MatchEndReason.ContentFault);
             HasWinner = r.ReadBool();
             WinTeam = Wire.ReadRange(r, 0, 6);
         }
@@ -621,13 +621,13 @@ namespace NoQuarter.Net
         /// Writer and reader both derive Predicting from PredMode, which is sent ahead of the
         /// frames, so both agree on which optional fields each frame has.
         /// </summary>
-        public bool Predicting => PredMode != PredMode.Walk;
+        public bool Predicting => PredMode != PredMode.Off;
 
         /// <summary>
         /// 64 is a single PosBits, not four, because only one frame per message can carry a
         /// position.
         /// </summary>
-        public static int MaxBits => 48 + Wire.RangeBits(0, (int)PredMode.Relaunch)
+        public static int MaxBits => 48 + Wire.RangeBits(0, (int)PredMode.Shadow)
             + Wire.RangeBits(1, 4) + 4 * InputSample.MaxBits(true) + 64;
 
         public void Write(BitWriter w, MatchWire wire)
@@ -639,7 +639,7 @@ namespace NoQuarter.Net
             if (n == 0 || n > (long)NewestSeq)
                 throw new InvalidOperationException($"{n} input frames for seq {NewestSeq}");
             Wire.WriteU32(w, NewestSeq);
-            Wire.WriteRange(w, (int)PredMode, 0, (int)PredMode.Relaunch);
+            Wire.WriteRange(w, (int)PredMode, 0, (int)PredMode.Shadow);
             Wire.WriteRange(w, n, 1, 4);
             // Only frame 0 may carry a position; every later frame writes a false HasPos bit,
             // which is what the reader enforces.
@@ -649,7 +649,7 @@ namespace NoQuarter.Net
         public void Read(BitReader r, MatchWire wire)
         {
             NewestSeq = Wire.ReadU32(r);
-            PredMode = (PredMode)Wire.ReadRange(r, 0, (int)PredMode.Relaunch);
+            PredMode = (PredMode)Wire.ReadRange(r, 0, (int)PredMode.Shadow);
             int n = Wire.ReadRange(r, 1, 4);
             if (n > (long)NewestSeq)
                 throw new NetProtocolException($"{n} frames but the newest seq is {NewestSeq}");
@@ -672,15 +672,15 @@ namespace NoQuarter.Net
         public Hash32 PackageHash;
 
         public MsgType Type => MsgType.PredictionFault;
-        public static int MaxBits => Wire.RangeBits(0, (int)PredictionFaultKind.CatchUp) + 256;
+        public static int MaxBits => Wire.RangeBits(0, (int)PredictionFaultKind.Exception) + 256;
         public void Write(BitWriter w)
         {
-            Wire.WriteRange(w, (byte)Kind, 0, (int)PredictionFaultKind.CatchUp);
+            Wire.WriteRange(w, (byte)Kind, 0, (int)PredictionFaultKind.Exception);
             Wire.WriteHash(w, PackageHash);
         }
         public void Read(BitReader r)
         {
-            Kind = (PredictionFaultKind)Wire.ReadRange(r, 0, (int)PredictionFaultKind.CatchUp);
+            Kind = (PredictionFaultKind)Wire.ReadRange(r, 0, (int)PredictionFaultKind.Exception);
             PackageHash = Wire.ReadHash(r);
         }
     }

@@ -1,10 +1,6 @@
 using System;
-using NoQuarter.Config;
-using NoQuarter.Match;
 using NoQuarter.Model;
-using NoQuarter.Rendering;
 using NoQuarter.Scripting;
-using NoQuarter.Simulation;
 using UnityEngine;
 
 namespace NoQuarter.Net

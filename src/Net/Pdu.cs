@@ -626,19 +626,19 @@ namespace NoQuarter.Net
 
 		public MsgType Type => MsgType.CommandResult;
 
-		public static int MaxBits => 16 + Wire.RangeBits(0, 34) + Wire.StrMaxBits(128);
+		public static int MaxBits => 16 + Wire.RangeBits(0, (int)ErrorCode.UnknownMessage) + Wire.StrMaxBits(128);
 
 		public void Write(BitWriter w)
 		{
 			w.WriteUShort(Seq);
-			Wire.WriteRange(w, (byte)Code, 0, 34);
+			Wire.WriteRange(w, (byte)Code, 0, (int)ErrorCode.UnknownMessage);
 			Wire.WriteStr(w, Detail, 128, int.MaxValue);
 		}
 
 		public void Read(BitReader r)
 		{
 			Seq = r.ReadUShort();
-			Code = (ErrorCode)(byte)Wire.ReadRange(r, 0, 34);
+			Code = (ErrorCode)(byte)Wire.ReadRange(r, 0, (int)ErrorCode.UnknownMessage);
 			Detail = Wire.ReadStr(r, 128, int.MaxValue);
 		}
 	}

@@ -1,5 +1,4 @@
 using System;
-using GameCommons.Protocol;
 
 namespace NoQuarter.Net
 {
@@ -111,13 +110,6 @@ namespace NoQuarter.Net
 		Lobby,
 		Countdown,
 		InMatch,
-	}
-
-	public enum Route : byte
-	{
-		ServerToClient,
-		ClientToServer,
-		BothWays,
 	}
 
 	/// <summary>hostingState.isDedicated. A dedicated server is one process; listen-mode is a

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using NoQuarter.Config;
 using NoQuarter.Scripting;
 using UnityEngine;
 
@@ -12,28 +11,6 @@ using UnityEngine;
 
 namespace NoQuarter.Net
 {
-    /// <summary>One quantized field. The value is the field's index and wire ordinal.</summary>
-    public enum QuantField : byte
-    {
-        /// <summary>
-        /// The declaration order is the wire ordinal, so reordering changes what Read accepts. A
-        /// new field needs a quantizer in Build, otherwise its default entry fails Check.
-        /// </summary>
-        X, Y,
-        OwnerX, OwnerY,
-        Aim,
-        Health,
-        Meter,
-        Flip01,
-        Scale,
-        Tint,
-        StateDuration,
-        Angle,
-        Angle12,
-        Opacity,
-        Progress
-    }
-
     /// <summary>Encode-side clamp tallies (§11.3). The value that was sent still decodes
     /// without fault; the count is what runaway-resolution debugging reads.</summary>
     public sealed class QuantStats
@@ -105,28 +82,29 @@ namespace NoQuarter.Net
             const float positionMargin = 1600f;
             var fields = new Quant[FieldCount];
             // For example, x bounds of 0..3200 become -1600..4800, which is 25600 entries at 0.25.
-            fields[(byte)QuantField.X] = Quant.Covering(bounds.xMin - positionMargin, bounds.xMax + positionMargin, PositionStep);
-            fields[(byte)QuantField.Y] = Quant.Covering(bounds.yMin - positionMargin, bounds.yMax + positionMargin, PositionStep);
-            // Owner positions share the same interval but at AimStep, which gives half the entries
-            // of X and Y.
-            fields[(byte)QuantField.OwnerX] = Quant.Covering(bounds.xMin - positionMargin, bounds.xMax + positionMargin, AimStep);
-            fields[(byte)QuantField.OwnerY] = Quant.Covering(bounds.yMin - positionMargin, bounds.yMax + positionMargin, AimStep);
-            // The step is 0.5 / 128 = 0.00390625, so 0..16 spans 4096 entries.
-            fields[(byte)QuantField.Aim] = Quant.Covering(0f, 16f, AimStep / 128);
+            fields[(byte)QuantField.PosX] = Quant.Covering(bounds.xMin - positionMargin, bounds.xMax + positionMargin, PositionStep);
+            fields[(byte)QuantField.PosY] = Quant.Covering(bounds.yMin - positionMargin, bounds.yMax + positionMargin, PositionStep);
+            // Aim points (input aims, cursors) share the same interval but at AimStep, which gives
+            // half the entries of the positions.
+            fields[(byte)QuantField.AimX] = Quant.Covering(bounds.xMin - positionMargin, bounds.xMax + positionMargin, AimStep);
+            fields[(byte)QuantField.AimY] = Quant.Covering(bounds.yMin - positionMargin, bounds.yMax + positionMargin, AimStep);
+            // Sizes and scales reach the simulation's cap on a final size, 16.
+            fields[(byte)QuantField.Size] = Quant.Covering(0f, 16f, 1f / 64);
             // For example, maxHealth 100 gives 0..400 at 0.5, which is 800 entries; a meter
             // ceiling of 100 gives 0..400 at 0.0625, which is 6400 entries.
             fields[(byte)QuantField.Health] = Quant.Covering(0f, 4f * maxHealth, 0.5f);
             fields[(byte)QuantField.Meter] = Quant.Covering(0f, 4f * maxMeter, 0.0625f);
-            fields[(byte)QuantField.Flip01] = new Quant(0f, 0.003921569f, 8);
-            fields[(byte)QuantField.Scale] = new Quant(0f, 0.007843138f, 8);
-            fields[(byte)QuantField.Tint] = new Quant(0f, 0.5f, 13);
-            // Fixed quantizers decode as lo + code * step, so this one covers -2 through 1.984375
-            // in 256 codes.
-            fields[(byte)QuantField.StateDuration] = new Quant(-2f, 0.015625f, 8);
-            fields[(byte)QuantField.Angle] = new Quant(0f, 0.015625f, 8);
-            fields[(byte)QuantField.Angle12] = new Quant(0f, 0.125f, 11);
-            fields[(byte)QuantField.Opacity] = new Quant(0f, 1f, 8);
-            fields[(byte)QuantField.Progress] = new Quant(0f, 0.015625f, 10);
+            // Fractions and colour channels: 0..1 in 256 codes.
+            fields[(byte)QuantField.Unit] = new Quant(0f, 0.003921569f, 8);
+            fields[(byte)QuantField.Tint] = new Quant(0f, 0.003921569f, 8);
+            // A shape's base width and length, in world units.
+            fields[(byte)QuantField.Extent] = Quant.Covering(0f, 4096f, PositionStep);
+            fields[(byte)QuantField.Pitch] = Quant.Covering(-4f, 4f, 1f / 64);
+            fields[(byte)QuantField.Volume] = Quant.Covering(0f, 4f, 1f / 64);
+            fields[(byte)QuantField.ForceSpeed] = Quant.Covering(0f, 64f, 1f / 16);
+            // Blood power is capped at 200 where it is emitted.
+            fields[(byte)QuantField.BloodPower] = Quant.Covering(0f, 200f, 0.25f);
+            fields[(byte)QuantField.EffectScale] = Quant.Covering(0f, 16f, 1f / 64);
 
             // Every field is checked before the table is constructed, so a built table never holds
             // a quantizer that fails Check.

@@ -1,5 +1,4 @@
 using System;
-using NoQuarter.Content;
 
 namespace NoQuarter.Net
 {

@@ -10,10 +10,3 @@ public interface INetMessage
     void Write(BitWriter w);
     void Read(BitReader r);
 }
-
-public interface IVarKeys
-{
-    ulong Digest { get; }
-    bool TryGetHash(string key, out ushort hash);
-    bool TryGetKey(ushort hash, out string key);
-}

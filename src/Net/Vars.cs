@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using NoQuarter.Config;
 using NoQuarter.Scripting;
-using NoQuarter.Simulation;
 
 namespace NoQuarter.Net
 {
@@ -89,11 +87,6 @@ namespace NoQuarter.Net
             return d.Value;
         }
     }
-
-    /// <summary>The value types of one export entry (SharedCrypto §5.4). A closed tag,
-    /// never a Lua type string: deserializing remote data cannot choose a concrete
-    /// type.</summary>
-    public enum VarType : byte { False = 1, True = 2, Int = 3, Num = 4, Str = 5, Entity = 6, Table = 7, Hidden = 8 }
 
     /// <summary>One closed export value (SharedCrypto §5.4). Nil/hole is not a value
     /// (§5.4.2) - export tables must be dense. Immutable; nested
