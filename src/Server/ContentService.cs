@@ -310,7 +310,7 @@ namespace NoQuarter.Server
 				return;
 			}
 			var problems = new List<string>();
-			var package = PackageSnapshot.FromArchive(blob, Store.Limits, problems, parseLua: false);
+			var package = PackageSnapshot.FromArchive(blob, Store.Limits, problems);
 			if (package == null)
 			{
 				var text = "The game type can't be read: " + string.Join("; ", problems.Take(3));
@@ -813,7 +813,7 @@ namespace NoQuarter.Server
 				if (match.IsZero) return ErrorCode.RoomNotFound;
 				hash = match;
 			}
-			else if (!visible.Contains(hash) && Store.Lookup(hash, out _) == StoredState.None) return ErrorCode.RoomNotFound;
+			else if (!visible.Contains(hash) && Store.Lookup(hash, out _) == StoredState.Unknown) return ErrorCode.RoomNotFound;
 			if (Store.Report(hash, new Uploader(from.Key, from.Address, from.Name), report.Reason, LogText.Clean(report.Text ?? "", 256)))
 				s.Log.Warn($"report: {from} reported game type {hash.Short} ({report.Reason}): {LogText.Clean(report.Text ?? "", 200)}");
 			return ErrorCode.Ok;

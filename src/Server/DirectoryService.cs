@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GameCommons.CustomContent;
 using NoQuarter.Net;
 
 namespace NoQuarter.Server;
@@ -108,7 +109,7 @@ public sealed class DirectoryService
 
         // BrowserRows is passed uncalled; the page cache only invokes it when a page has to be
         // rebuilt.
-        s.Outbox.SendBytes(from, pages.Page(request.Cursor, BrowserRows, s.Now));
+        s.Outbox.SendBytes(from, pages.Page(request.Cursor, BrowserRows, s.Now), Delivery.Reliable);
     }
 
     /// <summary>The rows behind one page: every live room, then the companion's

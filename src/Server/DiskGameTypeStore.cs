@@ -189,7 +189,7 @@ namespace NoQuarter.Server
                 return null;
             List<string> problems = new List<string>();
             PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file),
-                PackageLimits.Protocol, problems, checkAll: false);
+                PackageLimits.Protocol, problems);
             if (package == null || package.Hash != hash)
             {
                 log.Error("stored game type " + hash.Short + " doesn't read back: " + string.Join("; ", problems));
@@ -240,7 +240,7 @@ namespace NoQuarter.Server
                 .OrderBy(f => f, StringComparer.Ordinal))
             {
                 List<string> problems = new List<string>();
-                PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, problems, checkAll: false);
+                PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, problems);
                 if (package == null)
                 {
                     log.Error("curated game type " + Path.GetFileName(file) + " doesn't read: " + string.Join("; ", problems));
@@ -366,7 +366,7 @@ namespace NoQuarter.Server
                 if (!File.Exists(file)) continue;
                 List<string> problems = new List<string>();
                 PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol,
-                    problems, checkAll: false);
+                    problems);
                 if (package == null || package.Hash != hash)
                 {
                     log.Error("published game type " + hash.Short + " doesn't read back: " + string.Join("; ", problems));
@@ -612,7 +612,7 @@ namespace NoQuarter.Server
             {
                 string file = Path.Combine(root, folder, hex + ".nqgt");
                 if (!File.Exists(file)) continue;
-                PackageSnapshot snapshot = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, new List<string>(), checkAll: false);
+                PackageSnapshot snapshot = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, new List<string>());
                 // Image hashes are collected so the same art can't be re-uploaded inside a
                 // different package.
                 if (snapshot != null)

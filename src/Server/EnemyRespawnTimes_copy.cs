@@ -463,7 +463,7 @@ namespace NoQuarter.Server {
                 }
                 // Prediction blocks go only with normal snapshots; the Kind read is the one left
                 // by the Build just before.
-                if (snapshots.Kind == SnapshotKind.Normal) {
+                if (snapshots.Kind == FrameKind.Full) {
                     AddPredictionBlock(recipient, frames);
                 }
             }
@@ -475,7 +475,7 @@ namespace NoQuarter.Server {
             // get no prediction block.
             if (!options.AllowPrediction || r.InSpectatorSlot) { return; }
             PredMode mode;
-            if (!modeOfPlayer.TryGetValue(r.PlayerId, out mode) || mode == PredMode.None) { return; }
+            if (!modeOfPlayer.TryGetValue(r.PlayerId, out mode) || mode == PredMode.Off) { return; }
             Fighter fighter = match.Sim.Match.FindPlayer(r.PlayerId)?.Fighter;
             if (fighter == null || fighter.Def.NonCombatant || match.Bots.ContainsKey(r.PlayerId)) { return; }
             SeatQueueStats queue;
@@ -667,19 +667,19 @@ namespace NoQuarter.Server {
             };
         }
 
-        /// <summary>the roster's wire tuples; ClassId "" and Slot Sim for a bot</summary>
+        /// <summary>the roster's wire tuples; ClassId "" and the spectator slot for an entry without a class</summary>
         public static RosterEntry[] RosterOf(MatchSetup setup) {
             var entries = new RosterEntry[setup.Roster.Count];
             for (int i = 0; i < entries.Length; i++) {
                 RosterPlayer player = setup.Roster[i];
-                // An empty class id makes the entry go to the Sim slot instead of a team slot;
+                // An empty class id makes the entry go to the spectator slot instead of a team slot;
                 // IsBot is still passed through as set.
                 bool bot = string.IsNullOrEmpty(player.ClassId);
                 entries[i] = new RosterEntry {
                     PlayerId = player.PlayerId,
                     Name = player.Name,
                     ClassId = bot ? "" : player.ClassId,
-                    Slot = bot ? RoomSlot.Sim : RoomSlot.ForTeam(player.Team),
+                    Slot = bot ? RoomSlot.Spectator : RoomSlot.ForTeam(player.Team),
                     IsBot = player.IsBot
                 };
             }

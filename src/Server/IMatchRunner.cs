@@ -1,5 +1,4 @@
 using System;
-using GameCommons.Protocol;
 
 namespace NoQuarter.Server
 {
@@ -45,6 +44,10 @@ namespace NoQuarter.Server
 		Lua = 2,
 		Timeout = 3,
 		WorkerExited = 4,
+		/// <summary>The worker stopped answering: not ready in time, or too far behind.</summary>
+		Unresponsive = 5,
+		/// <summary>The worker speaks another wire version than the server.</summary>
+		Incompatible = 6,
 	}
 
 	/// <summary>everything a server collects off each connection that belongs to a player and

@@ -201,7 +201,7 @@ namespace NoQuarter.Server
         {
             // Without a prediction mode, no predicted input is stored, even when the sample
             // carries prediction fields.
-            if (mode == PredMode.None) return PredictedInput.None;
+            if (mode == PredMode.Off) return PredictedInput.None;
             return new PredictedInput(mode, s.Facing, s.ViewLag, 0, s.HasPos, new Vector2(s.PosX, s.PosY));
         }
 

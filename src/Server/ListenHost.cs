@@ -57,7 +57,7 @@ public sealed class ListenHost : IDisposable
 
         var settings = options.Settings;
         MemoryGameTypeStore? store = null;
-        var content = options.Content;
+        GameTypeContent content = options.Content;
         // A zero hash means the stock game type; only a scripted one needs the local package, and
         // its hash must match the settings, or joiners would be offered a different game.
         if (!settings.GameType.IsZero)
@@ -80,7 +80,7 @@ public sealed class ListenHost : IDisposable
         }
         // Normalize may rewrite the settings in place; the host's settings go through the same
         // rules a joining client's would, and any message it returns stops the start.
-        error = RoomSettingsRules.Normalize(ref settings, content, options.BadWords ?? BadWords.None, limit: 0);
+        error = RoomSettingsRules.Normalize(ref settings, content, options.BadWords ?? BadWords.None, playersInRoom: 0);
         if (error != null) return null;
 
         var clock = options.Clock ?? new StopwatchClock();

@@ -361,7 +361,7 @@ namespace NoQuarter.Server
                 var mode = r.Byte();
                 // Values beyond the last enum member are rejected here; casting them to the enum
                 // would otherwise succeed silently.
-                if (mode > (byte)PredMode.TransformThenRun) throw new InvalidDataException("prediction mode " + mode);
+                if (mode > (byte)PredMode.Shadow) throw new InvalidDataException("prediction mode " + mode);
                 var facing = r.F32();
                 var lag = r.I32();
                 var lead = r.I32();
@@ -369,7 +369,7 @@ namespace NoQuarter.Server
                 var pos = new Vector2(r.F32(), r.F32());
                 var pred = new PredictedInput((PredMode)mode, facing, lag, lead, hasPos, pos);
                 var rep = r.Byte();
-                if (rep > (byte)InputRepeat.Held) throw new InvalidDataException("input repeat " + rep);
+                if (rep > (byte)InputRepeat.Cleared) throw new InvalidDataException("input repeat " + rep);
                 var depth = r.I32();
                 var trimmed = r.U64();
                 inputs.Add(new SeatInput(id, f, pred,
@@ -629,7 +629,7 @@ namespace NoQuarter.Server
             /// </summary>
             public float F32() { Need(4); var v = BitConverter.ToSingle(b, p); p += 4; return v; }
             public int Count(int max) { var n = U16(); if (n > max) throw new InvalidDataException("a pipe list of " + n + " entries"); return n; }
-            public Hash32 Hash() { Need(Hash32.Size); var h = new Hash32(b, p); p += Hash32.Size; return h; }
+            public Hash32 Hash() { Need(Hash32.Length); var h = new Hash32(b, p); p += Hash32.Length; return h; }
             /// <summary>
             /// The length is signed on the wire, so a value of 0x80000000 or more arrives negative
             /// and is rejected here. The max test runs before Need so that an oversized claim fails

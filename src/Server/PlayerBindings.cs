@@ -1,4 +1,3 @@
-using GameCommons.Protocol;
 using NoQuarter.Net;
 
 namespace NoQuarter.Server
@@ -21,5 +20,7 @@ namespace NoQuarter.Server
 		Fresh,
 		Starved,
 		Cleared,
+		/// <summary>The readers' name for a fresh frame: nothing repeated.</summary>
+		None = Fresh,
 	}
 }

@@ -422,7 +422,7 @@ public sealed class RendezvousService : IRelayForwarder
             if (!link.Listed) continue;
             RoomSummary r = link.Room;
             // Only lobbies with no password and a free seat qualify; 0 means none does.
-            if (r.Phase != GamePhase.Lobby) continue;
+            if (r.Phase != RoomPhase.Lobby) continue;
             if (r.HasPassword) continue;
             if (r.Players >= r.MaxPlayers) continue;
             if (skipScripted && r.GameTypeHasScripts) continue;
@@ -497,6 +497,29 @@ public sealed class RendezvousService : IRelayForwarder
         stats.RelaysMade++;
         stats.Relays = relays.Count;
         return id;
+    }
+
+    /// <summary>
+    /// A relayed datagram: the other end of its relay, or null to drop it. Only the relay's two ends
+    /// may use it, and each datagram must fit its direction's, its game's and the server's budgets.
+    /// </summary>
+    public IPEndPoint? Forward(IPEndPoint from, uint relayId, int length, double now)
+    {
+        if (!relays.TryGetValue(relayId, out RelayEntry? r)) return null;
+        bool toHost = from.Equals(r.Joiner);
+        if (!toHost && !from.Equals(r.Host)) return null;
+        ref ByteBudget own = ref toHost ? ref r.ToHost : ref r.ToJoiner;
+        if (!own.Has(length, now) || !r.Link.RelayBudget.Has(length, now) || !serverBudget.Has(length, now))
+        {
+            stats.RelayOverBudget++;
+            return null;
+        }
+        own.Take(length);
+        r.Link.RelayBudget.Take(length);
+        serverBudget.Take(length);
+        r.Used = true;
+        r.LastUsed = now;
+        return toHost ? r.Host : r.Joiner;
     }
 
     private void DropRelay(uint id)

@@ -98,7 +98,7 @@ public sealed class Room
         this.password = RoomPassword.From(password);
         CreatedAt = s.Now;
         ActiveTeams = TeamOrder.FirstTeams(settings.TeamCount);
-        Chat = new ChatChannelLog(ChatChannel.Game, historyLimit: 20);
+        Chat = new ChatChannelLog(ChatChannel.Game, historyLines: 20);
         // The host is added like any joiner, unseated. With custom content this also queues the
         // host for an offer.
         Host = AddHuman(host, UnseatedSlot);
@@ -866,8 +866,7 @@ public sealed class Room
     /// </summary>
     static bool IsHostCommand(RoomCommandKind kind)
     {
-        return kind != RoomCommandKind.None
-            && kind != RoomCommandKind.JoinSlot
+        return kind != RoomCommandKind.JoinSlot
             && kind != RoomCommandKind.SetReady;
     }
 
@@ -1388,6 +1387,8 @@ public sealed class Room
         }
 
         wanted.GameType = content.PackageHash;
+        RoomSettings before = Settings;
+        ContentDatabase beforeDatabase = Content.Database;
         Settings = wanted;
 
         int fixedTeams = MatchModes.FixedTeams(
@@ -1414,11 +1415,12 @@ public sealed class Room
             // The type is switched after Settings is set, so the content and the settings change
             // together.
             ChangeType(newContent);
-            Say($"Host {Host!.Name} changed the game type to {content.GameType.Name}.");
         }
-        else
+
+        // One line for a new game type and what plays differently in it, one for the settings.
+        foreach (string line in RoomChanges.Describe("Host " + Host!.Name, before, beforeDatabase, wanted, content.Database, mode))
         {
-            Say("Host " + Host!.Name + " has changed the game settings.");
+            Say(line);
         }
 
         DropBarredBots();

@@ -69,17 +69,17 @@ namespace NoQuarter.Server
             // Each number the new mode reads is listed, and only when the new mode reads it.
             ModeDef custom = now.Custom;
             if (MatchModes.FixedTeams(now.Type, custom) != 1) Number(items, "Score to Win", a.ScoreToWin, b.ScoreToWin);
-            if (now.Type == MatchType.Official) Switch(items, "Round Wins", a.Mode.RoundWins > 0, b.Mode.RoundWins > 0);
+            if (now.Type == MatchType.Rounds) Switch(items, "Round Wins", a.Mode.RoundWins > 0, b.Mode.RoundWins > 0);
             // Lives are listed for Official and Stock, and for a custom mode that uses lives with
             // RoundLives 0.
-            if (now.Type == MatchType.Official || now.Type == MatchType.Stock || (custom != null && custom.UsesLives && custom.RoundLives == 0)) Number(items, "Lives", a.Lives, b.Lives);
+            if (now.Type == MatchType.Rounds || now.Type == MatchType.Stock || (custom != null && custom.UsesLives && custom.RoundLives == 0)) Number(items, "Lives", a.Lives, b.Lives);
             // The respawn time is skipped only for a custom mode that uses lives with RoundLives
             // 1.
             if (custom == null || !custom.UsesLives || custom.RoundLives != 1) Number(items, MatchModes.RespawnsInWaves(now.Type, custom) ? "Respawn Wave" : "Respawn Time", a.RespawnSeconds, b.RespawnSeconds, " s");
             // Mode settings are matched by position, so the same slot can mean something else in
             // another mode. They are compared only when the mode itself is unchanged.
             if (sameMode && custom != null) ModeSettings(items, in a, da, in b, db, db != null ? db.Modes.GetJson(custom.Id) : null);
-            if (now.Type == MatchType.Official || now.Type == MatchType.Stock || (custom != null && custom.UsesLives && custom.DeathRing))
+            if (now.Type == MatchType.Rounds || now.Type == MatchType.Stock || (custom != null && custom.UsesLives && custom.DeathRing))
             {
                 Text(items, "Sudden Death", RingAfter(a.Mode.RingAfterSeconds, da), RingAfter(b.Mode.RingAfterSeconds, db));
                 Number(items, "Ring Closes In", Or(a.Mode.RingCloseSeconds, Tuned(da, "death_ring", "close_time", 1f / 60f, 60)), Or(b.Mode.RingCloseSeconds, Tuned(db, "death_ring", "close_time", 1f / 60f, 60)), " s");

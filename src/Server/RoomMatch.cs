@@ -202,7 +202,7 @@ namespace NoQuarter.Server
             // it.
             MatchDecode yours = MessageCodec.TryDecodeMatch(in packet, wire, ref staging, out error);
             if (yours == MatchDecode.Invalid) return false;
-            if (yours == MatchDecode.Foreign)
+            if (yours == MatchDecode.Stale)
             {
                 // A packet for another match is counted as stale, not treated as an error.
                 s.Stats.StaleInputs++;
@@ -249,7 +249,7 @@ namespace NoQuarter.Server
             if (seat.LastRepeat != InputRepeat.None) prediction = prediction.WithoutPos();
 
             // The prediction leads by what this seat's round trip and queue depth measure.
-            if (prediction.Mode != PredictionMode.None) prediction = prediction.WithLead(LagCompensation.MeasuredLeadTicks(m.Session.Connection.RoundTrip, seat.Depth));
+            if (prediction.Mode != PredMode.Off) prediction = prediction.WithLead(LagCompensation.MeasuredLeadTicks(m.Session.Connection.RoundTrip, seat.Depth));
             return new SeatInput(m.PlayerId, wire, prediction, SeatQueueStats.Of(seat));
         }
 
@@ -400,9 +400,9 @@ namespace NoQuarter.Server
 
         public MatchEnd BuildEnd(MatchEndReason reason)
         {
-            // A winner is reported only for WonOutright, and then only if the last summary had
+            // A winner is reported only for Finished, and then only if the last summary had
             // one.
-            bool decided = reason == MatchEndReason.WonOutright && lastSummary.HasWinner;
+            bool decided = reason == MatchEndReason.Finished && lastSummary.HasWinner;
             return new MatchEnd { MatchSerial = Serial, Reason = reason, HasWinner = decided, WinTeam = decided ? (int)lastSummary.WinTeam : 0 };
         }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using NoQuarter.Model;
 using NoQuarter.Scripting;
+using NoQuarter.Net;
+using GameCommons.CustomContent;
 
 namespace NoQuarter.Server
 {
@@ -41,7 +43,7 @@ namespace NoQuarter.Server
             // all.
             if (store == null || manifest == null || !manifest.Saves) return null;
             string space;
-            if (s.Config.Kind == ServerRoomKind.Dedicated)
+            if (s.Config.Kind == ServerKind.Dedicated)
             {
                 var owner = OwnerOf(s.GameTypes?.Store, content.PackageHash)
                     ?? KeyOf(host);
@@ -90,7 +92,7 @@ namespace NoQuarter.Server
             if (key.IsZero) return null;     // a connection that sent no key: its saves keep nowhere
             // Only in a listen room is the host's key mapped to "local"; in a dedicated room the
             // host saves under their own key.
-            if (s.Config.Kind != ServerRoomKind.Dedicated && s.Config.ListenRoom != null
+            if (s.Config.Kind != ServerKind.Dedicated && s.Config.ListenRoom != null
                 && key == s.Config.ListenRoom.HostKey) return "local";
             return key.ToString();
         }

@@ -1,6 +1,7 @@
 using System;
 using NoQuarter.Model;
 using NoQuarter.Net;
+using NoQuarter.Scripting;
 
 namespace NoQuarter.Server
 {

@@ -37,7 +37,7 @@ public readonly struct PredictedInput
     /// <summary>
     /// A NaN facing is passed to ToInputFrame when no facing is sent.
     /// </summary>
-    public bool SendsFacing => Mode != PredMode.None && SimLimits.IsFinite(Facing);
+    public bool SendsFacing => Mode != PredMode.Off && SimLimits.IsFinite(Facing);
 
     public bool WantsRewind => Mode == PredMode.Full;
 

@@ -21,7 +21,7 @@ internal sealed class ServerLuaLog : GameCommons.Lua.ILuaLog
     /// </summary>
     private volatile bool deferred;
 
-    public ServerLuaLog(IServerLog log, bool deferred)
+    public ServerLuaLog(IServerLog log, bool deferred = false)
     {
         this.log = log ?? NullServerLog.Instance;
         this.deferred = deferred;

@@ -1,5 +1,4 @@
 using GameCommons.CustomContent;
-using GameCommons.Protocol;
 using NoQuarter.Net;
 
 namespace NoQuarter.Server
@@ -10,6 +9,8 @@ namespace NoQuarter.Server
 		/// Moves forward from Online through InRoom and InMatch to Ended.
 		/// </summary>
 		Online,
+		/// <summary>The lobby's name for Online: free to list, create and join.</summary>
+		Free = Online,
 		InRoom,
 		InMatch,
 		Ended,

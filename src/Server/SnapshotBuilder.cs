@@ -218,7 +218,7 @@ public sealed class SnapshotBuilder
         // left out, not sent as zero.
         for (int t = 0; t < 7; t++)
             if (match.Scores.TryGetValue((Team)t, out int score))
-                frame.Scores.Add(new TeamScore(t, score,
+                frame.Scores.Add(new NoQuarter.Net.TeamScore(t, score,
                     Mathf.Clamp(match.ScoreSixtieths.TryGetValue((Team)t, out int sixtieths) ? sixtieths : 0,
                         0, 59)));
         var r = match.World.Ring;

@@ -26,7 +26,7 @@ public readonly struct ValidationUpdate
         Held = held;
     }
     /// <summary>
-    /// Crashed, Queued and Running are not final, so a caller waits for a later update after them.
+    /// Queued and Running are not final, so a caller waits for a later update after them.
     /// </summary>
     public bool IsFinal => State is ValidationState.Accepted or ValidationState.Rejected;
 }
@@ -260,11 +260,11 @@ public sealed class ValidationRunner : IValidationService
             process.ErrorDataReceived += (_, _) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // A timeout is reported as Crashed, not Rejected, so it is told apart from a refusal.
+            // A timeout is a held rejection, so it is told apart from a refusal.
             if (!process.WaitForExit(TimeoutSeconds * 1000))
             {
                 try { process.Kill(); } catch (Exception) { }
-                return new ValidationUpdate(ValidationState.Crashed, 0, $"the validator crashed: it ran longer than {TimeoutSeconds} s");
+                return new ValidationUpdate(ValidationState.Rejected, 0, $"the validator crashed: it ran longer than {TimeoutSeconds} s", held: true);
             }
             // The report file may be missing when the child fails before writing it; the text is
             // then empty.
@@ -275,7 +275,7 @@ public sealed class ValidationRunner : IValidationService
                 return new ValidationUpdate(ValidationState.Accepted, 0, text);
             if (process.ExitCode is 1)
                 return new ValidationUpdate(ValidationState.Rejected, 0, text);
-            return new ValidationUpdate(ValidationState.Crashed, 0, $"the validator crashed (exit code {process.ExitCode})");
+            return new ValidationUpdate(ValidationState.Rejected, 0, $"the validator crashed (exit code {process.ExitCode})", held: true);
         }
         catch (Exception e)
         {

@@ -19,7 +19,7 @@ public static class ValidatorChild
             var lines = new List<string>();
             // The signature is not checked, because the archive was written by the server from a
             // package it already holds.
-            var package = PackageSnapshot.FromArchive(File.ReadAllBytes(archivePath), limits, lines, checkSignature: false);
+            var package = PackageSnapshot.FromArchive(File.ReadAllBytes(archivePath), limits, lines);
             if (package == null)
             {
                 // Every loader error goes on its own line with the prefix. Example: two errors

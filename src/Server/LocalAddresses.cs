@@ -1,0 +1,32 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
+namespace NoQuarter.Server;
+
+/// <summary>This machine's addresses on its local networks: what a LAN invite may carry.</summary>
+public static class LocalAddresses
+{
+    /// <summary>True for the private IPv4 ranges (10/8, 172.16/12, 192.168/16) and link-local 169.254/16.</summary>
+    public static bool IsPrivate(IPAddress address)
+    {
+        if (address == null) return false;
+        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+        if (address.AddressFamily != AddressFamily.InterNetwork) return false;
+        byte[] b = address.GetAddressBytes();
+        return b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
+    }
+
+    /// <summary>The private IPv4 addresses of the interfaces that are up, each once.</summary>
+    public static List<IPAddress> PrivateIPv4()
+    {
+        var found = new List<IPAddress>();
+        foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (nic.OperationalStatus != OperationalStatus.Up) continue;
+            foreach (UnicastIPAddressInformation unicast in nic.GetIPProperties().UnicastAddresses)
+                if (IsPrivate(unicast.Address) && !found.Contains(unicast.Address)) found.Add(unicast.Address);
+        }
+        return found;
+    }
+}
