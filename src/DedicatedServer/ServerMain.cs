@@ -368,7 +368,7 @@ namespace NoQuarter.DedicatedServer
 			// The data preloaded into memory, read once here and shared by every in-process runner.
 			MemorySource baseSource = ContentSources.LoadBase( options.DataDir );
 
-			StandardContent content = StandardContent.Load( baseSource, new ServerLuaLog( log, verbose: false ) );
+			StandardContent content = StandardContent.Load( baseSource, new ServerLuaLog( log, deferred: false ) );
 			// This runs before any runner or store is built, so bad content stops startup without
 			// leaving worker processes or a store on disk behind.
 			CheckPlayable( content, options.DataDir );

@@ -107,7 +107,7 @@ public sealed class MemoryGameTypeStore : IGameTypeStore
                 .. accepted.Where(t => !t.Curated && t.Published).OrderByDescending(t => t.PublishedAt)];
         }
     }
-    public void AddCurated(PackageSnapshot package, GameTypeSummary summary)
+    public void AddCurated(PackageSnapshot package, GameTypeSummary summary = null)
         => types[package.Hash] = new StoredGameType
             { Package = package, Summary = summary, State = StoredState.Accepted, Curated = true }.WithListing();
 
