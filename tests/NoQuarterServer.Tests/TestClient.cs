@@ -1,0 +1,201 @@
+using System.Net;
+using System.Net.Sockets;
+using NoQuarter.DedicatedServer;
+using NoQuarter.Net;
+using NoQuarter.Server;
+
+namespace NoQuarterServer.Tests;
+
+/// <summary>The server as the program starts it (ServerOptions, its config, MatchHosting, ServerHost with
+/// its services) on 127.0.0.1 and a free port, stepped by the test: one tick of a test clock per Pump.</summary>
+sealed class TestServer : IDisposable
+{
+    public readonly TestClock Clock = new();
+    public readonly ServerHost Host;
+    public readonly GameTypeContent Content;
+    public readonly ListLog Log = new();
+    /// <summary>A fresh folder for this server's files (logs; saves or a store when a test names it).</summary>
+    public readonly string Folder = Directory.CreateTempSubdirectory("nq-test-").FullName;
+    readonly List<TestClient> clients = new();
+
+    /// <summary>Starts with `--data`, `--bind 127.0.0.1`, a free `--port` and `--logs`, then the given options.</summary>
+    public TestServer(params string[] options)
+    {
+        string[] args = new[] { "--data", Path.Combine(AppContext.BaseDirectory, "Data"), "--bind", "127.0.0.1",
+            "--port", FreePort().ToString(), "--logs", Path.Combine(Folder, "logs") }.Concat(options).ToArray();
+        if (!ServerOptions.TryParse(args, out ServerOptions parsed, out string problem)) throw new ArgumentException(problem);
+        ServerConfig config = parsed.ToConfig("test");
+        MatchHosting hosting = MatchHosting.Load(parsed, config, Log);
+        config.BaseHash = hosting.Content.BaseHash;
+        config.GameTypePolicy = hosting.Store.Policy;
+        Content = hosting.Content;
+        Host = new ServerHost(config, new ServerServices(Clock, Log, hosting.Content, hosting.Runners, hosting.Store, hosting.Validation, hosting.BaseSource));
+        Host.Start();
+    }
+
+    static int FreePort()
+    {
+        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.LocalEndPoint).Port;
+    }
+
+    /// <summary>A client that says Hello as `name`; `tune` may change the hello or the client's net config.
+    /// Returns once it is welcomed or refused.</summary>
+    public TestClient Connect(string name, Action<TestClient.Setup> tune = null)
+    {
+        var setup = new TestClient.Setup
+        {
+            Hello = new Hello { BuildId = "test", BaseHash = Content.BaseHash, Name = name, PlayerKey = PlayerKey.Derive(new byte[16], "test/" + name, 1) },
+            Net = new NetConfig { BindAddress = IPAddress.Loopback, ProtocolVersion = Protocol.WireVersion, Clock = () => Clock.Now },
+        };
+        tune?.Invoke(setup);
+        var client = new TestClient(new IPEndPoint(IPAddress.Loopback, Host.Port), setup, Pump, Content.Index);
+        clients.Add(client);
+        client.Until(() => client.Welcome.PlayerId != 0 || client.Refused != null);
+        return client;
+    }
+
+    /// <summary>One tick: the clients read and send, then the server steps.</summary>
+    public void Pump()
+    {
+        Clock.Now += 1.0 / ServerLoop.TickRate;
+        foreach (TestClient client in clients) client.Update();
+        Host.Step();
+        // Real time for the match loader's thread.
+        Thread.Sleep(1);
+    }
+
+    /// <summary>Pumps through this many seconds of server time.</summary>
+    public void Wait(double seconds)
+    {
+        for (double end = Clock.Now + seconds; Clock.Now < end;) Pump();
+    }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        foreach (TestClient client in clients) client.Dispose();
+        Directory.Delete(Folder, true);
+    }
+}
+
+/// <summary>The server's log lines, kept for the test.</summary>
+sealed class ListLog : IServerLog
+{
+    readonly List<string> lines = new();
+    public string[] Lines { get { lock (lines) return lines.ToArray(); } }
+    public void Info(string message) { lock (lines) lines.Add("INFO " + message); }
+    public void Warn(string message) { lock (lines) lines.Add("WARN " + message); }
+    public void Error(string message) { lock (lines) lines.Add("ERROR " + message); }
+}
+
+/// <summary>One game client, played with the project's own NetPeer and messages: connects with a Hello, sends,
+/// and keeps what the server sends until a test takes it.</summary>
+sealed class TestClient : IDisposable
+{
+    public sealed class Setup
+    {
+        public Hello Hello;
+        public NetConfig Net;
+    }
+
+    public readonly NetPeer Peer;
+    public readonly NetConnection Connection;
+    public readonly Hello Hello;
+    /// <summary>Everything received and not yet taken, in order of arrival.</summary>
+    public readonly List<Envelope> Inbox = new();
+    public ServerWelcome Welcome;
+    /// <summary>Why the server refused or dropped this client, once it has.</summary>
+    public string Refused;
+    /// <summary>The wire of the match last started (MatchStart), for match traffic.</summary>
+    public MatchWire Wire;
+    public MatchStart Start;
+    readonly Action pump;
+    readonly ContentIndex index;
+    ushort seq;
+
+    public TestClient(IPEndPoint server, Setup setup, Action pump, ContentIndex index)
+    {
+        this.pump = pump;
+        this.index = index;
+        Hello = setup.Hello;
+        Peer = new NetPeer(setup.Net);
+        Connection = Peer.Connect(server, MessageCodec.EncodeHello(Hello));
+    }
+
+    /// <summary>A fresh request sequence number.</summary>
+    public ushort NextSeq() => ++seq;
+
+    public void Update()
+    {
+        Peer.Update();
+        while (Peer.Poll(out NetEvent e))
+        {
+            if (e.Type == NetEventType.Disconnected) Refused = e.Reason;
+            if (e.Type != NetEventType.Data) continue;
+            if (!MessageCodec.TryDecode(e.Data, e.Delivery, Side.Client, out Envelope message, out string error))
+                throw new InvalidDataException(error);
+            if (message.Type == MsgType.ServerWelcome) Welcome = message.ServerWelcome;
+            if (message.Type == MsgType.MatchStart)
+            {
+                Start = message.MatchStart;
+                Wire = MatchWire.For(in message.MatchStart, index);
+            }
+            Inbox.Add(message);
+        }
+        Peer.Flush();
+    }
+
+    public void Send<T>(in T message) where T : struct, INetMessage
+        => Peer.Send(Connection, MessageCodec.Encode(in message), MessageInfo.Get(message.Type).Delivery);
+
+    /// <summary>Match traffic, encoded against the current match's wire.</summary>
+    public void SendMatch<T>(in T message) where T : IMatchMessage
+        => Peer.Send(Connection, MessageCodec.Encode(message, Wire), MessageInfo.Get(message.Type).Delivery);
+
+    /// <summary>Pumps until the condition holds; false when it never did within the pumps.</summary>
+    public bool Until(Func<bool> done, int pumps = 1200)
+    {
+        for (int i = 0; i < pumps && !done(); i++) pump();
+        return done();
+    }
+
+    /// <summary>Pumps until a message of this type (passing the test, if one is given) is in the inbox; takes and
+    /// returns the first such message. Messages before it stay.</summary>
+    public Envelope Next(MsgType type, Func<Envelope, bool> test = null, int pumps = 1200)
+    {
+        int found = -1;
+        Until(() => (found = Inbox.FindIndex(m => m.Type == type && (test == null || test(m)))) >= 0, pumps);
+        if (found < 0) throw new TimeoutException($"no {type} came; the inbox holds {string.Join(", ", Inbox.Select(m => m.Type))}; refused: {Refused}");
+        Envelope message = Inbox[found];
+        Inbox.RemoveAt(found);
+        return message;
+    }
+
+    /// <summary>Whether a message of this type is in the inbox now (no pumping).</summary>
+    public bool Has(MsgType type, Func<Envelope, bool> test = null) => Inbox.Exists(m => m.Type == type && (test == null || test(m)));
+
+    /// <summary>The CommandResult that answers the request with this sequence number.</summary>
+    public CommandResult ResultOf(ushort requestSeq) => Next(MsgType.CommandResult, m => m.CommandResult.Seq == requestSeq).CommandResult;
+
+    /// <summary>Sends a room command with a fresh seq and returns the server's CommandResult.</summary>
+    public CommandResult Command(RoomCommand command)
+    {
+        command.Seq = NextSeq();
+        command.Password ??= "";
+        command.ClassId ??= "";
+        Send(in command);
+        return ResultOf(command.Seq);
+    }
+
+    /// <summary>Decodes a match message that arrived against the current match's wire.</summary>
+    public T Decode<T>(in Envelope message, T into) where T : IMatchMessage
+    {
+        MatchDecode result = MessageCodec.TryDecodeMatch(in message.Match, Wire, ref into, out string error);
+        if (result != MatchDecode.Ok) throw new InvalidDataException(result + ": " + error);
+        return into;
+    }
+
+    public void Dispose() => Peer.Dispose();
+}
