@@ -861,12 +861,13 @@ public sealed class Room
     }
 
     /// <summary>
-    /// Only JoinSlot and SetReady are open to every member. Every other kind, SetClass included,
+    /// SetClass, JoinSlot and SetReady are open to every member, for themselves. Every other kind
     /// needs the host.
     /// </summary>
     static bool IsHostCommand(RoomCommandKind kind)
     {
-        return kind != RoomCommandKind.JoinSlot
+        return kind != RoomCommandKind.SetClass
+            && kind != RoomCommandKind.JoinSlot
             && kind != RoomCommandKind.SetReady;
     }
 

@@ -88,7 +88,7 @@ public class ScriptingTests
         Assert.Equal("base", source.OriginOf("classes/knight.lua"));
         Assert.False(source.Exists("classes/archer.lua"));
         Assert.Throws<FileNotFoundException>(() => source.ReadText("classes/archer.json"));
-        Assert.Equal(new[] { "classes/knight.json" }, source.List("classes", ".json", false));
+        Assert.Equal(new[] { "classes/knight.json", "classes/spectator.json" }, source.List("classes", ".json", false));
 
         var db = Load(source);
         Assert.Empty(Errors(db));

@@ -111,6 +111,8 @@ sealed class TestClient : IDisposable
     /// <summary>The wire of the match last started (MatchStart), for match traffic.</summary>
     public MatchWire Wire;
     public MatchStart Start;
+    /// <summary>The room this client is in (GameJoined), 0 after GameLeft.</summary>
+    public ushort RoomId;
     readonly Action pump;
     readonly ContentIndex index;
     ushort seq;
@@ -137,6 +139,8 @@ sealed class TestClient : IDisposable
             if (!MessageCodec.TryDecode(e.Data, e.Delivery, Side.Client, out Envelope message, out string error))
                 throw new InvalidDataException(error);
             if (message.Type == MsgType.ServerWelcome) Welcome = message.ServerWelcome;
+            if (message.Type == MsgType.GameJoined) RoomId = message.GameJoined.RoomId;
+            if (message.Type == MsgType.GameLeft) RoomId = 0;
             if (message.Type == MsgType.MatchStart)
             {
                 Start = message.MatchStart;

@@ -1,0 +1,2 @@
+-- Spectator: the body a watcher (a spectator seat, or a player with no class) moves the view with.
+return {}
