@@ -128,13 +128,103 @@ public class ClientJobTests
     }
 
     [Fact]
-    public void AStandardMatchRunsFromStartToEnd()
+    public void RoomCommandsChangeTheRoomForTheHostAndRefuseOthers()
     {
-        using var server = new TestServer("--lag-comp", "on", "--prediction", "on");
+        using var server = new TestServer();
         var ann = server.Connect("Ann");
         var bob = server.Connect("Bob");
         var cid = server.Connect("Cid");
-        Assert.Equal(ErrorCode.Ok, Create(server, ann, "Duel"));
+        Assert.Equal(ErrorCode.Ok, Create(server, ann, "Commands"));
+        server.Wait(2);
+        Join(bob, ann);
+        server.Wait(2);
+        Join(cid, ann);
+        ushort bobId = bob.Welcome.PlayerId, cidId = cid.Welcome.PlayerId;
+        var classes = server.Content.PlayableClasses;
+
+        // Class, slot and ready are each member's own; the rest is the host's.
+        Assert.Equal(ErrorCode.NotHost, bob.Command(new RoomCommand { Kind = RoomCommandKind.AddTeam, Team = 2 }).Code);
+        Assert.Equal(ErrorCode.InvalidClass, bob.Command(new RoomCommand { Kind = RoomCommandKind.SetClass, ClassId = "dragon" }).Code);
+        Ok(bob, new RoomCommand { Kind = RoomCommandKind.SetClass, ClassId = classes[0] });
+        Ok(bob, new RoomCommand { Kind = RoomCommandKind.JoinSlot, Slot = 3 });
+        Ok(bob, new RoomCommand { Kind = RoomCommandKind.SetReady, Ready = true });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.SetClass, ClassId = classes[^1] });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.JoinSlot, Slot = 2 });
+        var state = Latest(bob);
+        Assert.Equal((classes[0], 3, true), state.Players.Where(p => p.PlayerId == bobId).Select(p => (p.ClassId, p.Slot, p.Ready)).Single());
+
+        // Teams: a third one, locked, then gone again; the host moves a player.
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.AddTeam, Team = 2 });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.LockTeams, Locked = true });
+        Assert.Equal(ErrorCode.TeamLocked, cid.Command(new RoomCommand { Kind = RoomCommandKind.JoinSlot, Slot = 4 }).Code);
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.MovePlayer, PlayerId = cidId, Slot = 4 });
+        Assert.Equal((0b111, true), (Latest(cid).ActiveTeams, Latest(cid).TeamsLocked));
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.RemoveTeam, Team = 2 });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.LockTeams, Locked = false });
+        Assert.Equal((0, false), (Latest(cid).Players.Single(p => p.PlayerId == cidId).Slot, Latest(cid).TeamsLocked));
+
+        // Bots, and the settings.
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.AddBot, Slot = 3, ClassId = "" });
+        var bot = Latest(ann).Players.Single(p => p.IsBot);
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.SetBotClass, PlayerId = bot.PlayerId, ClassId = classes[0] });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.Kick, PlayerId = bot.PlayerId });
+        Assert.DoesNotContain(Latest(ann).Players, p => p.IsBot);
+        var settings = Latest(ann).Settings;
+        settings.ScoreToWin = 7;
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.UpdateSettings, Settings = settings, PasswordMode = PasswordMode.Keep });
+        Assert.Equal(7, Latest(bob).Settings.ScoreToWin);
+
+        // Start, cancel the countdown, start again, and return to the lobby from the match.
+        Ok(cid, new RoomCommand { Kind = RoomCommandKind.JoinSlot, Slot = 1 });
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.StartMatch });
+        Assert.Equal((RoomPhase.Countdown, 3), (Latest(bob).Phase, Latest(bob).CountdownSeconds));
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.CancelCountdown });
+        Assert.Equal(RoomPhase.Lobby, Latest(bob).Phase);
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.StartMatch });
+        bob.Next(MsgType.MatchStart);
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.ReturnToLobby });
+        Assert.Equal(MatchEndReason.Aborted, bob.Next(MsgType.MatchEnd).MatchEnd.Reason);
+
+        // Host transfer, then a kick by the new host.
+        Ok(ann, new RoomCommand { Kind = RoomCommandKind.TransferHost, PlayerId = bobId });
+        Assert.Equal(bobId, Latest(ann).HostPlayerId);
+        Assert.Equal(ErrorCode.NotHost, ann.Command(new RoomCommand { Kind = RoomCommandKind.Kick, PlayerId = cidId }).Code);
+        Ok(bob, new RoomCommand { Kind = RoomCommandKind.Kick, PlayerId = cidId });
+        Assert.Equal(GameLeftReason.Kicked, cid.Next(MsgType.GameLeft).GameLeft.Reason);
+        Assert.DoesNotContain(Latest(ann).Players, p => p.PlayerId == cidId);
+    }
+
+    /// <summary>The newest RoomState this client has, after the server's next flush.</summary>
+    static RoomState Latest(TestClient client)
+    {
+        client.Until(() => false, 3);
+        return client.Room;
+    }
+
+    [Fact]
+    public void AStandardMatchRunsFromStartToEnd()
+    {
+        // The base content with a mode of its own (UI and commands) and a static object in the arena.
+        string data = Directory.CreateTempSubdirectory("nq-data-").FullName;
+        try
+        {
+            CopyInto(Path.Combine(AppContext.BaseDirectory, "Data"), data);
+            CopyInto(Path.Combine(AppContext.BaseDirectory, "TestData", "duel"), data);
+            PlayAMatch(data);
+        }
+        finally { Directory.Delete(data, true); }
+    }
+
+    static void PlayAMatch(string data)
+    {
+        using var server = new TestServer("--data", data, "--lag-comp", "on", "--prediction", "on");
+        var ann = server.Connect("Ann");
+        var bob = server.Connect("Bob");
+        var cid = server.Connect("Cid");
+        RoomSettings settings = ServerRig.Settings(server.Content);
+        settings.MatchType = (int)NoQuarter.Model.MatchType.Custom;
+        settings.CustomMode = "duel";
+        Assert.Equal(ErrorCode.Ok, Create(server, ann, "Duel", settings: settings));
         server.Wait(2);
         Join(bob, ann);
         var classes = server.Content.PlayableClasses;
@@ -146,9 +236,9 @@ public class ClientJobTests
         Ok(ann, new RoomCommand { Kind = RoomCommandKind.StartMatch });
 
         var start = ann.Next(MsgType.MatchStart).MatchStart;
-        Assert.Equal(ann.Welcome.PlayerId, start.YourPlayerId);
+        Assert.Equal((ann.Welcome.PlayerId, "duel", true), (start.YourPlayerId, start.CustomMode, start.PredictAllowed));
         Assert.Equal(new[] { "Ann", "Bob" }, start.Roster.Select(r => r.Name));
-        Assert.True(start.PredictAllowed);
+        Assert.Single(ann.Decode(ann.Next(MsgType.MatchStatics), new MatchStatics()).Records);
         bob.Next(MsgType.MatchStart);
         var first = ann.Decode(ann.Next(MsgType.SnapshotFull), new WorldFrame { Kind = FrameKind.Full });
         Assert.NotEqual(0, first.OwnFighterId);
@@ -175,18 +265,40 @@ public class ClientJobTests
         // Bob sent no prediction: snapshots only.
         Assert.DoesNotContain(bob.Inbox, m => m.Type is MsgType.PredictionState or MsgType.OwnState);
 
+        // The mode's UI, and a command that writes to it.
+        Assert.Equal("fight", UiValue(ann, "status").Text);
+        ann.Send(new ModeCommand { MatchSerial = start.MatchSerial, Command = "say", Arg = "hi" });
+        Assert.Equal("hi", UiValue(ann, "said").Text);
+
         // A spectator joins the running match and is sent it.
         server.Wait(2);
         Join(cid, ann, asSpectator: true);
         Assert.Equal(cid.Welcome.PlayerId, cid.Next(MsgType.MatchStart).MatchStart.YourPlayerId);
-        cid.Next(MsgType.SnapshotFull);
+        cid.Decode(cid.Next(MsgType.SnapshotFull), new WorldFrame { Kind = FrameKind.Full });
 
+        // Ann's team wins; the host takes the room back to the lobby and everyone gets the end.
+        ann.Send(new ModeCommand { MatchSerial = start.MatchSerial, Command = "win", Arg = "" });
+        ann.Until(() => ann.Has(MsgType.SnapshotFull, m => ann.Decode(m, new WorldFrame { Kind = FrameKind.Full }).HasWinner));
         Ok(ann, new RoomCommand { Kind = RoomCommandKind.ReturnToLobby });
         foreach (var member in new[] { ann, bob, cid })
         {
             var end = member.Next(MsgType.MatchEnd).MatchEnd;
-            Assert.Equal((start.MatchSerial, MatchEndReason.Aborted, false), (end.MatchSerial, end.Reason, end.HasWinner));
+            Assert.Equal((start.MatchSerial, MatchEndReason.Finished, true, 0), (end.MatchSerial, end.Reason, end.HasWinner, end.WinTeam));
             member.Next(MsgType.RoomState, m => m.RoomState.Phase == RoomPhase.Lobby);
+        }
+    }
+
+    /// <summary>Waits for a ModeUi that sets this key; its value.</summary>
+    static HudValue UiValue(TestClient client, string key) => client.Next(MsgType.ModeUi,
+        m => m.ModeUi.Entries.Any(e => e.Key == key)).ModeUi.Entries.Last(e => e.Key == key).Value;
+
+    static void CopyInto(string from, string to)
+    {
+        foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
         }
     }
 
@@ -209,11 +321,11 @@ public class ClientJobTests
         m => m.ChatLines.Channel == channel && m.ChatLines.Lines.Any(l => l.Text == text)).ChatLines.Lines.First(l => l.Text == text);
 
     /// <summary>Creates a Standard room with the test settings; the create's result code.</summary>
-    static ErrorCode Create(TestServer server, TestClient host, string name, string password = "")
+    static ErrorCode Create(TestServer server, TestClient host, string name, string password = "", RoomSettings? settings = null)
     {
-        RoomSettings settings = ServerRig.Settings(server.Content);
-        settings.Name = name;
-        var create = new CreateGame { Seq = host.NextSeq(), Settings = settings, Password = password };
+        RoomSettings room = settings ?? ServerRig.Settings(server.Content);
+        room.Name = name;
+        var create = new CreateGame { Seq = host.NextSeq(), Settings = room, Password = password };
         host.Send(in create);
         host.Until(() => host.Has(MsgType.GameJoined) || host.Has(MsgType.CommandResult));
         return host.Has(MsgType.GameJoined) ? ErrorCode.Ok : host.ResultOf(create.Seq).Code;

@@ -113,6 +113,8 @@ sealed class TestClient : IDisposable
     public MatchStart Start;
     /// <summary>The room this client is in (GameJoined), 0 after GameLeft.</summary>
     public ushort RoomId;
+    /// <summary>The last RoomState received.</summary>
+    public RoomState Room;
     readonly Action pump;
     readonly ContentIndex index;
     ushort seq;
@@ -141,6 +143,7 @@ sealed class TestClient : IDisposable
             if (message.Type == MsgType.ServerWelcome) Welcome = message.ServerWelcome;
             if (message.Type == MsgType.GameJoined) RoomId = message.GameJoined.RoomId;
             if (message.Type == MsgType.GameLeft) RoomId = 0;
+            if (message.Type == MsgType.RoomState) Room = message.RoomState;
             if (message.Type == MsgType.MatchStart)
             {
                 Start = message.MatchStart;
