@@ -115,6 +115,9 @@ sealed class TestClient : IDisposable
     public ushort RoomId;
     /// <summary>The last RoomState received.</summary>
     public RoomState Room;
+    /// <summary>The last game type the server offered, once downloaded and verified.</summary>
+    public byte[] Downloaded;
+    ContentNeeder download;
     readonly Action pump;
     readonly ContentIndex index;
     ushort seq;
@@ -144,6 +147,7 @@ sealed class TestClient : IDisposable
             if (message.Type == MsgType.GameJoined) RoomId = message.GameJoined.RoomId;
             if (message.Type == MsgType.GameLeft) RoomId = 0;
             if (message.Type == MsgType.RoomState) Room = message.RoomState;
+            if (message.Type is MsgType.ContentOffer or MsgType.ContentChunk) Download(in message);
             if (message.Type == MsgType.MatchStart)
             {
                 Start = message.MatchStart;
@@ -152,6 +156,25 @@ sealed class TestClient : IDisposable
             Inbox.Add(message);
         }
         Peer.Flush();
+    }
+
+    /// <summary>Takes every game type the server offers, as a client without it does.</summary>
+    void Download(in Envelope message)
+    {
+        if (message.Type == MsgType.ContentOffer)
+        {
+            download = new ContentNeeder(message.ContentOffer, 0);
+            Send(download.FirstRequest());
+            return;
+        }
+        if (download == null) return;
+        string problem = download.OnChunk(message.ContentChunk, 0, out ContentCredit? credit);
+        if (problem != null) throw new InvalidDataException(problem);
+        if (credit.HasValue) Send(credit.Value);
+        if (!download.Complete) return;
+        Downloaded = download.VerifiedBlob();
+        Send(new ContentDone { TransferId = message.ContentChunk.TransferId, Status = Downloaded != null ? ContentStatus.Ready : ContentStatus.Failed, Detail = "" });
+        download = null;
     }
 
     public void Send<T>(in T message) where T : struct, INetMessage
