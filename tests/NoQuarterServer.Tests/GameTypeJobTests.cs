@@ -238,10 +238,12 @@ public class GameTypeJobTests
         Assert.Equal(ErrorCode.Ok, Command(ann, new RoomCommand { Kind = RoomCommandKind.AddBot, Slot = RoomSlot.FirstTeam + 1, ClassId = "archer" }).Code);
         Assert.Equal(ErrorCode.Ok, Command(ann, new RoomCommand { Kind = RoomCommandKind.StartMatch }).Code);
 
-        ann.Wait(MsgType.MatchStart);
+        MatchWire wire = MatchWire.For(ann.Wait(MsgType.MatchStart).MatchStart, GameTypeContent.Load(ContentSources.LoadBase(Built.Data), ann.Offering).Index);
         Assert.Contains(Directory.GetDirectories("/proc"), d => Worker(d, server.Process.Id));
-        // The mode gives Red the match at its 90th tick; the room shows the win for a minute unless the host ends it.
-        for (int i = 0; i < 200; i++) ann.Wait(MsgType.SnapshotFull);
+        // The mode gives Red the match at its 90th tick of play; the room shows the win for a minute unless the host ends it.
+        var frame = new WorldFrame { Kind = FrameKind.Full };
+        ann.Wait(MsgType.SnapshotFull, e => MessageCodec.TryDecodeMatch(e.Match, wire, ref frame, out _) == MatchDecode.Ok && frame.HasWinner);
+        Assert.Equal(0, frame.WinTeam);
         Assert.Equal(ErrorCode.Ok, Command(ann, new RoomCommand { Kind = RoomCommandKind.ReturnToLobby }).Code);
         MatchEnd end = ann.Wait(MsgType.MatchEnd).MatchEnd;
         Assert.Equal((MatchEndReason.Finished, true, 0), (end.Reason, end.HasWinner, end.WinTeam));
