@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using GameCommons.CustomContent;
 using NoQuarter.Model;
+using NoQuarter.Net;
 using NoQuarter.Scripting;
 using NoQuarter.Server;
 using Xunit;
@@ -87,6 +88,14 @@ sealed class ServerRun : IDisposable
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
+
+    /// <summary>A client of this server on the real clock, once it is welcomed.</summary>
+    public TestClient Connect(string name)
+    {
+        var client = new TestClient(new IPEndPoint(IPAddress.Loopback, Port), TestClient.Setup.For(name, ServerRig.Content.BaseHash), null, ServerRig.Content.Index);
+        client.Next(MsgType.ServerWelcome);
+        return client;
+    }
 
     public void WaitFor(string text, int seconds = 30)
     {

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using GameCommons.CustomContent;
 using NoQuarter.DedicatedServer;
 using NoQuarter.Net;
+using NoQuarter.Scripting;
 using NoQuarter.Server;
 
 namespace NoQuarterServer.Tests;
@@ -44,11 +46,7 @@ sealed class TestServer : IDisposable
     /// Returns once it is welcomed or refused.</summary>
     public TestClient Connect(string name, Action<TestClient.Setup> tune = null)
     {
-        var setup = new TestClient.Setup
-        {
-            Hello = new Hello { BuildId = "test", BaseHash = Content.BaseHash, Name = name, PlayerKey = PlayerKey.Derive(new byte[16], "test/" + name, 1) },
-            Net = new NetConfig { BindAddress = IPAddress.Loopback, ProtocolVersion = Protocol.WireVersion, Clock = () => Clock.Now },
-        };
+        var setup = TestClient.Setup.For(name, Content.BaseHash, () => Clock.Now);
         tune?.Invoke(setup);
         var client = new TestClient(new IPEndPoint(IPAddress.Loopback, Host.Port), setup, Pump, Content.Index);
         clients.Add(client);
@@ -91,13 +89,21 @@ sealed class ListLog : IServerLog
 }
 
 /// <summary>One game client, played with the project's own NetPeer and messages: connects with a Hello, sends,
-/// and keeps what the server sends until a test takes it.</summary>
+/// and keeps what the server sends until a test takes it. It uploads <see cref="Offering"/> when the server
+/// asks for it and takes every offered download.</summary>
 sealed class TestClient : IDisposable
 {
     public sealed class Setup
     {
         public Hello Hello;
         public NetConfig Net;
+
+        /// <summary>The player `name` with this base content, on 127.0.0.1; on the real clock unless one is given.</summary>
+        public static Setup For(string name, Hash32 baseHash, Func<double> clock = null) => new()
+        {
+            Hello = new Hello { BuildId = "test", BaseHash = baseHash, Name = name, PlayerKey = PlayerKey.Derive(new byte[16], "test/" + name, 1) },
+            Net = new NetConfig { BindAddress = IPAddress.Loopback, ProtocolVersion = Protocol.WireVersion, Clock = clock },
+        };
     }
 
     public readonly NetPeer Peer;
@@ -115,16 +121,21 @@ sealed class TestClient : IDisposable
     public ushort RoomId;
     /// <summary>The last RoomState received.</summary>
     public RoomState Room;
+    /// <summary>The game type this client uploads when the server wants it.</summary>
+    public PackageSnapshot Offering;
     /// <summary>The last game type the server offered, once downloaded and verified.</summary>
     public byte[] Downloaded;
+    ContentProvider upload;
     ContentNeeder download;
     readonly Action pump;
     readonly ContentIndex index;
     ushort seq;
 
+    /// <summary>`pump` steps the test's world once; without one the client runs on real time, and a pump reads,
+    /// sends and sleeps 25 ms (so the 1200 pumps of a wait are over 30 s).</summary>
     public TestClient(IPEndPoint server, Setup setup, Action pump, ContentIndex index)
     {
-        this.pump = pump;
+        this.pump = pump ?? (() => { Update(); Thread.Sleep(25); });
         this.index = index;
         Hello = setup.Hello;
         Peer = new NetPeer(setup.Net);
@@ -147,7 +158,7 @@ sealed class TestClient : IDisposable
             if (message.Type == MsgType.GameJoined) RoomId = message.GameJoined.RoomId;
             if (message.Type == MsgType.GameLeft) RoomId = 0;
             if (message.Type == MsgType.RoomState) Room = message.RoomState;
-            if (message.Type is MsgType.ContentOffer or MsgType.ContentChunk) Download(in message);
+            Content(in message);
             if (message.Type == MsgType.MatchStart)
             {
                 Start = message.MatchStart;
@@ -158,23 +169,38 @@ sealed class TestClient : IDisposable
         Peer.Flush();
     }
 
-    /// <summary>Takes every game type the server offers, as a client without it does.</summary>
-    void Download(in Envelope message)
+    /// <summary>Uploads the Offering when the server wants it, and takes every game type the server offers, as a
+    /// client without it does.</summary>
+    void Content(in Envelope message)
     {
-        if (message.Type == MsgType.ContentOffer)
+        switch (message.Type)
         {
-            download = new ContentNeeder(message.ContentOffer, 0);
-            Send(download.FirstRequest());
-            return;
+            case MsgType.ContentWanted:
+                upload = new ContentProvider(message.ContentWanted.TransferId, message.ContentWanted.ContentHash, Offering.ToArchive(), (ushort)Offering.Manifest.LuaApi, 0);
+                Send(upload.Offer);
+                break;
+            case MsgType.ContentRequest:
+                upload.OnRequest(message.ContentRequest, 0);
+                while (upload.TryNextChunk(out ContentChunk chunk)) Send(chunk);
+                break;
+            case MsgType.ContentCredit:
+                upload.OnCredit(message.ContentCredit, 0);
+                while (upload.TryNextChunk(out ContentChunk chunk)) Send(chunk);
+                break;
+            case MsgType.ContentOffer:
+                download = new ContentNeeder(message.ContentOffer, 0);
+                Send(download.FirstRequest());
+                break;
+            case MsgType.ContentChunk when download != null:
+                string problem = download.OnChunk(message.ContentChunk, 0, out ContentCredit? credit);
+                if (problem != null) throw new InvalidDataException(problem);
+                if (credit.HasValue) Send(credit.Value);
+                if (!download.Complete) break;
+                Downloaded = download.VerifiedBlob();
+                Send(new ContentDone { TransferId = message.ContentChunk.TransferId, Status = Downloaded != null ? ContentStatus.Ready : ContentStatus.Failed, Detail = "" });
+                download = null;
+                break;
         }
-        if (download == null) return;
-        string problem = download.OnChunk(message.ContentChunk, 0, out ContentCredit? credit);
-        if (problem != null) throw new InvalidDataException(problem);
-        if (credit.HasValue) Send(credit.Value);
-        if (!download.Complete) return;
-        Downloaded = download.VerifiedBlob();
-        Send(new ContentDone { TransferId = message.ContentChunk.TransferId, Status = Downloaded != null ? ContentStatus.Ready : ContentStatus.Failed, Detail = "" });
-        download = null;
     }
 
     public void Send<T>(in T message) where T : struct, INetMessage
