@@ -13,7 +13,7 @@ public sealed class SessionLimits
     private const double ModeCommandsPerSecond = 10;
 
     private readonly ServerConfig config;
-    private Bucket reliable, unreliable, modeCommands;
+    private readonly TokenBucket reliable, unreliable, modeCommands;
     private double windowStart;
     private int reliableInWindow, unreliableInWindow;
     private readonly Queue<double> chatTimes = new();
@@ -21,9 +21,9 @@ public sealed class SessionLimits
     public SessionLimits(ServerConfig config, double now)
     {
         this.config = config;
-        reliable = new Bucket(RateLimits.ReliablePerSecond, RateLimits.ReliableBurst, now);
-        unreliable = new Bucket(RateLimits.InputPerSecond, RateLimits.InputPerSecond, now);
-        modeCommands = new Bucket(ModeCommandsPerSecond, ModeCommandsPerSecond, now);
+        reliable = new TokenBucket(RateLimits.ReliablePerSecond, RateLimits.ReliableBurst, now);
+        unreliable = new TokenBucket(RateLimits.InputPerSecond, RateLimits.InputPerSecond, now);
+        modeCommands = new TokenBucket(ModeCommandsPerSecond, ModeCommandsPerSecond, now);
         windowStart = now;
     }
 
@@ -38,10 +38,10 @@ public sealed class SessionLimits
         if (delivery == Delivery.Reliable)
         {
             if (++reliableInWindow > RateLimits.FloodPerSecond) return Admission.Flood;
-            return reliable.Take(now) ? Admission.Accept : Admission.Drop;
+            return TakeOne(reliable, now) ? Admission.Accept : Admission.Drop;
         }
         if (++unreliableInWindow > RateLimits.InputFloodPerSecond) return Admission.Flood;
-        return unreliable.Take(now) ? Admission.Accept : Admission.Drop;
+        return TakeOne(unreliable, now) ? Admission.Accept : Admission.Drop;
     }
 
     /// <summary>One chat line: at most ChatLinesPerSession in ChatWindowSeconds (0 turns the limit off).</summary>
@@ -55,32 +55,12 @@ public sealed class SessionLimits
     }
 
     /// <summary>One mode command, within its own small bucket.</summary>
-    public bool TryModeCommand(double now) => modeCommands.Take(now);
+    public bool TryModeCommand(double now) => TakeOne(modeCommands, now);
 
-    private struct Bucket
+    private static bool TakeOne(TokenBucket bucket, double now)
     {
-        private readonly double rate, burst;
-        private double tokens, at;
-
-        public Bucket(double rate, double burst, double now)
-        {
-            this.rate = rate;
-            this.burst = burst;
-            tokens = burst;
-            at = now;
-        }
-
-        public bool Take(double now)
-        {
-            // A clock that steps back refills nothing.
-            if (now > at)
-            {
-                tokens = Math.Min(burst, tokens + (now - at) * rate);
-                at = now;
-            }
-            if (tokens < 1) return false;
-            tokens -= 1;
-            return true;
-        }
+        if (!bucket.Has(1, now)) return false;
+        bucket.Take(1);
+        return true;
     }
 }
