@@ -10,11 +10,6 @@ namespace NoQuarter.Net;
 /// </summary>
 public sealed class VarTable
 {
-    public const int MaxEntries = 64;
-    public const int MaxNestedEntries = 16;
-    public const int MaxNestedTables = 16;
-    public const int MaxStringBytes = 32;
-
     private readonly List<VarEntry> entries = new List<VarEntry>();
 
     public int Count => entries.Count;
@@ -47,7 +42,7 @@ public sealed class VarTable
     public int FitTo(int maxBytes, IVarKeys keys)
     {
         int dropped = 0;
-        while (entries.Count > 0 && (Sendable(keys) > MaxEntries || EncodedBits(keys) > maxBytes * 8))
+        while (entries.Count > 0 && (Sendable(keys) > Limits.VarTableEntries || EncodedBits(keys) > maxBytes * 8))
         {
             Drop(NextToDrop(keys), keys);
             dropped++;
@@ -62,14 +57,14 @@ public sealed class VarTable
         return w.BitLength;
     }
 
-    public void Write(BitWriter w, IVarKeys keys) => WriteEntries(w, keys, MaxEntries, nested: false);
+    public void Write(BitWriter w, IVarKeys keys) => WriteEntries(w, keys, Limits.VarTableEntries, nested: false);
 
     /// <summary>Refuses a table over <paramref name="maxBytes"/>, an unknown name hash, keys out of order and non-canonical values.</summary>
     public static VarTable Read(BitReader r, IVarKeys keys, int maxBytes)
     {
         int start = r.BitsRemaining;
         int nestedTables = 0;
-        VarTable table = ReadEntries(r, keys, MaxEntries, nested: false, ref nestedTables);
+        VarTable table = ReadEntries(r, keys, Limits.VarTableEntries, nested: false, ref nestedTables);
         int bits = start - r.BitsRemaining;
         if (bits > maxBytes * 8) throw new NetProtocolException($"a var table of {(bits + 7) / 8} bytes is over {maxBytes}");
         return table;
@@ -106,8 +101,8 @@ public sealed class VarTable
     {
         int n = Sendable(keys);
         if (n > max) throw new InvalidOperationException($"{n} var entries; the limit is {max}");
-        if (!nested && entries.Count(e => CanSend(e, keys) && e.Value.Type == VarType.Table) > MaxNestedTables)
-            throw new InvalidOperationException($"more than {MaxNestedTables} nested var tables");
+        if (!nested && entries.Count(e => CanSend(e, keys) && e.Value.Type == VarType.Table) > Limits.VarNestedTables)
+            throw new InvalidOperationException($"more than {Limits.VarNestedTables} nested var tables");
         Wire.WriteRange(w, n, 0, max);
         foreach (VarEntry e in entries)
             if (CanSend(e, keys)) WriteEntry(w, e, keys, nested);
@@ -124,11 +119,11 @@ public sealed class VarTable
         {
             case VarType.Int: Wire.WriteZVar(w, v.Int); break;
             case VarType.Num: Wire.WriteF64(w, v.Num); break;
-            case VarType.Str: Wire.WriteStr(w, v.Str, MaxStringBytes); break;
+            case VarType.Str: Wire.WriteStr(w, v.Str, Limits.VarStringBytes); break;
             case VarType.Entity: Wire.WriteVarInt(w, v.EntityId); break;
             case VarType.Table:
                 if (nested) throw new InvalidOperationException("a nested var table holds no table");
-                v.Table.WriteEntries(w, keys, MaxNestedEntries, nested: true);
+                v.Table.WriteEntries(w, keys, Limits.VarNestedEntries, nested: true);
                 break;
         }
     }
@@ -161,7 +156,7 @@ public sealed class VarTable
                     if (VarValue.IsSmallInt(d)) throw new NetProtocolException("a var number that is an int");
                     value = VarValue.Number(d);
                     break;
-                case VarType.Str: value = VarValue.StringFromWire(Wire.ReadStr(r, MaxStringBytes)); break;
+                case VarType.Str: value = VarValue.StringFromWire(Wire.ReadStr(r, Limits.VarStringBytes)); break;
                 case VarType.Entity:
                     int id = Wire.ReadVarInt(r);
                     if (id < 1) throw new NetProtocolException("var entity id 0");
@@ -169,8 +164,8 @@ public sealed class VarTable
                     break;
                 case VarType.Table:
                     if (nested) throw new NetProtocolException("a nested var table holds a table");
-                    if (++nestedTables > MaxNestedTables) throw new NetProtocolException($"more than {MaxNestedTables} nested var tables");
-                    value = VarValue.Nested(ReadEntries(r, keys, MaxNestedEntries, nested: true, ref nestedTables));
+                    if (++nestedTables > Limits.VarNestedTables) throw new NetProtocolException($"more than {Limits.VarNestedTables} nested var tables");
+                    value = VarValue.Nested(ReadEntries(r, keys, Limits.VarNestedEntries, nested: true, ref nestedTables));
                     break;
                 default: value = VarValue.Hidden; break;
             }
