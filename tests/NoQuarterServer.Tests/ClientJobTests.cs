@@ -209,8 +209,8 @@ public class ClientJobTests
         string data = Directory.CreateTempSubdirectory("nq-data-").FullName;
         try
         {
-            CopyInto(Path.Combine(AppContext.BaseDirectory, "Data"), data);
-            CopyInto(Path.Combine(AppContext.BaseDirectory, "TestData", "duel"), data);
+            Built.CopyInto(Built.Data, data);
+            Built.CopyInto(Path.Combine(AppContext.BaseDirectory, "TestData", "duel"), data);
             PlayAMatch(data);
         }
         finally { Directory.Delete(data, true); }
@@ -324,16 +324,6 @@ public class ClientJobTests
     /// <summary>Waits for a ModeUi that sets this key; its value.</summary>
     static HudValue UiValue(TestClient client, string key) => client.Next(MsgType.ModeUi,
         m => m.ModeUi.Entries.Any(e => e.Key == key)).ModeUi.Entries.Last(e => e.Key == key).Value;
-
-    static void CopyInto(string from, string to)
-    {
-        foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(file, target, true);
-        }
-    }
 
     static void Ok(TestClient client, RoomCommand command)
     {

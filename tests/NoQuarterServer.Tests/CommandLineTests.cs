@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
-using GameCommons.CustomContent;
 using NoQuarter.Model;
 using NoQuarter.Net;
 using NoQuarter.Scripting;
@@ -35,13 +34,6 @@ static class Built
         return (p.ExitCode, output + err.Result);
     }
 
-    public static string TempDir()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "nqtest-" + Guid.NewGuid().ToString("N")[..10]);
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     /// <summary>The test game type (TestData/sprint), optionally with one of its files replaced.</summary>
     public static PackageSnapshot Package(string path = null, string text = null)
     {
@@ -58,6 +50,22 @@ static class Built
         probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)probe.LocalEndPoint!).Port;
     }
+
+    /// <summary>The options a test's server starts with: the Data beside the tests, 127.0.0.1 and this port, logs
+    /// in this folder.</summary>
+    public static string[] ServerArgs(int port, string folder)
+        => new[] { "--data", Data, "--bind", "127.0.0.1", "--port", port.ToString(), "--logs", Path.Combine(folder, "logs") };
+
+    /// <summary>Copies every file under `from` to the same place under `to`.</summary>
+    public static void CopyInto(string from, string to)
+    {
+        foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
 }
 
 /// <summary>The built program started as a server on 127.0.0.1 and a free port, stopped with SIGTERM.</summary>
@@ -69,7 +77,7 @@ sealed class ServerRun : IDisposable
     readonly StringBuilder output = new();
     public readonly Process Process;
     public readonly int Port = Built.FreePort();
-    public readonly string Dir = Built.TempDir();
+    public readonly string Dir = Directory.CreateTempSubdirectory("nqtest-").FullName;
 
     public ServerRun(params string[] extra) : this(null, extra) { }
 
@@ -77,7 +85,7 @@ sealed class ServerRun : IDisposable
     public ServerRun(Action<string> prepare, params string[] extra)
     {
         prepare?.Invoke(Dir);
-        var args = new List<string> { "--data", Built.Data, "--bind", "127.0.0.1", "--port", Port.ToString(), "--logs", Path.Combine(Dir, "logs"), "--drain-seconds", "0" };
+        var args = new List<string>(Built.ServerArgs(Port, Dir)) { "--drain-seconds", "0" };
         args.AddRange(extra.Select(a => a.Replace("{dir}", Dir)));
         Process = Process.Start(Built.Command(args.ToArray()))!;
         Process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -175,13 +183,8 @@ public class CommandLineTests
         var (code, output) = Built.Run("--data", Path.Combine(Path.GetTempPath(), "no-such-data"), "--port", Built.FreePort().ToString());
         Assert.Equal(1, code);
         Assert.Contains("could not start: no game content at", output);
-        string broken = Built.TempDir();
-        foreach (string file in Directory.GetFiles(Built.Data, "*", SearchOption.AllDirectories))
-        {
-            string to = Path.Combine(broken, Path.GetRelativePath(Built.Data, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Copy(file, to);
-        }
+        string broken = Directory.CreateTempSubdirectory("nqtest-").FullName;
+        Built.CopyInto(Built.Data, broken);
         File.WriteAllText(Path.Combine(broken, "Arenas", "arena.json"), "{ \"bounds\": [0, 0, 10");
         (code, output) = Built.Run("--data", broken, "--port", Built.FreePort().ToString(), "--logs", Path.Combine(broken, "logs"));
         Directory.Delete(broken, true);
@@ -200,7 +203,7 @@ public class CommandLineTests
     [Fact]
     public void ValidateWritesTheReportOfAGoodAndABrokenPackageAndNeedsItsArguments()
     {
-        string dir = Built.TempDir();
+        string dir = Directory.CreateTempSubdirectory("nqtest-").FullName;
         string good = Path.Combine(dir, "good.nqgt"), bad = Path.Combine(dir, "bad.nqgt"), report = Path.Combine(dir, "report.txt");
         File.WriteAllBytes(good, Built.Package().ToArchive());
         File.WriteAllBytes(bad, Built.Package("modes/sprint.lua", "local x = = 1").ToArchive());
@@ -227,8 +230,7 @@ public class CommandLineTests
         };
         setup.Roster.Add(new RosterPlayer { PlayerId = 1, Name = "A", ClassId = "knight", Team = Team.Red, IsBot = true, BotSeed = 1 });
         setup.Roster.Add(new RosterPlayer { PlayerId = 2, Name = "B", ClassId = "archer", Team = Team.Blue, IsBot = true, BotSeed = 2 });
-        var baseHash = ContentHash.OfBase(ContentSources.LoadBase(Built.Data));
-        using var runner = new ProcessMatchRunner(Built.Command("--match-worker", "--data", Built.Data), new MatchRunnerOptions(), baseHash);
+        using var runner = new ProcessMatchRunner(Built.Command("--match-worker", "--data", Built.Data), new MatchRunnerOptions(), ServerRig.Content.BaseHash);
         runner.Start(setup);
         Assert.True(SpinWait.SpinUntil(() => runner.Info != null || runner.Status.IsFaulted, 30_000));
         Assert.False(runner.Status.IsFaulted, runner.Status.ToString());
@@ -246,7 +248,7 @@ public class CommandLineTests
     [Fact]
     public void OperatorCommandsActOnAGameTypeFolderAndRefuseAShortHash()
     {
-        string dir = Built.TempDir();
+        string dir = Directory.CreateTempSubdirectory("nqtest-").FullName;
         string hex = Built.Package().Hash.ToHex();
         Assert.Equal((0, "no reports\n"), Built.Run("--gametypes", dir, "--reports"));
         File.WriteAllText(Path.Combine(dir, "reports.jsonl"),

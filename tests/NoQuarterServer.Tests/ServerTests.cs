@@ -31,7 +31,7 @@ sealed class ServerRig : IDisposable
         {
             if (standard == null)
             {
-                baseSource = ContentSources.LoadBase(Path.Combine(AppContext.BaseDirectory, "Data"));
+                baseSource = ContentSources.LoadBase(Built.Data);
                 standard = StandardContent.Load(baseSource);
             }
             return standard;

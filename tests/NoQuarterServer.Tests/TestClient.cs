@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using GameCommons.CustomContent;
 using NoQuarter.DedicatedServer;
 using NoQuarter.Net;
@@ -23,8 +22,7 @@ sealed class TestServer : IDisposable
     /// <summary>Starts with `--data`, `--bind 127.0.0.1`, a free `--port` and `--logs`, then the given options.</summary>
     public TestServer(params string[] options)
     {
-        string[] args = new[] { "--data", Path.Combine(AppContext.BaseDirectory, "Data"), "--bind", "127.0.0.1",
-            "--port", FreePort().ToString(), "--logs", Path.Combine(Folder, "logs") }.Concat(options).ToArray();
+        string[] args = Built.ServerArgs(Built.FreePort(), Folder).Concat(options).ToArray();
         if (!ServerOptions.TryParse(args, out ServerOptions parsed, out string problem)) throw new ArgumentException(problem);
         ServerConfig config = parsed.ToConfig("test");
         MatchHosting hosting = MatchHosting.Load(parsed, config, Log);
@@ -33,13 +31,6 @@ sealed class TestServer : IDisposable
         Content = hosting.Content;
         Host = new ServerHost(config, new ServerServices(Clock, Log, hosting.Content, hosting.Runners, hosting.Store, hosting.Validation, hosting.BaseSource));
         Host.Start();
-    }
-
-    static int FreePort()
-    {
-        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.LocalEndPoint).Port;
     }
 
     /// <summary>A client that says Hello as `name`; `tune` may change the hello or the client's net config.
