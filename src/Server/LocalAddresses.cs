@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
+using NoQuarter.Net;
 
 namespace NoQuarter.Server;
 
@@ -10,11 +10,8 @@ public static class LocalAddresses
     /// <summary>True for the private IPv4 ranges (10/8, 172.16/12, 192.168/16) and link-local 169.254/16.</summary>
     public static bool IsPrivate(IPAddress address)
     {
-        if (address == null) return false;
-        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
-        if (address.AddressFamily != AddressFamily.InterNetwork) return false;
-        byte[] b = address.GetAddressBytes();
-        return b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
+        uint key = IPv4.Key(address);
+        return IPv4.IsPrivateOrLoopback(key) && !IPv4.IsLoopback(key);
     }
 
     /// <summary>The private IPv4 addresses of the interfaces that are up, each once.</summary>
