@@ -8,22 +8,22 @@ namespace NoQuarterServer.Tests;
 /// <summary>Jobs 17 and 18: games on players' PCs listed by the server as the program starts it, on 127.0.0.1.</summary>
 public class RendezvousTests
 {
-    static Hello Hello(string name, PlayerKey key, HelloRole role = HelloRole.Player)
-        => new() { BuildId = "test", BaseHash = ServerRig.Content.BaseHash, Name = name, PlayerKey = key, Role = role };
-
-    /// <summary>A client that the test pumps itself (a host link, or the listen host's own player).</summary>
-    static TestClient Client(int port, Hello hello, Action pump, Func<double> clock = null) => new(
-        new IPEndPoint(IPAddress.Loopback, port),
-        new TestClient.Setup { Hello = hello, Net = new NetConfig { BindAddress = IPAddress.Loopback, ProtocolVersion = Protocol.WireVersion, Clock = clock } },
-        pump, ServerRig.Content.Index);
+    /// <summary>A client with this key that the test pumps itself (a host link, or the listen host's own player).</summary>
+    static TestClient Client(int port, string name, PlayerKey key, Action pump, Func<double> clock = null, HelloRole role = HelloRole.Player)
+    {
+        var setup = TestClient.Setup.For(name, ServerRig.Content.BaseHash, clock);
+        setup.Hello.PlayerKey = key;
+        setup.Hello.Role = role;
+        return new TestClient(new IPEndPoint(IPAddress.Loopback, port), setup, pump, ServerRig.Content.Index);
+    }
 
     [Fact]
     public void AHostedGameIsListedItsJoinerIntroducedAndItsRelayKeptToTheTwoEnds()
     {
         using var server = new TestServer();
         TestClient host = null;
-        using var link = host = Client(server.Host.Port, Hello("Hana", PlayerKey.Derive(new byte[16], "link", 1), HelloRole.Host),
-            () => { server.Pump(); host.Update(); }, () => server.Clock.Now);
+        using var link = host = Client(server.Host.Port, "Hana", PlayerKey.Derive(new byte[16], "link", 1),
+            () => { server.Pump(); host.Update(); }, () => server.Clock.Now, HelloRole.Host);
         Assert.True(host.Until(() => host.Connection.State == ConnectionState.Connected));
         host.Send(new HostRegister
         {
@@ -83,7 +83,7 @@ public class RendezvousTests
         // The game's own client joins first, as the host: its room opens. Then the link lists it online.
         TestClient me = null;
         Action pump = () => { me.Update(); Thread.Sleep(1); };
-        using var player = me = Client(listen.Port, Hello("Hana", PlayerKey.Derive(secret, "127.0.0.1", listen.Port)), () => pump());
+        using var player = me = Client(listen.Port, "Hana", PlayerKey.Derive(secret, "127.0.0.1", listen.Port), () => pump());
         var room = me.Next(MsgType.GameJoined).GameJoined;
         Assert.True(room.IsHost);
         pump = () => { server.Pump(); me.Update(); };
