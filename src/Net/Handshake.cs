@@ -118,7 +118,6 @@ public sealed class SourceTable
 
     public sealed class Source
     {
-        public uint Address;
         public int LiveConnections;
         public double LastUsed;
         internal double WindowStart;
@@ -137,7 +136,7 @@ public sealed class SourceTable
         {
             if (byAddress.Count >= MaxSources) return null;
             // One denial a second, three at once.
-            s = new Source { Address = address, WindowStart = now, Denials = new TokenBucket(1, 3, now) };
+            s = new Source { WindowStart = now, Denials = new TokenBucket(1, 3, now) };
             byAddress.Add(address, s);
         }
         s.LastUsed = now;

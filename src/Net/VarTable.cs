@@ -13,7 +13,6 @@ public sealed class VarTable
     private readonly List<VarEntry> entries = new List<VarEntry>();
 
     public int Count => entries.Count;
-    public VarEntry this[int index] => entries[index];
 
     /// <summary>Adds the entry, or replaces the one under the same key.</summary>
     public void Set(in VarEntry entry)
