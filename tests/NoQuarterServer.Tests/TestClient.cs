@@ -14,7 +14,6 @@ sealed class TestServer : IDisposable
     public readonly TestClock Clock = new();
     public readonly ServerHost Host;
     public readonly GameTypeContent Content;
-    public readonly ListLog Log = new();
     /// <summary>A fresh folder for this server's files (logs; saves or a store when a test names it).</summary>
     public readonly string Folder = Directory.CreateTempSubdirectory("nq-test-").FullName;
     readonly List<TestClient> clients = new();
@@ -25,11 +24,11 @@ sealed class TestServer : IDisposable
         string[] args = Built.ServerArgs(Built.FreePort(), Folder).Concat(options).ToArray();
         if (!ServerOptions.TryParse(args, out ServerOptions parsed, out string problem)) throw new ArgumentException(problem);
         ServerConfig config = parsed.ToConfig("test");
-        MatchHosting hosting = MatchHosting.Load(parsed, config, Log);
+        MatchHosting hosting = MatchHosting.Load(parsed, config, NullServerLog.Instance);
         config.BaseHash = hosting.Content.BaseHash;
         config.GameTypePolicy = hosting.Store.Policy;
         Content = hosting.Content;
-        Host = new ServerHost(config, new ServerServices(Clock, Log, hosting.Content, hosting.Runners, hosting.Store, hosting.Validation, hosting.BaseSource));
+        Host = new ServerHost(config, new ServerServices(Clock, NullServerLog.Instance, hosting.Content, hosting.Runners, hosting.Store, hosting.Validation, hosting.BaseSource));
         Host.Start();
     }
 
@@ -69,16 +68,6 @@ sealed class TestServer : IDisposable
     }
 }
 
-/// <summary>The server's log lines, kept for the test.</summary>
-sealed class ListLog : IServerLog
-{
-    readonly List<string> lines = new();
-    public string[] Lines { get { lock (lines) return lines.ToArray(); } }
-    public void Info(string message) { lock (lines) lines.Add("INFO " + message); }
-    public void Warn(string message) { lock (lines) lines.Add("WARN " + message); }
-    public void Error(string message) { lock (lines) lines.Add("ERROR " + message); }
-}
-
 /// <summary>One game client, played with the project's own NetPeer and messages: connects with a Hello, sends,
 /// and keeps what the server sends until a test takes it. It uploads <see cref="Offering"/> when the server
 /// asks for it and takes every offered download.</summary>
@@ -107,7 +96,6 @@ sealed class TestClient : IDisposable
     public string Refused;
     /// <summary>The wire of the match last started (MatchStart), for match traffic.</summary>
     public MatchWire Wire;
-    public MatchStart Start;
     /// <summary>The room this client is in (GameJoined), 0 after GameLeft.</summary>
     public ushort RoomId;
     /// <summary>The last RoomState received.</summary>
@@ -150,11 +138,7 @@ sealed class TestClient : IDisposable
             if (message.Type == MsgType.GameLeft) RoomId = 0;
             if (message.Type == MsgType.RoomState) Room = message.RoomState;
             Content(in message);
-            if (message.Type == MsgType.MatchStart)
-            {
-                Start = message.MatchStart;
-                Wire = MatchWire.For(in message.MatchStart, index);
-            }
+            if (message.Type == MsgType.MatchStart) Wire = MatchWire.For(in message.MatchStart, index);
             Inbox.Add(message);
         }
         Peer.Flush();
