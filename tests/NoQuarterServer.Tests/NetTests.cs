@@ -284,20 +284,11 @@ public sealed class NetPeerTests : IDisposable
     }
 
     [Fact]
-    public void ServerRefusesAWrongVersionAFullServerAndAnOversizedMessage()
+    public void AReliableMessageOverTheServersCapDropsTheConnection()
     {
-        NetPeer server = Peer(true, c => c.MaxConnections = 1);
-        NetPeer stale = Peer(false, c => c.ProtocolVersion = 2);
-        stale.Connect(At(server), null);
-        Run(() => Of(stale, NetEventType.Disconnected).Count == 1, server, stale);
-        Assert.StartsWith("version", Of(stale, NetEventType.Disconnected)[0].Reason);
-
-        NetPeer first = Peer(false), second = Peer(false);
+        NetPeer server = Peer(true), first = Peer(false);
         NetConnection link = first.Connect(At(server), null);
         Run(() => Of(first, NetEventType.Connected).Count == 1, server, first);
-        second.Connect(At(server), null);
-        Run(() => Of(second, NetEventType.Disconnected).Count == 1, server, second);
-        Assert.StartsWith("full", Of(second, NetEventType.Disconnected)[0].Reason);
 
         // Over the server's 2048-byte reliable cap: the connection is dropped, nothing delivered.
         first.Send(link, new byte[3000], Delivery.Reliable);

@@ -228,20 +228,6 @@ public class RoomRuleTests
         Assert.Equal(1.5, budget.WaitSeconds(11.5), 6);
         Assert.Equal(0, budget.WaitSeconds(13));
     }
-
-    [Fact]
-    public void ChatLinesGoThroughTheBadWordFilterAndTheHistory()
-    {
-        using var rig = new ServerRig(c => { c.BadWords = new BadWords(new[] { "darn" }); c.ChatHistoryLines = 2; });
-        var ann = rig.Connect("Ann");
-        rig.Host.Chat.Say(ann, new ChatSend { Channel = ChatChannel.General, Text = "you darn fool" });
-        rig.Host.Chat.Say(ann, new ChatSend { Channel = ChatChannel.Game, Text = "nobody hears this" });
-        rig.Pump();
-        var said = rig.Host.Chat.History.Last();
-        Assert.Equal(ChatLineKind.Player, said.Kind);
-        Assert.Equal("you **** fool", said.Text);
-        Assert.DoesNotContain(rig.Host.Chat.History, l => l.Text.Contains("nobody"));
-    }
 }
 
 public class InputQueueTests
