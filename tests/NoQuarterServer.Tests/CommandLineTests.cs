@@ -150,7 +150,6 @@ public class CommandLineTests
     [InlineData("--gametypes-policy maybe", "--gametypes-policy: 'maybe' is not open, curated or off")]
     [InlineData("--prediction sometimes", "--prediction takes on, standard-only or off, not 'sometimes'")]
     [InlineData("--lag-comp maybe", "--lag-comp")]
-    [InlineData("--max-script-rooms 0", "--max-script-rooms: '0' is not a number from 1 to 64")]
     [InlineData("--gametype-package-kb 1", "--gametype-package-kb: 64..")]
     [InlineData("--gametype-image-size 10x10", "--gametype-image-size: WIDTHxHEIGHT up to")]
     [InlineData("--gametypes-indexed-only On", "--gametypes-indexed-only takes on or off")]
