@@ -60,19 +60,10 @@ namespace NoQuarter.Model
         /// <summary>The entity whose script is running; 0 when none is.</summary>
         public int ContextId { get; set; }
 
-        /// <summary>Events refused since the last drain because the cap was reached.</summary>
-        public int Dropped { get; private set; }
-
-        public int Count => events.Count;
-
         /// <summary>An event without a context of its own takes the running one.</summary>
         public void Push(SimEvent e)
         {
-            if (events.Count >= SimLimits.MaxEventsPerTick)
-            {
-                Dropped++;
-                return;
-            }
+            if (events.Count >= SimLimits.MaxEventsPerTick) return;
             if (e.ContextId == 0)
             {
                 e.ContextId = ContextId;
@@ -90,12 +81,11 @@ namespace NoQuarter.Model
             Push(new SimEvent { Type = SimEventType.Effect, Id = id, Position = position, A = rotation, B = scale, Team = team, EntityId = entityId });
         }
 
-        /// <summary>Hands every pending event over, oldest first, and starts the count again.</summary>
+        /// <summary>Hands every pending event over, oldest first.</summary>
         public void Drain(List<SimEvent> into)
         {
             into.AddRange(events);
             events.Clear();
-            Dropped = 0;
         }
     }
 }
