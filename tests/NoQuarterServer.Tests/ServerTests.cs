@@ -53,16 +53,12 @@ sealed class ServerRig : IDisposable
     /// <summary>Connects one player and returns their session on the server.</summary>
     public Session Connect(string name)
     {
-        var peer = new NetPeer(new NetConfig { BindAddress = IPAddress.Loopback, ProtocolVersion = 22, Clock = () => Clock.Now });
+        var setup = TestClient.Setup.For(name, Content.BaseHash, () => Clock.Now);
+        var peer = new NetPeer(setup.Net);
         peers.Add(peer);
-        var hello = new Hello
-        {
-            BuildId = "test", BaseHash = Content.BaseHash, Name = name,
-            PlayerKey = PlayerKey.Derive(new byte[16], "test/" + name, 1),
-        };
-        peer.Connect(new IPEndPoint(IPAddress.Loopback, Host.Port), MessageCodec.EncodeHello(hello));
+        peer.Connect(new IPEndPoint(IPAddress.Loopback, Host.Port), MessageCodec.EncodeHello(setup.Hello));
         for (int i = 0; i < 200 && Host.Sessions.Count < peers.Count; i++) Pump();
-        return Host.Sessions.Single(s => s.Key == hello.PlayerKey);
+        return Host.Sessions.Single(s => s.Key == setup.Hello.PlayerKey);
     }
 
     public void Pump()
