@@ -35,7 +35,7 @@ public class ClientJobTests
     [Fact]
     public void ChatReachesTheLobbyAndTheRoomFiltersBadWordsAndSendsHistoryOnJoin()
     {
-        string words = WordList("darn");
+        string words = Built.WordList("darn");
         using var server = new TestServer("--chat-history", "2", "--bad-words", words);
         File.Delete(words);
         var ann = server.Connect("Ann");
@@ -329,14 +329,6 @@ public class ClientJobTests
     {
         var result = client.Command(command);
         Assert.True(result.Code == ErrorCode.Ok, $"{command.Kind}: {result.Code} {result.Detail}");
-    }
-
-    /// <summary>A word list file in the plain format.</summary>
-    static string WordList(params string[] words)
-    {
-        string path = Path.Combine(Path.GetTempPath(), "nq-words-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllLines(path, words);
-        return path;
     }
 
     /// <summary>Waits for the chat line with this text on this channel.</summary>

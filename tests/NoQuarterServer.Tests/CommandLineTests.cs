@@ -56,6 +56,14 @@ static class Built
     public static string[] ServerArgs(int port, string folder)
         => new[] { "--data", Data, "--bind", "127.0.0.1", "--port", port.ToString(), "--logs", Path.Combine(folder, "logs") };
 
+    /// <summary>A word list file (--bad-words) in the plain format: one line each.</summary>
+    public static string WordList(params string[] lines)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "nq-words-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
     /// <summary>Copies every file under `from` to the same place under `to`.</summary>
     public static void CopyInto(string from, string to)
     {
@@ -164,8 +172,7 @@ public class CommandLineTests
     [Fact]
     public void TheServerStartsAnnouncesItselfLogsAndStopsOnSigterm()
     {
-        string words = Path.Combine(Path.GetTempPath(), "nqtest-words-" + Guid.NewGuid().ToString("N")[..8] + ".txt");
-        File.WriteAllText(words, "# one rule\ngrot\n");
+        string words = Built.WordList("# one rule", "grot");
         using (var server = new ServerRun("--name", "Test Arena", "--bad-words", words, "--gametypes", "{dir}/types"))
         {
             server.WaitFor("as 'Test Arena'");
