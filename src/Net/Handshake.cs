@@ -67,8 +67,16 @@ public sealed class ConnectCookies : IDisposable
 {
     public const int Bytes = 16;
     private const double SlotSeconds = 10.0;
-    private readonly HMACSHA256 mac = new HMACSHA256(RandomNumberGenerator.GetBytes(32));
+    private readonly HMACSHA256 mac;
     private readonly byte[] input = new byte[14];
+
+    /// <summary>The cookies' key, 32 bytes drawn from the peer's own random source.</summary>
+    public ConnectCookies(NoQuarter.Server.SecureRandom random)
+    {
+        byte[] key = new byte[32];
+        for (int i = 0; i < key.Length; i += 4) BitConverter.TryWriteBytes(new Span<byte>(key, i, 4), random.NextUInt());
+        mac = new HMACSHA256(key);
+    }
 
     public void Write(BitWriter w, uint address, int port, uint nonce, double now)
     {

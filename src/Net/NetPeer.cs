@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using SecureRandom = NoQuarter.Server.SecureRandom;
 
 namespace NoQuarter.Net
 {
@@ -111,6 +112,7 @@ namespace NoQuarter.Net
 
         public NetStats Stats { get; } = new NetStats();
 
+        private readonly SecureRandom secureRandom = new SecureRandom();
         /// <summary>
         /// This allows one reply per second to each source, and tracks at most 1024 sources.
         /// </summary>
@@ -239,7 +241,7 @@ namespace NoQuarter.Net
             // packets are then dropped without any reply.
             appHash = Fnv1a(config.AppId);
             inbound = config.Inbound ?? (config.AcceptConnections ? InboundLimits.Server() : InboundLimits.Client());
-            cookies = new ConnectCookies();
+            cookies = new ConnectCookies(this.secureRandom);
             sources = new SourceTable(config.HandshakeWindowSeconds);
 
             // The socket is IPv4 only, which is why Connect rejects other address families.
@@ -270,6 +272,7 @@ namespace NoQuarter.Net
             disposed = true;
             socket.Dispose();
             cookies.Dispose();
+            secureRandom.Dispose();
         }
 
         /// <summary>Start connecting. The state arrives as an event; until then the connection exists in
@@ -291,7 +294,7 @@ namespace NoQuarter.Net
             c.Hail = hail;
             // The nonce ties challenges, accepts and denies to this attempt. Answers carrying any
             // other nonce are ignored.
-            c.Nonce = (uint)NoQuarter.Server.SecureRandom.NextInt();
+            c.Nonce = secureRandom.NextUInt();
             SendConnectRequest(c);
             return c;
         }
@@ -925,7 +928,7 @@ namespace NoQuarter.Net
             c.Nonce = nonce;
             // The token is never zero and is unrelated to the client's nonce. Only someone who
             // received the accept can send data.
-            c.Token = (uint)NoQuarter.Server.SecureRandom.NextInt() + 1;
+            c.Token = secureRandom.NextNonZeroUInt();
             c.AcceptPayload = payload;
             c.Source = source;
             // This count is taken back down in Drop, which keeps MaxConnectionsPerSource accurate.

@@ -50,9 +50,30 @@ namespace NoQuarter.Server
         }
     }
 
-    // Cryptographically strong integers.
-    public static class SecureRandom
+    // Cryptographically strong integers: process-wide through the static members, or from a
+    // source of one's own through an instance.
+    public sealed class SecureRandom : IDisposable
     {
+        private readonly RandomNumberGenerator own = RandomNumberGenerator.Create();
+
+        // Any uint, every value equally likely.
+        public uint NextUInt()
+        {
+            var bytes = new byte[4];
+            own.GetBytes(bytes);
+            return BitConverter.ToUInt32(bytes, 0);
+        }
+
+        // Any uint but zero: a zero draw is drawn again.
+        public uint NextNonZeroUInt()
+        {
+            uint value;
+            do value = NextUInt(); while (value == 0);
+            return value;
+        }
+
+        public void Dispose() => own.Dispose();
+
         // The process-wide source, drawn under a lock so concurrent callers
         // cannot interleave a draw.
         private static readonly RandomNumberGenerator Source = RandomNumberGenerator.Create();
