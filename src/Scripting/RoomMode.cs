@@ -30,7 +30,7 @@ namespace NoQuarter.Scripting
         {
             foreach (var key in arena?.modes ?? System.Array.Empty<string>())
             {
-                if (MatchModes.FromKey(key) is MatchType type && type != MatchType.Free) return new RoomMode(type, null);
+                if (SettingLocks.BuiltInMode(key) is MatchType type) return new RoomMode(type, null);
                 if (db?.GetMode(key) is ModeDef custom) return new RoomMode(MatchType.Custom, custom);
             }
             return new RoomMode(MatchType.Deathmatch, null);
