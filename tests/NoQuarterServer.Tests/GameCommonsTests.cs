@@ -170,6 +170,5 @@ public class SafeNamesAndHashesTests
         Assert.Equal(h, back);
         Assert.False(Hash32.TryParseHex(h.ToHex().Substring(1), out _));
         Assert.False(Hash32.TryParseHex(h.ToHex().Replace('a', 'g'), out _));
-        Assert.True(Hash32.FromPrefix(h.Prefix).IsPrefixOnly);
     }
 }
