@@ -24,6 +24,7 @@ namespace NoQuarter.DedicatedServer
 	{
 		public static int Main( string[] args )
 		{
+			NotUnity();
 			// The modes are checked in this order, so when several flags appear together, --smoke
 			// wins, then --match-worker, then --validate, then moderation.
 			if ( args.Contains( "--smoke" ) )
@@ -44,6 +45,18 @@ namespace NoQuarter.DedicatedServer
 			}
 
 			return ServerMain.Run( args );
+		}
+
+		/// <summary>
+		/// MoonSharp takes the engine shim's UnityEngine types for Unity and picks its Unity script loader, which fails
+		/// here. Its detection runs first, then is told it is not on Unity, before anything touches Script.
+		/// </summary>
+		static void NotUnity()
+		{
+			const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+			Type detector = typeof( MoonSharp.Interpreter.Platforms.PlatformAutoDetector );
+			detector.GetMethod( "AutoDetectPlatformFlags", flags ).Invoke( null, null );
+			detector.GetProperty( "IsRunningOnUnity", flags ).SetValue( null, false );
 		}
 
 		/// <summary>
