@@ -3,28 +3,8 @@ using System;
 namespace NoQuarter.Server
 {
     /// <summary>
-    /// Where server-side diagnostics go. The console implementation writes
-    /// timestamped lines; tests use the null one.
+    /// Writes the server's diagnostics to the console as timestamped, coloured lines.
     /// </summary>
-    public interface IServerLog
-    {
-        void Info(string text);
-        void Warn(string text);
-        void Error(string text);
-    }
-
-    /// <summary>
-    /// No-op sink; Instance is shared, so callers needing a log but given none can use it instead
-    /// of checking for null.
-    /// </summary>
-    public sealed class NullServerLog : IServerLog
-    {
-        public static readonly NullServerLog Instance = new NullServerLog();
-        public void Info(string text) { }
-        public void Warn(string text) { }
-        public void Error(string text) { }
-    }
-
     public sealed class ConsoleServerLog : IServerLog
     {
         public void Info(string text) { Write("info", ConsoleColor.Gray, text); }
