@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using NoQuarter.Model;
+using NoQuarter.Net;
 
 namespace NoQuarter.Scripting
 {
@@ -37,11 +38,11 @@ namespace NoQuarter.Scripting
                 {
                     case "mode": locks.Mode = Name(p.Value, 24, where, errors); break;
                     case "arena": locks.Arena = Name(p.Value, 32, where, errors); break;
-                    case "scoreToWin": locks.ScoreToWin = Int(p.Value, 1, 3000, where, errors); break;
-                    case "lives": locks.Lives = Int(p.Value, 1, 10, where, errors); break;
-                    case "respawnSeconds": locks.RespawnSeconds = Int(p.Value, 1, 30, where, errors); break;
-                    case "maxPlayers": locks.MaxPlayers = Int(p.Value, 2, 16, where, errors); break;
-                    case "teams": locks.Teams = Int(p.Value, 1, 7, where, errors); break;
+                    case "scoreToWin": locks.ScoreToWin = Int(p.Value, Limits.MinScoreToWin, Limits.MaxScoreToWin, where, errors); break;
+                    case "lives": locks.Lives = Int(p.Value, Limits.MinLives, Limits.MaxLives, where, errors); break;
+                    case "respawnSeconds": locks.RespawnSeconds = Int(p.Value, Limits.MinRespawnSeconds, Limits.MaxRespawnSeconds, where, errors); break;
+                    case "maxPlayers": locks.MaxPlayers = Int(p.Value, Limits.MinRoomPlayers, Limits.MaxRoomPlayers, where, errors); break;
+                    case "teams": locks.Teams = Int(p.Value, Limits.MinTeams, Limits.MaxTeams, where, errors); break;
                     case "spectators": locks.Spectators = Bool(p.Value, where, errors); break;
                     case "requireAllReady": locks.RequireAllReady = Bool(p.Value, where, errors); break;
                     case "settings":
@@ -81,7 +82,7 @@ namespace NoQuarter.Scripting
         {
             var declared = mode?.settings;
             if (declared == null) return;
-            for (int i = 0; i < declared.Length && i < 8; i++)
+            for (int i = 0; i < declared.Length && i < ModeTuning.MaxSettings; i++)
                 if (declared[i] != null && declared[i].id != null && Settings.TryGetValue(declared[i].id, out int value))
                     tuning.SetSetting(i, value);
         }
