@@ -289,38 +289,6 @@ public class ClientJobTests
         }
     }
 
-    [Fact]
-    public void WithSavesARoomOnATypeThatKeepsSavesWritesThem()
-    {
-        string saves = Directory.CreateTempSubdirectory("nq-saves-").FullName;
-        try
-        {
-            using var server = new TestServer("--saves", saves);
-            var problems = new List<string>();
-            var keeper = PackageSnapshot.FromFolder(Path.Combine(AppContext.BaseDirectory, "TestData", "keeper"), PackageLimits.Protocol, problems);
-            // As the program offers a bundled example: curated, in the store from the start.
-            ((MemoryGameTypeStore)server.Host.GameTypes.Store).AddCurated(keeper);
-            var kim = server.Connect("Kim");
-            RoomSettings settings = ServerRig.Settings(server.Content);
-            settings.MatchType = (int)NoQuarter.Model.MatchType.Custom;
-            settings.CustomMode = "keeper";
-            settings.GameType = keeper.Hash;
-            Assert.Equal(ErrorCode.Ok, Create(server, kim, "Keep", settings: settings));
-            Assert.True(kim.Until(() => kim.Downloaded != null));
-            Ok(kim, new RoomCommand { Kind = RoomCommandKind.SetClass, ClassId = "knight" });
-            Ok(kim, new RoomCommand { Kind = RoomCommandKind.JoinSlot, Slot = 2 });
-            Ok(kim, new RoomCommand { Kind = RoomCommandKind.AddBot, Slot = 3, ClassId = "archer" });
-            Ok(kim, new RoomCommand { Kind = RoomCommandKind.StartMatch });
-            kim.Next(MsgType.MatchStart, pumps: 6000);
-            server.Wait(1);
-            Ok(kim, new RoomCommand { Kind = RoomCommandKind.ReturnToLobby });
-            kim.Next(MsgType.MatchEnd);
-            string kept = File.ReadAllText(Directory.GetFiles(Path.Combine(saves, "keeper-test@server")).Single());
-            Assert.Contains("\"spawns\":", kept);
-        }
-        finally { Directory.Delete(saves, true); }
-    }
-
     /// <summary>Waits for a ModeUi that sets this key; its value.</summary>
     static HudValue UiValue(TestClient client, string key) => client.Next(MsgType.ModeUi,
         m => m.ModeUi.Entries.Any(e => e.Key == key)).ModeUi.Entries.Last(e => e.Key == key).Value;

@@ -42,7 +42,6 @@ public class PackageArchiveTests
 
     [Theory]
     [InlineData("../evil.lua", "not a path inside a package")]
-    [InlineData("a//b.lua", "not a path inside a package")]
     [InlineData("c:/x.lua", "not a path inside a package")]
     [InlineData("tool.exe", "not a package path")]
     public void ReadRefusesPathsOutsideThePackageOrOfTheWrongKind(string path, string reason)

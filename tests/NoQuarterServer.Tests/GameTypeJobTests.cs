@@ -110,9 +110,9 @@ public class GameTypeJobTests
     }
 
     [Fact]
-    public void ARoomOnAnUploadedTypePlaysItsLuaModeInAMatchWorker()
+    public void ARoomOnAnUploadedTypePlaysItsLuaModeInAMatchWorkerAndKeepsItsSaves()
     {
-        using var server = new ServerRun("--gametypes", "{dir}/types");
+        using var server = new ServerRun("--gametypes", "{dir}/types", "--saves", "{dir}/saves");
         using var ann = server.Connect("Ann");
         ann.Offering = Built.Package();
         ushort seq = ann.NextSeq();
@@ -137,6 +137,9 @@ public class GameTypeJobTests
         Assert.Equal(ErrorCode.Ok, ann.Command(new RoomCommand { Kind = RoomCommandKind.ReturnToLobby }).Code);
         MatchEnd end = ann.Next(MsgType.MatchEnd).MatchEnd;
         Assert.Equal((MatchEndReason.Finished, true, 0), (end.Reason, end.HasWinner, end.WinTeam));
+        // The type keeps saves: Ann's spawn count, in the --saves folder.
+        string kept = File.ReadAllText(Directory.GetFiles(Path.Combine(server.Dir, "saves"), "*", SearchOption.AllDirectories).Single());
+        Assert.Contains("\"spawns\":", kept);
     }
 
     /// <summary>A `--match-worker` child of the server.</summary>

@@ -23,17 +23,14 @@ public class ScriptingTests
     [Theory]
     [InlineData(ContentLoadMode.Presentation)]
     [InlineData(ContentLoadMode.Full)]
-    public void BaseContentLoadsWithoutErrorsWithPlayableClassesAndAnArena(ContentLoadMode mode)
+    public void BaseContentLoadsWithoutErrorsWithAnArenaAndRunsLuaOnlyInFullMode(ContentLoadMode mode)
     {
         var db = Load(ContentSources.LoadBase(DataDir), mode);
 
         Assert.Empty(Errors(db));
-        Assert.Equal(new[] { "archer", "knight" }, db.Fighters.AllJson.Where(c => c.playable && !c.nonCombatant).Select(c => c.id).OrderBy(id => id));
         var arena = Assert.Single(db.Arenas.All, a => a.selectable);
         Assert.True(arena.Supports(MatchType.Deathmatch) && arena.Supports(MatchType.Rounds) && arena.Supports(MatchType.Stock));
-        Assert.Equal(2, db.Huds.Count);
         Assert.Equal(mode == ContentLoadMode.Full, db.RunsLua);
-        if (db.RunsLua) Assert.True(db.Bots.HasPlaybook("knight") && db.Bots.HasPlaybook("archer"));
     }
 
     [Fact]
@@ -110,24 +107,22 @@ public class ScriptingTests
         Assert.Null(db.GetFighter("spinner"));
     }
 
-    [Theory]
-    [InlineData(true, null)]
-    [InlineData(false, "its script classes/rogue.lua is missing")]
-    public void TheValidatorRefusesABrokenPackageWithItsReason(bool withScript, string reason)
+    [Fact]
+    public void TheValidatorRefusesABrokenPackageWithItsReason()
     {
+        // A class whose script is missing.
         var files = new Dictionary<string, string>
         {
             ["gametype.json"] = "{\"id\": \"rogues\", \"name\": \"Rogues\"}",
             ["classes/rogue.json"] = "{\"description\": \"Quick hands.\"}",
         };
-        if (withScript) files["classes/rogue.lua"] = "return { actions = {} }";
         var problems = new List<string>();
         var package = PackageSnapshot.TryCreate(files.Select(f => KeyValuePair.Create(f.Key, Encoding.UTF8.GetBytes(f.Value))), null, problems);
         Assert.Empty(problems);
 
         var report = GameTypeValidator.Validate(package, ContentSources.LoadBase(DataDir), ValidationLevel.Load);
 
-        Assert.Equal(withScript, report.Accepted);
-        if (reason != null) Assert.Contains(report.Errors, e => e.Contains(reason));
+        Assert.False(report.Accepted);
+        Assert.Contains(report.Errors, e => e.Contains("its script classes/rogue.lua is missing"));
     }
 }

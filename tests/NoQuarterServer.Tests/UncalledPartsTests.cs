@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NoQuarterServer.Tests;
 
-/// <summary>Parts that nothing in the program calls (job 19): map packs, the old folder's move, the model import, the move recipe.</summary>
+/// <summary>Parts that nothing in the program calls (job 19): map packs, the old folder's move, the model import.</summary>
 public class UncalledPartsTests
 {
     static readonly string DataDir = Path.Combine(AppContext.BaseDirectory, "Data");
@@ -135,24 +135,4 @@ public class UncalledPartsTests
     [InlineData("HeadHand", "Hand")]
     [InlineData("Body", null)]
     public void APartIsNamedTheWayTheGameReadsIt(string name, string part) => Assert.Equal(part, ModelImport.PartFor(name));
-
-    [Fact]
-    public void AMovePartsCloneCopiesItsStepsAndHitsAndReadsOnlyDoublesAsNumbers()
-    {
-        var part = new PartRecipe();
-        part.Values["cooldown"] = 2.5;
-        part.Values["count"] = 3;
-        var step = new StepRecipe { Kind = "melee" };
-        step.Hits.Add(new HitRecipe { Kind = "damage" });
-        step.Hits[0].Values["amount"] = 10.0;
-        part.Steps.Add(step);
-
-        var copy = part.Clone();
-        copy.Steps[0].Hits[0].Values["amount"] = 99.0;
-        copy.Steps[0].Kind = "blast";
-        Assert.Equal(10.0, part.Steps[0].Hits[0].Values["amount"]);
-        Assert.Equal("melee", part.Steps[0].Kind);
-        Assert.Equal(2.5, copy.Number("cooldown"));
-        Assert.Equal(-1, copy.Number("count", -1));
-    }
 }
