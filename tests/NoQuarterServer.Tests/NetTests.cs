@@ -270,11 +270,11 @@ public sealed class NetPeerTests : IDisposable
         var up = Enumerable.Range(0, 20).Select(i => new[] { (byte)i, (byte)(i * 3) }).ToList();
         foreach (byte[] m in down) server.Send(accepted.Connection, m, Delivery.Reliable);
         foreach (byte[] m in up) client.Send(toServer, m, Delivery.Reliable);
-        Run(() => Of(client, NetEventType.Data).Count == 20 && Of(server, NetEventType.Data).Count == 20, server, client);
+        // The round trip is measured once an acknowledgement gets back, which the loss may delay past the data.
+        Run(() => Of(client, NetEventType.Data).Count == 20 && Of(server, NetEventType.Data).Count == 20 && toServer.RoundTrip > 0, server, client);
         Assert.Equal(down, Of(client, NetEventType.Data).Select(e => e.Data));
         Assert.Equal(up, Of(server, NetEventType.Data).Select(e => e.Data));
         Assert.All(Of(server, NetEventType.Data), e => Assert.Equal(Delivery.Reliable, e.Delivery));
-        Assert.True(toServer.RoundTrip > 0);
 
         // The client goes silent: the server times it out, and the client raised nothing.
         Run(() => Of(server, NetEventType.Disconnected).Count == 1, server);
