@@ -146,7 +146,9 @@ namespace GameCommons.CustomContent
                 if (path.Split('/').Any(part => part.StartsWith(".", StringComparison.Ordinal))) continue;    // editor bookkeeping
 
                 var inMemory = path.ToLowerInvariant();
-                if (rules.Verdict(inMemory) == PathVerdict.Skip) continue;
+                var verdict = rules.Verdict(inMemory);
+                if (verdict == PathVerdict.Skip) continue;
+                if (verdict == PathVerdict.Refuse) { problems.Add("'" + Clip(path) + "' is not a package path"); return null; }
                 // Only files kept so far are counted, so oversized files skipped below don't count
                 // toward it.
                 if (result.Count >= rules.MaxFiles) { problems.Add("more than " + rules.MaxFiles + " files"); return null; }
@@ -160,7 +162,7 @@ namespace GameCommons.CustomContent
                 total += length;
                 if (total > rules.MaxTotalBytes) { problems.Add("the files add up to more than " + Kb(rules.MaxTotalBytes)); return null; }
 
-                result.Add(new KeyValuePair<string, byte[]>(path, File.ReadAllBytes(file)));
+                result.Add(new KeyValuePair<string, byte[]>(inMemory, File.ReadAllBytes(file)));
             }
 
             return problems.Count > stated ? null : result;
