@@ -142,7 +142,7 @@ public class SafeNamesAndHashesTests
     [InlineData("a/b:c", "a_b_c.nqgt")]
     [InlineData("..", "package.nqgt")]
     [InlineData("con", "con_.nqgt")]
-    [InlineData("COM1.txt", "COM1.txt_.nqgt")]
+    [InlineData("COM1.txt", "COM1_.txt.nqgt")]
     public void FileNamesFromAnyTextStayOneSafeComponent(string name, string expected)
     {
         Assert.Equal(expected, SafeFiles.FileNameFor(name, ".nqgt"));

@@ -57,16 +57,22 @@ namespace GameCommons.CustomContent
 			// The partial file sits beside the target, so the final move stays in the same folder
 			// and a reader sees either the old file or the new one.
 			string source = target + PartialSuffix;
+			bool written = false;
 			try
 			{
 				File.WriteAllBytes( source, bytes );
+				written = true;
 				ReplaceFile( source, target );
 			}
 			catch
 			{
-				// A failed write or replace never leaves a stray .part file behind. If that
+				// A failed write or replace never leaves a stray .part file behind, unless the old
+				// target is already gone and the .part file holds the only complete copy. If that
 				// cleanup fails too, the original exception is still the one rethrown.
-				TryDeleteFile( source );
+				if ( !written || File.Exists( target ) )
+				{
+					TryDeleteFile( source );
+				}
 				throw;
 			}
 		}
@@ -233,9 +239,10 @@ namespace GameCommons.CustomContent
 			// Windows reserves these regardless of extension, so one of them must not reach the disk as a file name.
 			if ( IsDeviceName( safe ) )
 			{
-				// For example, "con" becomes "con_" and "COM1.txt" becomes "COM1.txt_". A fallback
+				// For example, "con" becomes "con_" and "COM1.txt" becomes "COM1_.txt". A fallback
 				// that is itself a device name is handled the same way.
-				safe += "_";
+				int dot = safe.IndexOf( '.' );
+				safe = dot < 0 ? safe + "_" : safe.Insert( dot, "_" );
 			}
 			return safe + extension;
 		}
