@@ -387,7 +387,7 @@ internal sealed class BotMotor
                 }
             }
             if (engagedThreat) skirtAt = bot.Tick;
-            float reckoned = blocked ? threat.Miss + threat.Blast : threat.Miss;
+            float reckoned = blocked ? threat.Miss - threat.Blast : threat.Miss;
             if (reckoned > SkirtBand) continue;
             // Edge is 1 at a reckoned 14, 0.5 at 31 and 0 at 48.
             float edge = 1f - Mathf.Clamp01((reckoned - SkirtEdge) / (SkirtBand - SkirtEdge));
