@@ -30,7 +30,7 @@ namespace NoQuarter.Model
             // With no obstacles there is no grid; callers must handle null.
             if (obstacles == 0) return null;
             // Radii are rounded up to a step of 4, so nearby sizes share one grid.
-            int r = (int)Math.Ceiling((radius + 3f) / 4f) * 4;
+            int r = (int)Math.Ceiling(radius / 4f) * 4;
             if (!grids.TryGetValue(r, out NavGrid g))
             {
                 g = new NavGrid(world, r);
