@@ -743,6 +743,8 @@ namespace NoQuarter.Model
                 }
                 return;
             }
+            // A self-kill gives no team a point.
+            if (f.LastHitByPlayer == f.PlayerId) return;
             World.Events.Effect("plus_one", new Vector2(f.Position.x - 10f, f.Position.y - 50f), 0f, 1f, f.LastHitBy, 0);
             if (Scores.ContainsKey(f.LastHitBy))
             {

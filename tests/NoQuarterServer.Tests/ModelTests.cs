@@ -202,6 +202,12 @@ namespace NoQuarterServer.Tests
             for (int i = 0; i < 10; i++) sim.Step();
             Assert.False(blue.IsGhost);
 
+            // Dying by one's own hit scores for no team.
+            red.TakeDamage(1000f, Team.Red, Vector2.right, red.Id);
+            sim.Step();
+            Assert.True(red.IsGhost);
+            Assert.Equal(1, sim.Match.Scores[Team.Red]);
+
             blue.TakeDamage(1000f, Team.Red, Vector2.right, red.Id);
             sim.Step();
             Assert.Equal(MatchState.GameOver, sim.Match.State);
