@@ -39,6 +39,7 @@ namespace NoQuarter.Model
                 h = (h ^ (ulong)kind) * 1099511628211UL;
                 // Each char is mixed in as one UTF-16 code unit; a null name adds nothing.
                 if (trackName != null) foreach (char c in trackName) h = (h ^ c) * 1099511628211UL;
+                h = (h ^ seq) * 1099511628211UL;
                 h = (h ^ inputOrdinal) * 1099511628211UL;
                 // Casting through uint keeps negative values from sign-extending into the high 32
                 // bits.
