@@ -204,6 +204,14 @@ public static class OwnStateCodec
 
     private static void WriteData(BitWriter w, LuaData d)
     {
+        var nodes = 0;
+        WriteData(w, d, 0, ref nodes);
+    }
+
+    private static void WriteData(BitWriter w, LuaData d, int depth, ref int nodes)
+    {
+        nodes = nodes + 1;
+        if (nodes > 4096) throw new InvalidOperationException("an own state value holds at most 4096 Lua values");
         // The kind takes 3 bits, so kinds 0..6 are real kinds and 7 is left free to mean absent.
         if (d == null) { w.WriteBits(7u, 3); return; }   // 7 marks an absent value, apart from a Lua nil
         w.WriteBits((uint)d.Kind, 3);
@@ -220,10 +228,11 @@ public static class OwnStateCodec
                 if (d.Dead) { w.WriteBool(d.DeadFighter); Wire.WriteStr(w, d.DefId, MaxNameBytes); }
                 break;
             case LuaData.Kinds.Table:
+                if (depth >= 8) throw new InvalidOperationException("Lua tables in an own state nest too deep");
                 Count(w, d.Keys.Count, MaxTableEntries, "entries in a table");
                 // Keys and Values are parallel lists, and entry i is written as key i followed by
                 // value i.
-                for (var i = 0; i < d.Keys.Count; i++) { WriteData(w, d.Keys[i]); WriteData(w, d.Values[i]); }
+                for (var i = 0; i < d.Keys.Count; i++) { WriteData(w, d.Keys[i], depth + 1, ref nodes); WriteData(w, d.Values[i], depth + 1, ref nodes); }
                 break;
         }
     }

@@ -207,6 +207,11 @@ public class NetCodecTests
         Assert.False(MessageCodec.TryDecode(code.ToArray(), Delivery.Reliable, Side.Client, out _, out _));
         Assert.Throws<InvalidOperationException>(() => MessageCodec.Encode(new ChatLines { Lines = new ChatLine[21] }));
         Assert.False(MessageCodec.TryDecodeHello(new byte[513], out _, out _));
+        // Lua tables nested deeper than a reader takes are refused where they are written.
+        var deep = LuaData.Of("x");
+        for (int i = 0; i < 9; i++) { var t = LuaData.NewTable(); t.Keys.Add(LuaData.Of(1.0)); t.Values.Add(deep); deep = t; }
+        var state = new OwnState { Tick = 50, FighterId = 3, ClassId = "knight", PlayerId = 7, Name = "Ann", Vars = deep };
+        Assert.Throws<InvalidOperationException>(() => OwnStateCodec.Write(new BitWriter(), state));
 
         // A var table over its byte budget, or naming a key the match does not list.
         var wire = NewWire();
