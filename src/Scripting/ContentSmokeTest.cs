@@ -505,9 +505,9 @@ namespace NoQuarter.Scripting
                         probe.Add($"{classId} hud() never returned '{kv.Key}', which huds/{classId}.json uses");
                         continue;
                     }
-                    // A "text" entry can hold anything; the numeric ones have a shape.
+                    // A "text" or "tint" entry can hold text; the numeric ones have a shape.
                     bool flag = kinds.Contains(MoonSharp.Interpreter.DataType.Boolean) || kinds.Contains(MoonSharp.Interpreter.DataType.Number);
-                    if (kv.Value != "text" && !flag)
+                    if (kv.Value != "text" && kv.Value != "tint" && !flag)
                         probe.Add(classId + " hud(): '" + kv.Key + "' should be a number or true/false");
                 }
             }
