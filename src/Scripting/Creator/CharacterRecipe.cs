@@ -375,7 +375,7 @@ namespace NoQuarter.Scripting.Creator
                 // Each move is looked up once, so a move on old b2 lands on b1 and goes no
                 // further. If two bars shared an old id, the later bar's new id is the one kept.
                 var id = "b" + (i + 1);
-                if (b.Id != id) renames[b.Id ?? ""] = id;
+                if (!string.IsNullOrEmpty(b.Id) && b.Id != id) renames[b.Id] = id;
                 b.Id = id;
                 b.Name = CleanText(b.Name, 20);
                 if (b.Name.Length == 0) b.Name = "Bar " + (i + 1);
