@@ -416,6 +416,7 @@ namespace NoQuarter.Scripting
             // Touch then records.
             if (entry != null) { downloaded.Remove(entry); downloaded.Insert(0, entry); }
             Touch(verified.Hash);
+            if (entry != null) entry.LastUsedUtc = state.LastUsed(verified.Hash);
             // Copying the package's maps is best effort. A failure there never loses the stored
             // download.
             try { Maps?.KeepFrom(verified); } catch (Exception) { }
