@@ -180,6 +180,7 @@ namespace NoQuarter.Scripting
             if (boundWorld != world)
                 return;
             boundWorld = null;
+            errorTicks.Clear();
             Script.Globals["world"] = DynValue.Nil;
         }
 
