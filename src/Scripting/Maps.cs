@@ -279,18 +279,23 @@ public sealed class MapLibrary
         try { doc = GameTypeManifest.ParseObject(CanonicalText.Decode(manifest!, requireLf: true), limits.MaxJsonDepth); }
         catch (Exception ex) { problems.Add(ManifestPath + " is not valid JSON: " + ex.Message); return null; }
 
-        string name = Field(doc, "name", "").Trim();
-        // A blank or missing name falls back to the file or folder name the caller passes in.
-        if (name.Length == 0) name = (fallbackName ?? "").Trim();
-
-        var stamp = new GameTypeManifest
+        GameTypeManifest stamp;
+        try
         {
-            Id = SyntheticId(name),
-            Name = name,
-            Author = Field(doc, "author", ""),
-            Version = Field(doc, "version", "1"),
-            Description = Field(doc, "description", ""),
-        };
+            string name = Field(doc, "name", "").Trim();
+            // A blank or missing name falls back to the file or folder name the caller passes in.
+            if (name.Length == 0) name = (fallbackName ?? "").Trim();
+
+            stamp = new GameTypeManifest
+            {
+                Id = SyntheticId(name),
+                Name = name,
+                Author = Field(doc, "author", ""),
+                Version = Field(doc, "version", "1"),
+                Description = Field(doc, "description", ""),
+            };
+        }
+        catch (InvalidDataException ex) { problems.Add(ex.Message); return null; }
         // The game type's own checks, worded for a map.
         var issues = new List<string>();
         stamp.Check(int.MaxValue, issues, new List<string>());
