@@ -239,6 +239,7 @@ public static class PackageRules
                 }
                 if (i < n && text[i] == ch) i++;
                 last = Operand(level, last, Tok.String, ref unaryRun);
+                if (level.Postfix > MaxPostfix) return Problem($"more than {MaxPostfix} calls or fields in a row");
                 continue;
             }
 
@@ -251,6 +252,7 @@ public static class PackageRules
                     string why = SkipLong(text, ref i, eq, ref line, ref lineStart, maxLineChars);
                     if (why != null) return Problem(why);
                     last = Operand(level, last, Tok.String, ref unaryRun);
+                    if (level.Postfix > MaxPostfix) return Problem($"more than {MaxPostfix} calls or fields in a row");
                     continue;
                 }
             }
