@@ -206,7 +206,12 @@ public static class SaveJson
                     // JSON null, and anything unconvertible, drops the property, matching how Lua
                     // treats a nil value as an absent key.
                     if (lv.IsNil()) continue;
-                    t.Set(property.Key, lv);
+                    if (long.TryParse(property.Key, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out long k)
+                        && k > -9e15 && k < 9e15
+                        && k.ToString(System.Globalization.CultureInfo.InvariantCulture) == property.Key)
+                        t.Set(DynValue.NewNumber(k), lv);
+                    else
+                        t.Set(property.Key, lv);
                 }
                 return DynValue.NewTable(t);
             }
