@@ -80,7 +80,14 @@ public static class StableJson
                 sb.Append(token.Value<bool>() ? "true" : "false");
                 break;
 
-            // Null and every other token type, such as dates or raw values, come out as null.
+            case JTokenType.Date:
+            case JTokenType.Guid:
+            case JTokenType.Uri:
+            case JTokenType.TimeSpan:
+                sb.Append(token.ToString(Formatting.None));
+                break;
+
+            // Null and every other token type, such as raw values, come out as null.
             default:
                 sb.Append("null");
                 break;
