@@ -739,12 +739,15 @@ namespace NoQuarter.Server
 
         private static JObject ReadIndexFile(string root) { return ReadJsonFile(Path.Combine(root, "index.json")); }
 
-        private JObject ReadJson(string name) { return ReadJsonFile(Path.Combine(root, name)); }
+        private JObject ReadJson(string name)
+        {
+            try { return ReadJsonFile(Path.Combine(root, name)); }
+            catch (Exception) { return null; }
+        }
 
         private static JObject ReadJsonFile(string file)
         {
-            try { return File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null; }
-            catch (Exception) { return null; }
+            return File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null;
         }
 
         /// <summary>

@@ -265,6 +265,10 @@ public class CommandLineTests
         Assert.Contains("[taken down]", Built.Run("--gametypes", dir, "--reports").Output);
         Assert.Equal((0, "banned k9\n"), Built.Run("--gametypes", dir, "--ban-uploader", "k9"));
         Assert.Contains("k9", File.ReadAllText(Path.Combine(dir, "bans.json")));
+        // A list that can't be read is left as it is, not written over with the new entry alone.
+        File.WriteAllText(Path.Combine(dir, "bans.json"), "{\"keys\": [\"k9\"");
+        Assert.NotEqual(0, Built.Run("--gametypes", dir, "--ban-uploader", "k10").Code);
+        Assert.Equal("{\"keys\": [\"k9\"", File.ReadAllText(Path.Combine(dir, "bans.json")));
         var (code, output) = Built.Run("--gametypes", dir, "--takedown", hex[..8]);
         Assert.Equal(2, code);
         Assert.Contains("give the game type's full hash (64 hex digits)", output);
