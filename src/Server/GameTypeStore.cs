@@ -121,6 +121,7 @@ public sealed class MemoryGameTypeStore : IGameTypeStore
             return;
         var entry = new StoredGameType
             { Package = package, Summary = summary, State = StoredState.Accepted, Report = report ?? "" }.WithListing();
+        entry.Curated = previous is { Curated: true };
 
         // Revalidation against a newer base keeps it where it was on the list.
         if (previous is { Published: true })
@@ -138,7 +139,7 @@ public sealed class MemoryGameTypeStore : IGameTypeStore
     public IReadOnlyList<PackageSnapshot> StalePublished() => [];
     public void Renew(PackageSnapshot package, GameTypeSummary summary, bool accepted, string report)
     {
-        if (!types.TryGetValue(package.Hash, out var entry)) return;
+        if (!types.TryGetValue(package.Hash, out var entry) || entry.State == StoredState.Blocked) return;
         // A failed renewal turns the entry to Rejected, which removes it from the list but keeps
         // its published flag.
         entry.State = accepted ? StoredState.Accepted : StoredState.Rejected;
