@@ -19,7 +19,7 @@ public sealed class PredictionBlockBuilder
     public void Observe(ushort playerId, in SeatQueueStats stats)
     {
         Window window = WindowOf(playerId);
-        if (stats.Repeat != InputRepeat.None)
+        if (stats.Repeat != InputRepeat.Fresh)
             window.Repeated = true;
     }
 
@@ -53,7 +53,7 @@ public sealed class PredictionBlockBuilder
         state.QueueDepth = Math.Min(Math.Max(stats.Depth, 0), 7);
         // A repeat seen by Observe since the last build is reported too, then the window is reset
         // for the next build.
-        state.ExtCause = (ushort)TakeExtCause(f, window.Repeated || stats.Repeat != InputRepeat.None, dropped > 0);
+        state.ExtCause = (ushort)TakeExtCause(f, window.Repeated || stats.Repeat != InputRepeat.Fresh, dropped > 0);
         window.Repeated = false;
         window.TrimmedBefore = stats.Trimmed;
 
