@@ -412,7 +412,7 @@ namespace NoQuarter.Server
             // A member who was never on the roster gets no runner call.
             if (!roster.Remove(member.PlayerId)) return;
             seats.Remove(member.PlayerId);
-            Call(() => Runner.RemovePlayer(member.PlayerId), "RemovePlayer");
+            if (Runner != null) Call(() => Runner.RemovePlayer(member.PlayerId), "RemovePlayer");
         }
 
         private bool Call(Action call, string what)
