@@ -1,6 +1,6 @@
 namespace NoQuarter.Model
 {
-    /// Server-side input decider for one bot (spec §8.3, §15.6). Runs on the server only;
+    /// Server-side input decider for one bot. Runs on the server only;
     /// the produced <see cref="InputFrame"/>s are what get sequenced, logged and simulated,
     /// so replays never re-run a brain.
     public abstract class BotBrain

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace NoQuarter.Model
 {
-    /// The Phase 1 practice dummy: stands still, never fires (spec §15.6).
+    /// The practice dummy: stands still, never fires.
     public sealed class DummyBrain : BotBrain
     {
         public override InputFrame Think(Fighter self, World world)

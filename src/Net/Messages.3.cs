@@ -53,7 +53,7 @@ namespace NoQuarter.Net
 
         /// <summary>Whether a message of this type may legally be received by the given
         /// side. Table-driven enforcement: a direction-violating message is a typed
-        /// boundary error, never a handler branch (SharedCrypto §6.3).</summary>
+        /// boundary error, never a handler branch.</summary>
         public bool IsReceivedBy(Side side)
         {
             if (Route == Route.BothWays) return true;
@@ -171,7 +171,7 @@ namespace NoQuarter.Net
         }
     }
 
-    /// <summary>Stable reason strings (NetProtocol §10): decisions and log lines match on
+    /// <summary>Stable reason strings: decisions and log lines match on
     /// these codes, never on display text.</summary>
     public static class Reasons
     {

@@ -5,7 +5,7 @@ using NoQuarter.Model;
 namespace NoQuarter.Net
 {
     /// <summary>How a spawned actor is keyed in the wire, so an id the host has recycled cannot be
-    ///  confused with last tick's actor (spec 7.3).</summary>
+    ///  confused with last tick's actor.</summary>
     public struct SpawnKeyWire
     {
         public SpawnKeyKind Kind;
@@ -69,7 +69,7 @@ namespace NoQuarter.Net
         }
     }
 
-    /// <summary>One live actor in a PredictionState (spec 7.3, 13.2). A hidden actor carries
+    /// <summary>One live actor in a PredictionState. A hidden actor carries
     ///  only its definition and key.</summary>
     public struct ActorPred
     {
@@ -194,7 +194,7 @@ namespace NoQuarter.Net
         }
     }
 
-    /// <summary>The per-player prediction record (spec 13.2).</summary>
+    /// <summary>The per-player prediction record.</summary>
     public sealed class PredictionState : IMatchMessage
     {
         public PredKind Kind;
@@ -529,7 +529,7 @@ namespace NoQuarter.Net
                 HitPause = Wire.ReadRange(r, 1, 15);
         }
 
-        /// <summary>The list of time scale sources (spec 13.2).</summary>
+        /// <summary>The list of time scale sources.</summary>
         internal static void WriteSources(BitWriter w, int[] sources)
         {
             // At most two sources are written; any beyond that are silently dropped.
@@ -832,7 +832,7 @@ namespace NoQuarter.Net
             ActorsComplete = r.ReadBool();
         }
 
-        /// <summary>The mask of the optional sections that are present (spec 13.2).</summary>
+        /// <summary>The mask of the optional sections that are present.</summary>
         private PredFlags HasBits()
         {
             var bits = PredFlags.None;
@@ -871,7 +871,7 @@ namespace NoQuarter.Net
         }
 
         /// <summary>Decode a packet already recognized as one of the two snapshots; reuse the same
-        ///  record (spec 7.4).</summary>
+        ///  record.</summary>
         public static MatchDecode TryDecode(in MatchPacket packet, MatchWire wire, WorldFrame into, out string error)
         {
             if (into == null) throw new ArgumentNullException("into");

@@ -51,7 +51,7 @@ namespace NoQuarter.Net
 
         /// <summary>Nearest codebook code, round-half-away-from-zero, clamped into the
         /// interval. <paramref name="clamped"/> reports any code clamp; the sender
-        /// counts it (§11.3 - clamping never hides from diagnostics).</summary>
+        /// counts it (clamping never hides from diagnostics).</summary>
         public uint Encode(float value, out bool clamped)
         {
             clamped = false;

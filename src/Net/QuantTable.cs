@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace NoQuarter.Net
 {
-    /// <summary>Encode-side clamp tallies (§11.3). The value that was sent still decodes
+    /// <summary>Encode-side clamp tallies. The value that was sent still decodes
     /// without fault; the count is what runaway-resolution debugging reads.</summary>
     public sealed class QuantStats
     {
@@ -28,7 +28,7 @@ namespace NoQuarter.Net
     }
 
     /// <summary>The quantizers of one match, one per field. An out-of-interval value
-    /// clamps and counts (§11.3).</summary>
+    /// clamps and counts.</summary>
     public sealed class QuantTable
     {
         /// <summary>The most fields the encoded table admits.</summary>

@@ -16,7 +16,7 @@ namespace NoQuarter.Net
         bool TryGetKey(ushort hash, out string key);
     }
 
-    /// <summary>A declared, ordered key list (SharedCrypto §5.5). Keys must be
+    /// <summary>A declared, ordered key list. Keys must be
     /// non-empty, clean and unique, and are kept in ordinal order. Digest is FNV-1a-64
     /// over an ASCII domain marker, the entry count, and each key, in list order.</summary>
     public sealed class VarKeyList : IVarKeys
@@ -58,12 +58,11 @@ namespace NoQuarter.Net
         public bool TryGetHash(string key, out ushort hash) { hash = key == null ? (ushort)0 : Hash16(key); return key != null && unique.TryGetValue(hash, out var owner) && owner == key; }
         public bool TryGetKey(ushort hash, out string key) => unique.TryGetValue(hash, out key);
 
-        /// <summary>A valid list key: non-empty and unchanged by cleaning
-        /// (SharedCrypto §6.3).</summary>
+        /// <summary>A valid list key: non-empty and unchanged by cleaning.</summary>
         public static bool IsKey(string key)
             => !string.IsNullOrEmpty(key) && WireText.Clean(key, 32, int.MaxValue) == key;
 
-        /// <summary>FNV-1a 32-bit of the UTF-8 key, then xor-folded 32 -> 16 (SharedCrypto §5.5).</summary>
+        /// <summary>FNV-1a 32-bit of the UTF-8 key, then xor-folded 32 -> 16.</summary>
         public static ushort Hash16(string key)
         {
             uint h = 2166136261u;
@@ -88,8 +87,8 @@ namespace NoQuarter.Net
         }
     }
 
-    /// <summary>One closed export value (SharedCrypto §5.4). Nil/hole is not a value
-    /// (§5.4.2) - export tables must be dense. Immutable; nested
+    /// <summary>One closed export value. Nil/hole is not a value
+    /// - export tables must be dense. Immutable; nested
     /// tables are held as <see cref="VarTable"/> values, never shared mutable objects.</summary>
     public readonly struct VarValue : IEquatable<VarValue>
     {
@@ -167,7 +166,7 @@ namespace NoQuarter.Net
     }
 
     /// <summary>One (key, value) in a table. Index (array-part) and named (hash-part) keys
-    /// are distinct kinds and never merge (SharedCrypto §5.4.2). An index sorts before
+    /// are distinct kinds and never merge. An index sorts before
     /// every named entry, indexes ascending, names in ordinal order.</summary>
     public readonly struct VarEntry
     {

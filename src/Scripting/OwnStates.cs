@@ -6,8 +6,7 @@ using NoQuarter.Model;
 
 namespace NoQuarter.Scripting
 {
-    /// Serialised <see cref="OwnState"/>s and the restorer that puts one into a world
-    /// (spec §16.3/§16.4).
+    /// Serialised <see cref="OwnState"/>s and the restorer that puts one into a world.
     public static class OwnStates
     {
         /// <summary>Only projectile actors within this distance of the acted fighter are recorded.</summary>
@@ -23,11 +22,11 @@ namespace NoQuarter.Scripting
             // no live object reference.
             s.Fighter.Entity.Owner = null;
             CaptureLists(f, s.Statuses, s.Forces, s.Immunities, ref s.Unpredictable);
-            s.Vars = CaptureVars(f.ScriptState, f.Def.Id + ".vars", ref s.Unpredictable);     // §16.10
+            s.Vars = CaptureVars(f.ScriptState, f.Def.Id + ".vars", ref s.Unpredictable);
 
             foreach (var track in FighterLua.Of(f).Tracks)
             {
-                if (track.Stopped) continue;                     // §16.11: a stopped track is gone
+                if (track.Stopped) continue;                     // A stopped track is gone
                 if (!track.IsPhased)
                 {
                     // Only the first reason is kept; a coroutine track is left out of the record
@@ -139,7 +138,7 @@ namespace NoQuarter.Scripting
         }
 
         /// <summary>Restore an own state into a prediction world. The fighter is the one the
-        /// session already maintains (soft position correction, §16.4): if it exists and is of
+        /// session already maintains (soft position correction): if it exists and is of
         /// the same class, it is kept; otherwise it is replaced.</summary>
         public static Fighter Restore(World world, OwnState s)
         {

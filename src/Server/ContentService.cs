@@ -11,11 +11,11 @@ namespace NoQuarter.Server
 {
 	/// <summary>
 	/// Custom game types: one room's type, downloads to every member, uploads for play and publishing, validation,
-	/// the published list, the library downloads, and reports (design §6 "server side").
+	/// the published list, the library downloads, and reports.
 	/// </summary>
 	public sealed class ContentService
 	{
-		/// <summary>No content bytes, progress or validation report for this long draws STALLED (design §6).</summary>
+		/// <summary>No content bytes, progress or validation report for this long draws STALLED.</summary>
 		public const double StallSeconds = 15.0;
 		/// <summary>An upload that doesn't complete in this long fails (`GameTypeRejected`).</summary>
 		public const double UploadDeadlineSeconds = 60.0;
@@ -25,13 +25,13 @@ namespace NoQuarter.Server
 		public const int UploadsPerHour = 10;
 		/// <summary>How many times a person may upload game types in a day.</summary>
 		public const int UploadsPerDay = 30;
-		/// <summary>The most one address may download from these services in an hour (no room needed, design §12).</summary>
+		/// <summary>The most one address may download from these services in an hour (no room needed).</summary>
 		public const long DownloadBytesPerHourPerAddress = 64L * 1024 * 1024;
-		/// <summary>What the server sends for game types, in total (design §6).</summary>
+		/// <summary>What the server sends for game types, in total.</summary>
 		public const int ServerBytesPerSecond = 2 * 1024 * 1024;
 		/// <summary>What one download may use each second.</summary>
 		public const int ConnectionBytesPerSecond = 256 * 1024;
-		/// <summary>Type definitions the server has installed at once (design §9).</summary>
+		/// <summary>Type definitions the server has installed at once.</summary>
 		public const int ContentCacheSize = 16;
 
 		private readonly Dictionary<Session, Download> downloads = new Dictionary<Session, Download>();
@@ -146,7 +146,7 @@ namespace NoQuarter.Server
 			if (Store.Policy == GameTypePolicy.Curated)
 			{
 				detail = "This server only runs its own game types.";
-				return ErrorCode.UploadsDisabled;   // nothing for anyone else can be published here (design §6, §12)
+				return ErrorCode.UploadsDisabled;   // nothing for anyone else can be published here
 			}
 			needsUpload = true;
 			return ErrorCode.Ok;
@@ -205,7 +205,7 @@ namespace NoQuarter.Server
 			});
 		}
 
-		/// <summary>Stop a download; tell the member why (design §12 "Timeouts and cancellation").</summary>
+		/// <summary>Stop a download; tell the member why.</summary>
 		private void FailDownload(Download d, ContentCode code, string text)
 		{
 			downloads.Remove(d.Session);
@@ -226,7 +226,7 @@ namespace NoQuarter.Server
 
 		// ---------- uploading ----------
 
-		/// <summary>Begin accepting `hash` from `from` for play (design §6). On completion `done(outcome)` runs.</summary>
+		/// <summary>Begin accepting `hash` from `from` for play. On completion `done(outcome)` runs.</summary>
 		public ErrorCode BeginUpload(Session from, Hash32 hash, Action<UploadOutcome> done, out string detail)
 		{
 			detail = null;
@@ -359,7 +359,7 @@ namespace NoQuarter.Server
 			// The callback can run more than once. Only the final update stores a result and
 			// finishes the upload.
 			if (!Validation.Submit(package, update => Validated(upload, package, uploader, update), out var backlog))
-				// No worker at all: the upload is refused, not stored unvalidated (design §2 "Validation is real").
+				// No worker at all: the upload is refused, not stored unvalidated.
 				FinishUpload(upload, UploadOutcome.Failed(ErrorCode.ServerBusy, backlog),
 					ContentStatus.Failed, ContentCode.Busy, backlog);
 		}
@@ -367,7 +367,7 @@ namespace NoQuarter.Server
 		/// <summary>The validation worker answered for this upload.</summary>
 		private void Validated(Upload upload, PackageSnapshot package, Uploader uploader, ValidationUpdate update)
 		{
-			// Progress is for the uploader ("Queued (N)", design §10); the final result is kept until it's read.
+			// Progress is for the uploader ("Queued (N)"); the final result is kept until it's read.
 			s.Outbox.Send(upload.Session, new ValidationStatus
 			{
 				TransferId = upload.TransferId, State = update.State, QueuePosition = Math.Min(63, Math.Max(0, update.QueuePosition)),
@@ -392,8 +392,8 @@ namespace NoQuarter.Server
 			// A hold and a rejection both give GameTypeRejected to the caller. Only the text tells
 			// them apart.
 			if (update.Held) Store.Hold(package, uploader, update.Report);   // queue problem: keep the upload, retry later
-			else Store.Reject(package, uploader, update.Report);             // a definitive answer: cache it (design §6)
-			// Design §10: never a bare "GameTypeRejected" on a hold — the text says what really happened.
+			else Store.Reject(package, uploader, update.Report);             // a definitive answer: cache it
+			// Never a bare "GameTypeRejected" on a hold — the text says what really happened.
 			var text = update.Held ? "The game type is waiting for a moderator's review." : "The server rejected the game type: " + FirstLine(update.Report);
 			FinishUpload(upload, UploadOutcome.Failed(ErrorCode.GameTypeRejected, text),
 				ContentStatus.Failed, ContentCode.Invalid, FirstLine(update.Report));
@@ -401,7 +401,7 @@ namespace NoQuarter.Server
 
 		/// <summary>Queue the published types the server installed in an older build for another look (called once
 		/// at startup, after the store has been read). They are still listed while this runs; only ones that pass
-		/// get the new stamp, and one that fails gets its newest earlier report back (design §6.1 "Changing the server").</summary>
+		/// get the new stamp, and one that fails gets its newest earlier report back.</summary>
 		public void RenewPublished()
 		{
 			if (Store == null || Validation == null) return;
@@ -422,7 +422,7 @@ namespace NoQuarter.Server
 			{
 				var package = renewals.Dequeue();
 				// The whole-package checks are worth redoing here, for the same reasons a fresh upload is held or
-				// rejected: a limit is a limit (this may be a new build), and Static/Limits errors never waste a run (design §6.1).
+				// rejected: a limit is a limit (this may be a new build), and Static/Limits errors never waste a run.
 				var preCheck = GameTypeValidator.Validate(package, baseSource, ValidationLevel.Static,
 					new ValidationOptions { Limits = Store.Limits, ParseLua = false, DecodeImages = true });
 				if (!preCheck.Accepted)
@@ -450,14 +450,14 @@ namespace NoQuarter.Server
 			if (update.State == ValidationState.Accepted)
 				Store.Renew(package, package.Summarize(baseSource), true, update.Report);
 			else if (!update.Held)
-				Store.Renew(package, null, false, update.Report);   // definitive failure: the report wins (design §6)
-			// Held (queue problem): the current result stays for another try later (design §12 "Queue limits").
+				Store.Renew(package, null, false, update.Report);   // definitive failure: the report wins
+			// Held (queue problem): the current result stays for another try later.
 			NextRenewal();
 		}
 
 		// ---------- publishing ----------
 
-		/// <summary>Put a game type on the shelf (`NamePublish`, design §6 "NamePublish"). Standard is already there.
+		/// <summary>Put a game type on the shelf (`NamePublish`). Standard is already there.
 		/// It is already stored and accepted when upload isn't needed; otherwise this validates it through the same
 		/// path as any upload (`answer(ok, code, detail)`, run from the room's thread like everything else).</summary>
 		public void Publish(Session from, Hash32 hash, Action<ErrorCode, string> answer)
@@ -490,14 +490,14 @@ namespace NoQuarter.Server
 			answer(ErrorCode.Ok, "");
 		}
 
-		// ---------- library downloads (design §6 "Library downloads") ----------
+		// ---------- library downloads ----------
 
-		/// <summary>Send a listed game type to someone browsing, with no room attached (design §6). The type must be
+		/// <summary>Send a listed game type to someone browsing, with no room attached. The type must be
 		/// one the servlist lists: published here, or one of these rooms' (`visible` — `Visible.GameTypes`).</summary>
 		public ErrorCode BeginLibraryDownload(Session session, Hash32 hash, IEnumerable<Hash32> visible, out string detail)
 		{
 			detail = null;
-			if (hash.IsZero) { detail = "Standard comes with the game."; return ErrorCode.BadSettings; }   // built in (design §7)
+			if (hash.IsZero) { detail = "Standard comes with the game."; return ErrorCode.BadSettings; }   // built in
 			// A session has at most one download at a time, whether it is for a room or for the
 			// library.
 			if (downloads.ContainsKey(session)) { detail = "A download of yours is still running."; return ErrorCode.TooSoon; }
@@ -530,7 +530,7 @@ namespace NoQuarter.Server
 		// ---------- incoming uploader messages ----------
 
 		/// <summary>`ContentRequest`/`ContentCredit` from a downloading member, `ContentOffer` from an uploader,
-		/// `ContentChunk` from an uploader. `error` means the sender is removed (design §12).</summary>
+		/// `ContentChunk` from an uploader. `error` means the sender is removed.</summary>
 		public bool Handle(Session from, in Envelope m, out string error)
 		{
 			error = null;
@@ -603,7 +603,7 @@ namespace NoQuarter.Server
 				return;
 			}
 			if (uploads.TryGetValue(from, out var upload) && upload.TransferId == done.TransferId && !upload.Validating)
-				// Design §6: a `ContentDone` for a running upload is cancellation.
+				// A `ContentDone` for a running upload is cancellation.
 				FinishUpload(upload, UploadOutcome.Failed(ErrorCode.GameTypeRejected, "The upload stopped: " + (!string.IsNullOrEmpty(done.Detail) ? done.Detail : done.Code.ToString())),
 					ContentStatus.Cancelled, ContentCode.Cancelled, "");
 		}
@@ -619,7 +619,7 @@ namespace NoQuarter.Server
 			// connected.
 			if (offer.BlobSize > Store.Limits.MaxArchiveBytes)
 			{
-				// The room's rule (`TooLarge`): a limit is a limit (design §2); told about before a byte is sent.
+				// The room's rule (`TooLarge`): a limit is a limit; told about before a byte is sent.
 				var text = $"'{upload.Hash.Short}' is {PackageArchive.Kb(offer.BlobSize)}; this server takes at most {PackageArchive.Kb(Store.Limits.MaxArchiveBytes)}.";
 				FinishUpload(upload, UploadOutcome.Failed(ErrorCode.GameTypeTooLarge, text), ContentStatus.Failed, ContentCode.TooLarge, text);
 				return true;
@@ -665,7 +665,7 @@ namespace NoQuarter.Server
 					continue;
 				}
 				// Each download gets at most its own share, so one download can't spend the whole budget
-				// before the next is offered anything (design §6 "Byte limits").
+				// before the next is offered anything.
 				var allowance = ConnectionBytesPerSecond / 60;
 				while (budget > 0 && allowance > 0 && download.Provider.TryNextChunk(out var chunk))
 				{
@@ -691,7 +691,7 @@ namespace NoQuarter.Server
 					FinishUpload(upload, UploadOutcome.Failed(ErrorCode.GameTypeRejected, "The upload took too long. Try again."),
 						ContentStatus.Failed, ContentCode.Timeout, "timed out");
 			}
-			// Game types that gained a blocked image since they were stored stop running (design §6 "Blocking").
+			// Game types that gained a blocked image since they were stored stop running.
 			if (Store != null && now >= nextBlockPollAt)
 			{
 				// The store is polled for blocked types at most once a second.
@@ -705,7 +705,7 @@ namespace NoQuarter.Server
 					TypeBlocked?.Invoke(hash);
 				}
 			}
-			// The per-person rate limits and download budgets (design §12): entries drop out once they're past their window.
+			// The per-person rate limits and download budgets: entries drop out once they're past their window.
 			if (now >= nextSweepAt)
 			{
 				// Sweeps run every 60 seconds, the same length as the upload deadline.
@@ -801,7 +801,7 @@ namespace NoQuarter.Server
 		public ErrorCode Report(Session from, in ReportGameType report, IEnumerable<Hash32> visible)
 		{
 			var hash = report.ContentHash;
-			if (hash.IsZero) return ErrorCode.BadSettings;   // Standard isn't about any server (design §6 "Reports")
+			if (hash.IsZero) return ErrorCode.BadSettings;   // Standard isn't about any server
 			// With no store there is nowhere to file the report, yet the sender is still told Ok.
 			if (Store == null) return ErrorCode.Ok;
 			if (hash.IsPrefixOnly)

@@ -5,7 +5,7 @@ using NoQuarter.Net;
 
 namespace NoQuarter.Server;
 
-/// <summary>The game list, rooms and the quick match (ARCHITECTURE.md §7.2/§7.3).</summary>
+/// <summary>The game list, rooms and the quick match.</summary>
 public sealed class DirectoryService
 {
     /// <summary>
@@ -37,8 +37,8 @@ public sealed class DirectoryService
             s.GameTypes.TypeBlocked += CloseRoomsOf;
     }
 
-    /// <summary>The store pulled this type (§7.5.1): close everything playing it,
-    /// with the same two-phase stop a restart or a ban gets (§11.8.3).</summary>
+    /// <summary>The store pulled this type: close everything playing it,
+    /// with the same two-phase stop a restart or a ban gets.</summary>
     private void CloseRoomsOf(Hash32 hash)
     {
         // ShutDown only marks rooms closed here; removal waits for DropClosedRooms so the list is
@@ -59,9 +59,9 @@ public sealed class DirectoryService
 
     public IReadOnlyList<Room> Rooms => rooms;
 
-    /// <summary>A room's browser id (§7.2.1). 0 is the protocol's "no room";
+    /// <summary>A room's browser id. 0 is the protocol's "no room";
     /// <c>0xFFFF</c> of them exist, so “none free” surfaces to the caller, who
-    /// answers it with a bannable offence rather than a crash (§7.2.3).</summary>
+    /// answers it with a bannable offence rather than a crash.</summary>
     internal ushort AllocateListedId() => roomIds.LiveCount >= 65535 ? (ushort)0 : roomIds.Allocate();
 
     /// <summary>Frees a browser id; called once that room's shutdown has gone out.</summary>
@@ -105,7 +105,7 @@ public sealed class DirectoryService
         if (from.State != SessionState.Free)
             return;
 
-        DropClosedRooms(); // a room that closed between flushes must not draw a line (§7.2.1)
+        DropClosedRooms(); // a room that closed between flushes must not draw a line
 
         // BrowserRows is passed uncalled; the page cache only invokes it when a page has to be
         // rebuilt.
@@ -152,7 +152,7 @@ public sealed class DirectoryService
         });
     }
 
-    /// <summary>Everything about one game type (§7.5.2): its settings and
+    /// <summary>Everything about one game type: its settings and
     /// bounds, for a form or for checking numbers against; Standard always
     /// answers, a custom one only while its bytes are in the store.</summary>
     public void GetGameTypeInfo(Session from, in GetGameTypeInfo request)
@@ -173,7 +173,7 @@ public sealed class DirectoryService
             });
             return;
         }
-        // A prefix-only ref (§7.6) matches on its first 32 bits; a full ref
+        // A prefix-only ref matches on its first 32 bits; a full ref
         // matches exactly — two types that shared 32 bits would still be two
         // different types on this.
         var asked = request.ContentHash;
@@ -238,7 +238,7 @@ public sealed class DirectoryService
             Reply(from, request.Seq, ErrorCode.RoomNotFound, "This server has no game types to download.");
             return;
         }
-        // The types live rooms are running out of are feeding them (§7.5.1):
+        // The types live rooms are running out of are feeding them:
         // those stay fetchable while serving, which is what keeps a fleeting
         // type's last room working through the type's own grace.
         var running = new List<Hash32>();
@@ -268,7 +268,7 @@ public sealed class DirectoryService
             OpenRoom(from, settings, request.Password, s.Content, request.Seq);
             return;
         }
-        // A type that isn't here: download it (§7.5.3). The room opens with it,
+        // A type that isn't here: download it. The room opens with it,
         // or answers with why it can't.
         var problem = s.GameTypes.CheckUsable(settings.GameType, out detail, out var needsBytes);
         if (problem != ErrorCode.Ok)
@@ -299,7 +299,7 @@ public sealed class DirectoryService
                     return;
                 }
                 // The lobby can have changed while the file was on its way:
-                // re-check before the room opens (§7.2.2, §7.5.3 step 4).
+                // re-check before the room opens.
                 var limits = CheckRoomLimits(from, out var re);
                 if (limits != ErrorCode.Ok)
                 {
@@ -313,7 +313,7 @@ public sealed class DirectoryService
             Reply(from, request.Seq, problem, detail);
     }
 
-    /// <summary>Opens a room of a typed game (§7.5.4): resolve its limits
+    /// <summary>Opens a room of a typed game: resolve its limits
     /// against the type, word-filter its name, host it.</summary>
     private void OpenTyped(Session from, RoomSettings settings, string password, ushort seq,
         GameTypeContent? content)
@@ -353,7 +353,7 @@ public sealed class DirectoryService
         return id;
     }
 
-    /// <summary>LAN listen (§10.4): runs in process against the parsed package.</summary>
+    /// <summary>LAN listen: runs in process against the parsed package.</summary>
     public Room? OpenListenRoom(Session host, ref RoomSettings settings, string password, out string? problem)
     {
         // s.GameTypes may be null here, so a typed listen room then reports the type as
@@ -391,7 +391,7 @@ public sealed class DirectoryService
             return limits;
         if (!settings.GameType.IsZero)
         {
-            // §7.5.3 step 4: the word filter runs on the name either way.
+            // The word filter runs on the name either way.
             if (s.GameTypes == null)
             {
                 detail = "This server only runs Standard.";
@@ -408,9 +408,9 @@ public sealed class DirectoryService
         return detail == null ? ErrorCode.Ok : ErrorCode.BadSettings;
     }
 
-    /// <summary>The per-host and server-wide room caps (§7.2.2) — the part of
+    /// <summary>The per-host and server-wide room caps — the part of
     /// the create check that isn't about the request itself, re-run when an
-    /// upload finishes (§7.5.3).</summary>
+    /// upload finishes.</summary>
     private ErrorCode CheckRoomLimits(Session from, out string? detail)
     {
         detail = null;
@@ -450,7 +450,7 @@ public sealed class DirectoryService
         // A local room wins over a companion listing with the same id.
         if (room == null && Hosted != null && Hosted.IsListed(request.RoomId))
         {
-            // The id belongs to one of the companion's games (§7.5.1.9): put the
+            // The id belongs to one of the companion's games: put the
             // two clients together.
             var result = Hosted.Introduce(from, request.RoomId, request.Seq, request.AsSpectator);
             // On success the companion answers the client itself, so only failures are replied
@@ -488,7 +488,7 @@ public sealed class DirectoryService
                 return;
             }
         }
-        // Then the companion's games (§7.5.1.9): the first open one it offers.
+        // Then the companion's games: the first open one it offers.
         var listed = Hosted?.FirstOpen(request.SkipScripted) ?? 0;
         // A failed introduction falls through to NoOpenGame; no other companion game is tried.
         if (listed != 0 && Hosted!.Introduce(from, listed, request.Seq, asSpectator: false) == ErrorCode.Ok)
@@ -499,7 +499,7 @@ public sealed class DirectoryService
     private void Enter(Session from, Room room, ushort seq, bool asSpectator)
     {
         // The connecting client learns the room's game type before its chat
-        // history or anything else can arrive (§2.11 rule 12).
+        // history or anything else can arrive.
         s.Outbox.Send(from, new GameJoined { Seq = seq, RoomId = room.Id, IsHost = false, GameType = room.GameType });
         room.SendChatHistory(from);
         room.Join(from, asSpectator);
@@ -537,7 +537,7 @@ public sealed class DirectoryService
 
     public void ModeCommand(Session from, in ModeCommand command) => from.Room?.ModeCommand(from, in command);
 
-    /// <summary>A client's report about a game type's package (§7.5.1.8).</summary>
+    /// <summary>A client's report about a game type's package.</summary>
     public void ReportGameType(Session from, in ReportGameType report)
     {
         if (s.GameTypes == null)
@@ -583,7 +583,7 @@ public sealed class DirectoryService
             }
     }
 
-    /// <summary>SIGTERM, stage 1 (§7.6.1): every ready room's countdown is cancelled.</summary>
+    /// <summary>SIGTERM, stage 1: every ready room's countdown is cancelled.</summary>
     public void BeginDrain()
     {
         foreach (var r in rooms)

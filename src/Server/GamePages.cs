@@ -5,7 +5,7 @@ using NoQuarter.Net;
 namespace NoQuarter.Server;
 
 /// <summary>
-/// The browser page cache (§7.7.6): at scale every “Refresh” asking for page 0
+/// The browser page cache: at scale every “Refresh” asking for page 0
 /// would re-read and re-sort the whole list and re-encode its reply, which is
 /// the last per-request work that still grows with the fleet — here it happens
 /// at most once per second, and only after a change.
@@ -13,7 +13,7 @@ namespace NoQuarter.Server;
 public sealed class GamePages
 {
     /// <summary>A served page lags a change by at most this much — alive
-    /// fields (§7.2.1) only need to be roughly current.</summary>
+    /// fields only need to be roughly current.</summary>
     public const double MaxAgeSeconds = 1;
     /// <summary>
     /// Keyed by cursor; only multiples of 32 are stored.

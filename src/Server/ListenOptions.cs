@@ -8,9 +8,9 @@ namespace NoQuarter.Server;
 
 /// <summary>
 /// What a listen room needs to behave: one directory and one room built with
-/// the same rulings they get on a dedicated server (§11), plus the pieces the
+/// the same rulings they get on a dedicated server, plus the pieces the
 /// game provides — an arena source, a way to build the room's scripts, and
-/// injectable clock, log, companion and save store (§1.4).
+/// injectable clock, log, companion and save store.
 /// </summary>
 public sealed class ListenOptions
 {
@@ -27,15 +27,15 @@ public sealed class ListenOptions
     public BadWords BadWords = BadWords.None;
     public IServerLog Log = null!;
     public IServerClock Clock = null!;
-    public int PreferredPort = 8088; // falls back quietly when taken (§10.5)
+    public int PreferredPort = 8088; // falls back quietly when taken
     /// <summary>
     /// Tried in order after PreferredPort.
     /// </summary>
     public int[] FallbackPorts = new[] { 8089, 8090, 8091 };
-    /// <summary>The per-launch secret (§11.3.1 rule 3); same ruling as the dedicated server.</summary>
+    /// <summary>The per-launch secret; same ruling as the dedicated server.</summary>
     public byte[]? HostSecret;
     public RendezvousSetup? Rendezvous;
-    /// <summary>Room state across hostings on the same machine (§6.5);
+    /// <summary>Room state across hostings on the same machine;
     /// <c>null</c> keeps the room in memory only.</summary>
     public SaveStore? Saves;
     /// <summary>

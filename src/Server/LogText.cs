@@ -5,8 +5,8 @@ namespace NoQuarter.Server;
 
 /// <summary>
 /// What goes into a console line: one line per entry, and nothing else — not a
-/// name with an embedded newline, not something that repositions a terminal
-/// (§11.1.1). The 400 characters cover the longest structured line there is.
+/// name with an embedded newline, not something that repositions a terminal.
+/// The 400 characters cover the longest structured line there is.
 /// </summary>
 public static class LogText
 {

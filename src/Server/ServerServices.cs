@@ -65,7 +65,7 @@ public sealed class ServerServices : IServerServices
 
     /// <summary>Fires on the server's thread for every accepted
     /// <c>ClientFault</c>, <b>before</b> the fingered type is refused the next
-    /// match (§11.8.4).</summary>
+    /// match.</summary>
     public Action<Hash32, PlayerKey, IPAddress, PredictionFaultKind>? ClientFaultReported;
 
     public ServerServices(
@@ -100,7 +100,7 @@ public sealed class ServerServices : IServerServices
         }
         catch (Exception e)
         {
-            // §11.1.3: a throwing subscriber reaches the sender as nothing.
+            // A throwing subscriber reaches the sender as nothing.
             Log.Error($"client fault handler failed: {LogText.Clean(e.Message)}");
         }
     }

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 namespace NoQuarter.Scripting.Creator
 {
     /// <summary>
-    /// What a recipe becomes, as the mod's own files (06 §22). Every name it writes: a
+    /// What a recipe becomes, as the mod's own files. Every name it writes: a
     /// class file "my_slug" for the fighter screen, a script beside it for the fight,
     /// a HUD beside that. Nothing here writes files; the editor saves the text this
     /// returns and the catalog reloads.
@@ -303,7 +303,7 @@ namespace NoQuarter.Scripting.Creator
         }
         public static bool OwnSheet(CharacterRecipe r) => r.UsesOwnArt && r.Art == "sheet";
 
-        /// <summary>The fighter screen's frame strip: the moveset's own sheet reads its own rows and columns, not the dummy's catalog grid (06 §25.2).</summary>
+        /// <summary>The fighter screen's frame strip: the moveset's own sheet reads its own rows and columns, not the dummy's catalog grid.</summary>
         private static JObject Sprite(CreatorCatalog c, CharacterRecipe r, string id)
         {
             if (!OwnSheet(r))
@@ -454,7 +454,7 @@ namespace NoQuarter.Scripting.Creator
         /// <summary>
         /// Who a move (or a finisher) is for, bots going by what its body DOES rather than how
         /// the creator built it. Its first step whose role is not "none" decides, the way a
-        /// sentence is read; an area that only helps your own (06 §11.5 "allies") plays as heals.
+        /// sentence is read; an area that only helps your own plays as heals.
         /// A move with no such step plays as an attack.
         /// </summary>
         public static string RoleOfSteps(MoveCatalog c, IReadOnlyList<StepRecipe> steps)
@@ -769,7 +769,7 @@ namespace NoQuarter.Scripting.Creator
         /// </summary>
         private static string Seconds(double s) => s.ToString(s == Math.Floor(s) ? "0" : "0.##", CultureInfo.InvariantCulture) + " sec";
 
-        /// <summary>The class JSON of a copy of an existing fighter, the data the base's rows come from (06 §23.1).</summary>
+        /// <summary>The class JSON of a copy of an existing fighter, the data the base's rows come from.</summary>
         public static string BaseClassJson(CreatorCatalog c, CharacterRecipe r, string id, GameFighter b)
         {
             // The base's JSON is deep-copied, so the loaded fighter's data is not changed.
@@ -794,7 +794,7 @@ namespace NoQuarter.Scripting.Creator
             }
             if (OwnSheet(r))
             {
-                // Its own sheet steps aside: its image, frame size and menu tint; its own grid (06 §25.2).
+                // Its own sheet steps aside: its image, frame size and menu tint; its own grid.
                 j["sprite"] = Sprite(c, r, id);
                 // The recipe counts sheet rows from 1, while the file counts from 0.
                 j["stunRow"] = r.SheetStunRow - 1;
@@ -855,7 +855,7 @@ namespace NoQuarter.Scripting.Creator
         }
 
         /// <summary>
-        /// The section a new moveset's fighter file carries for its own id (06 §24): a copy of the
+        /// The section a new moveset's fighter file carries for its own id: a copy of the
         /// base's section as the game has it, with the <paramref name="edits"/> under that section
         /// laid on top.
         /// </summary>
