@@ -408,7 +408,7 @@ namespace NoQuarter.Server {
                 PredictedInput prediction = input.Prediction;
                 // Only full-mode predictions with a position and no repeated input are trusted,
                 // since a repeated input means the client ran ahead of what the server applied.
-                if (!prediction.HasPos || prediction.Mode != PredMode.Full || input.Queue.Repeat != InputRepeat.None) {
+                if (!prediction.HasPos || prediction.Mode != PredMode.Full || input.Queue.Repeat != InputRepeat.Fresh) {
                     continue;
                 }
                 Fighter fighter = sim.Match.FindPlayer(input.PlayerId)?.Fighter;

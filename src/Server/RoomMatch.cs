@@ -246,7 +246,7 @@ namespace NoQuarter.Server
 
             // A repeated input carries no position to predict from.
             PredictedInput prediction = seat.LastPrediction;
-            if (seat.LastRepeat != InputRepeat.None) prediction = prediction.WithoutPos();
+            if (seat.LastRepeat != InputRepeat.Fresh) prediction = prediction.WithoutPos();
 
             // The prediction leads by what this seat's round trip and queue depth measure.
             if (prediction.Mode != PredMode.Off) prediction = prediction.WithLead(LagCompensation.MeasuredLeadTicks(m.Session.Connection.RoundTrip, seat.Depth));

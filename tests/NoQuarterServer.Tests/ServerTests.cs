@@ -242,7 +242,7 @@ public class InputQueueTests
         // A redundant copy of frames already queued adds nothing.
         Assert.Equal(InputVerdict.Accepted, queue.Receive(Packet(3, 3), 0.1));
         Assert.Equal(1u, queue.Next().Seq);
-        Assert.Equal(InputRepeat.None, queue.LastRepeat);
+        Assert.Equal(InputRepeat.Fresh, queue.LastRepeat);
         Assert.Equal(2u, queue.Next().Seq);
         Assert.Equal(3u, queue.Next().Seq);
         Assert.Equal(3u, queue.Next().Seq);
