@@ -356,10 +356,10 @@ namespace NoQuarter.Server
             return owner == 0 ? -1 : owner;
         }
 
-        /// <summary>The live entity whose visibility decides whether the event is sent. Combat numbers,
-        /// blood and effects name their emitter in the entity field; smoke puts its owner in the
-        /// context field and the entity it came off in the target field. A hit names its victim in the
-        /// target field, so the victim decides.</summary>
+        /// <summary>The live entity whose visibility decides whether the event is sent. Blood and effects
+        /// name their emitter in the entity field; smoke puts its owner in the context field and the
+        /// entity it came off in the target field. A hit and a combat number name the fighter hit in
+        /// the target field, so that fighter decides.</summary>
         private static int EmitterOf(in SimEvent e)
         {
             switch (e.Type)
