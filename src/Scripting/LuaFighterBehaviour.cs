@@ -26,8 +26,8 @@ public sealed class LuaFighterBehaviour : IFighterBehaviour
         this.id = id;
         this.lua = lua;
         Module = module;
-        var avars = module.Get("actions");
-        actions = avars.Type == DataType.Table ? avars.Table : null;
+        var actionsValue = module.Get("actions");
+        actions = actionsValue.Type == DataType.Table ? actionsValue.Table : null;
         onInit = LuaHost.Hook(module, "onInit");
         onPreTick = LuaHost.Hook(module, "onPreTick");
         onTick = LuaHost.Hook(module, "onTick");
