@@ -2,7 +2,7 @@ using System;
 
 namespace NoQuarter.Net
 {
-	// ─── wire bytes, second generation (Documents/mp_wire.md section 21, same agreed list) ─────
+	// ─── wire bytes, second generation, same agreed list ─────
 
 	/// <summary>who sends a message. Enforced at decode: a client never accepts a server
 	/// message, and the other way round, exactly as decodeServer/decodeClient rejected the
@@ -113,8 +113,7 @@ namespace NoQuarter.Net
 	}
 
 	/// <summary>hostingState.isDedicated. A dedicated server is one process; listen-mode is a
-	/// player's game that hosts (Declarations.lua 5531-5546, mp_multiplayer.md ss 11,
-	/// mp_hosting.md).</summary>
+	/// player's game that hosts.</summary>
 	public enum ServerKind : byte
 	{
 		/// <summary>
@@ -155,7 +154,7 @@ namespace NoQuarter.Net
 		public int Amount;
 	}
 
-	/// <summary>static.toRecord's caller (mp_foundation.md ss 4, Declarations.lua staticM).
+	/// <summary>static.toRecord's caller (Declarations.lua staticM).
 	/// These are the records that ride the match bundle rather than a creating entity's body.</summary>
 	public struct StaticRecord
 	{
@@ -173,7 +172,7 @@ namespace NoQuarter.Net
 	}
 
 	/// <summary>the status indicator's two readers: you have it, or someone near has it
-	/// (statusIndicatorSource; mp_protocol_tables ss 16).</summary>
+	/// (statusIndicatorSource).</summary>
 	public enum StatusSource : byte
 	{
 		/// <summary>
@@ -192,7 +191,7 @@ namespace NoQuarter.Net
 		Rejected,
 	}
 
-	/// <summary>the value kind carried by a hidden variable (HVT_*, Declarations.lua 3406-3409).
+	/// <summary>the value kind carried by a hidden variable (HVT_*).
 	/// Values keep the original ordinals because replays and verdicts carry them.</summary>
 	public enum VarType : byte
 	{

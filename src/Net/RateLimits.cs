@@ -1,6 +1,6 @@
 namespace NoQuarter.Net
 {
-	/// <summary>The two token buckets both ends must agree on (mp_security.md section 5): the
+	/// <summary>The two token buckets both ends must agree on: the
 	/// reliable valve the sender shapes itself to and the server polices.</summary>
 	public static class RateLimits
 	{
@@ -23,7 +23,7 @@ namespace NoQuarter.Net
 		public const int InputFloodPerSecond = 600;
 
 		/// <summary>the listing requests (browse, live browse, url query): all of them
-		/// together (mp_rendezvous.md section 5).</summary>
+		/// together.</summary>
 		public const double ListsPerSecond = 1;
 	}
 }

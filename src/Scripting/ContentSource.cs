@@ -5,7 +5,7 @@ namespace NoQuarter.Scripting
 	/// <summary>What the content loader reads from: the standard install, a game type's own
 	/// pack, a stored upload, or — later — a copy fetched from a file service. Only these
 	/// read methods differ; the preload and its entry files are shared, so the same type
-	/// preloads from all of them (altmode_sources.md section 5).</summary>
+	/// preloads from all of them.</summary>
 	public interface IContentSource
 	{
 		string Label { get; }
@@ -20,7 +20,7 @@ namespace NoQuarter.Scripting
 		IEnumerable<string> List(string folder, string ext, bool recursive = false);
 		/// <summary>names where a file came from when a preload check fails, so the
 		/// mistake (a pack file that shadows a standard one) can be told apart from a
-		/// genuine miss (altmode_sources.md section 9).</summary>
+		/// genuine miss.</summary>
 		string OriginOf(string path);
 	}
 
@@ -31,7 +31,7 @@ namespace NoQuarter.Scripting
 		/// (character_proto.lua, at the menu).</summary>
 		Full,
 		/// <summary>only what the program's own flow preloads: the class list, the fighters
-		/// and their animations, the four mechanisms (main.lua 1514-1629).</summary>
+		/// and their animations, the four mechanisms.</summary>
 		Presentation,
 	}
 }

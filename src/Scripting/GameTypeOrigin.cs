@@ -2,7 +2,7 @@ using GameCommons.CustomContent;
 
 namespace NoQuarter.Scripting
 {
-	/// <summary>where a type's source came from (Declarations.lua 2166-2241):
+	/// <summary>where a type's source came from:
 	/// standard always wins by name, a "_mine" pack file next, then a
 	/// downloaded copy.</summary>
 	public enum GameTypeOrigin

@@ -14,7 +14,7 @@ namespace NoQuarter.Server
 		/// for accepted submissions.
 		/// </summary>
 		bool Submit(PackageSnapshot package, Action<ValidationUpdate> onUpdate, out string refusal);
-		/// <summary>called on the pump's own thread (ipc.md: validation never waits for a match).</summary>
+		/// <summary>called on the pump's own thread (validation never waits for a match).</summary>
 		void Poll();
 	}
 
@@ -39,27 +39,24 @@ namespace NoQuarter.Server
 		GameTypePolicy Policy { get; }
 		PackageLimits Limits { get; }
 		/// <summary>whether a package may be offered for a hash: known PACKAGE_* answer, or
-		/// PACKAGE_UNKNOWN with <paramref name="entry"/>=null, meaning not yet anywhere
-		/// (gms_storage.md section 3).</summary>
+		/// PACKAGE_UNKNOWN with <paramref name="entry"/>=null, meaning not yet anywhere.</summary>
 		StoredState Lookup(Hash32 hash, out StoredGameType entry);
 		System.Collections.Generic.IReadOnlyList<StoredGameType> Listed { get; }
 		void Accept(PackageSnapshot package, GameTypeSummary summary, Uploader uploader, string report);
 		/// <summary>a reach confirmed this build is actually running the type: the other half
-		/// of eligibility (gms_eligibility.md section 6). False, and the stored file still
+		/// of eligibility. False, and the stored file still
 		/// deleted, when the type cannot be listed any more.</summary>
 		bool Publish(Hash32 hash, Uploader publisher);
 		void Reject(PackageSnapshot package, Uploader uploader, string report);
 		/// <summary>keep the file out of the list without deleting it: the answer is not made known
-		/// to clients and is handed out again unchanged (gms_storage.md section 3, gmc.md section 12).</summary>
+		/// to clients and is handed out again unchanged.</summary>
 		void Hold(PackageSnapshot package, Uploader uploader, string reason);
 		/// <summary>the published packages whose acceptance is old enough to be reviewed again,
-		/// so a nightly job can re-run them under the current engine and word lists
-		/// (gms_eligibility.md sections 7, 9).</summary>
+		/// so a nightly job can re-run them under the current engine and word lists.</summary>
 		System.Collections.Generic.IReadOnlyList<PackageSnapshot> StalePublished();
 		/// <summary>a review pass finished: restamp the acceptance with the new time and engine
 		/// build and the new (usually empty) rejection report. A listed entry may come back
-		/// unlisted (still in the store, nothing more to show), which is the point of reviewing
-		/// (gms_eligibility.md sections 7, 11).</summary>
+		/// unlisted (still in the store, nothing more to show), which is the point of reviewing.</summary>
 		void Renew(PackageSnapshot package, GameTypeSummary summary, bool accepted, string report);
 		/// <summary>
 		/// Records a use of the type by hash.
@@ -70,19 +67,17 @@ namespace NoQuarter.Server
 		/// </summary>
 		void Faulted(Hash32 hash, string text);
 
-		// ── the store's other answer, demand (gms_storage.md section 13) ──
+		// ── the store's other answer, demand ──
 
-		/// <summary>a listed file has been reported (gms_storage.md section 8, mp_protocol_tables
-		/// 7.5). False when the file is not one this store lists, which is the packet's "does not
+		/// <summary>a listed file has been reported. False when the file is not one this store lists, which is the packet's "does not
 		/// include it", so it is ignored even if the reporter names it.</summary>
 		bool Report(Hash32 hash, Uploader reporter, ReportReason reason, string text);
 		/// <summary>whether an uploader's right to send a file is withdrawn, by account or by
-		/// network address (gms_security.md section 11): the gate that runs before anything else,
+		/// network address: the gate that runs before anything else,
 		/// so a campaign cannot spend the server's time at all.</summary>
 		bool IsUploadBanned(PlayerKey key, IPAddress address);
 		/// <summary>whether a type that names any of these hashes may be offered, started or
-		/// acknowledged: one image ban or one type ban anywhere in the set
-		/// (gms_security.md section 11).</summary>
+		/// acknowledged: one image ban or one type ban anywhere in the set.</summary>
 		bool IsBlocked(Hash32 packageHash, System.Collections.Generic.IEnumerable<Hash32> imageHashes);
 		/// <summary>hashes that became blocked since the last call, for the session that is
 		/// running them now to stop, each returned exactly once.</summary>
