@@ -20,7 +20,5 @@ namespace NoQuarter.Server
 		Fresh,
 		Starved,
 		Cleared,
-		/// <summary>The readers' name for a fresh frame: nothing repeated.</summary>
-		None = Fresh,
 	}
 }
