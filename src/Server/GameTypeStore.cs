@@ -120,8 +120,7 @@ public sealed class MemoryGameTypeStore : IGameTypeStore
         if (previous is { State: StoredState.Blocked })
             return;
         var entry = new StoredGameType
-            { Package = package, Summary = summary, State = StoredState.Accepted, Report = report ?? "" }.WithListing();
-        entry.Curated = previous is { Curated: true };
+            { Package = package, Summary = summary, State = StoredState.Accepted, Report = report ?? "", Curated = previous is { Curated: true } }.WithListing();
 
         // Revalidation against a newer base keeps it where it was on the list.
         if (previous is { Published: true })
