@@ -407,16 +407,16 @@ namespace NoQuarter.Scripting
             if (existing != null) return existing;
 
             shelf.SaveDownload(verified.Manifest.Name, verified.ToArchive());
+            // Touched before the list is rebuilt, so the new entry reads its last-used time as now.
+            Touch(verified.Hash);
             // Only the download list is rebuilt, not a full Refresh, so your own entries keep
             // their identity.
             downloaded.Clear();
             downloaded.AddRange(shelf.Downloaded.Select(ToEntry));
             var entry = downloaded.FirstOrDefault(e => e.Hash == verified.Hash);
             // The new download moves to the front, matching the most-recently-used order that
-            // Touch then records.
+            // Touch recorded.
             if (entry != null) { downloaded.Remove(entry); downloaded.Insert(0, entry); }
-            Touch(verified.Hash);
-            if (entry != null) entry.LastUsedUtc = state.LastUsed(verified.Hash);
             // Copying the package's maps is best effort. A failure there never loses the stored
             // download.
             try { Maps?.KeepFrom(verified); } catch (Exception) { }
